@@ -1,0 +1,16 @@
+namespace MibeTo.AppAnalysis.Graph;
+
+/// <summary>
+/// Kind of a node of the library function graph.
+/// </summary>
+public enum GraphNodeKind
+{
+    Other,
+    PhysicalFile,
+    LogicalFile,
+    View,
+    Index,
+    Program,
+    ServiceProgram,
+    Module,
+}

@@ -1,0 +1,18 @@
+namespace MibeTo.AppAnalysis.Model;
+
+/// <summary>
+/// Phase of the analysis notified to the person who uses the program. The order is ascending.
+/// </summary>
+public enum AnalysisPhase
+{
+    Starting,
+    Inventory,
+    Files,
+    Members,
+    References,
+    Relations,
+    Source,
+    EmbeddedSql,
+    Saving,
+    Done,
+}

@@ -1,0 +1,17 @@
+namespace MibeTo.AppAnalysis.Model;
+
+/// <summary>
+/// Classification of the incidences of the analysis, by its cause rather than by its
+/// gravity.
+/// </summary>
+public enum IssueKind
+{
+    SourceNotFound,
+    SourceModified,
+    SourceNotDeclared,
+    LanguageNotAnalysed,
+    IncludeNotResolved,
+    NotAuthorized,
+    PartialData,
+    LevelCheckRisk,
+}

@@ -1,0 +1,8 @@
+namespace MibeTo.AppAnalysis.Model;
+
+public enum ObjectOrigin
+{
+    Unknown,
+    Dds,
+    Sql,
+}

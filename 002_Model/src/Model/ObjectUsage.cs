@@ -1,0 +1,10 @@
+namespace MibeTo.AppAnalysis.Model;
+
+public enum ObjectUsage
+{
+    Unknown,
+    Input,
+    Output,
+    InputOutput,
+    Update,
+}

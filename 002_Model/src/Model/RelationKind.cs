@@ -1,0 +1,12 @@
+namespace MibeTo.AppAnalysis.Model;
+
+public enum RelationKind
+{
+    DatabaseDependent,
+    View,
+    Index,
+    ForeignKey,
+    SharedFormat,
+    Trigger,
+    Inferred,
+}

@@ -1,0 +1,8 @@
+namespace MibeTo.Core.Abstractions;
+
+public enum Db2ParameterDirection
+{
+    Input,
+    Output,
+    InputOutput
+}

@@ -1,0 +1,7 @@
+namespace MibeTo.Core.Abstractions;
+
+public interface IDb2Transaction : IAsyncDisposable
+{
+    Task CommitAsync(CancellationToken cancellationToken = default);
+    Task RollbackAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,7 @@
+namespace MibeTo.Core.Connections;
+
+public enum Db2NamingConvention
+{
+    Sql,
+    System
+}

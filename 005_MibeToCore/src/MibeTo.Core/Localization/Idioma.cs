@@ -1,0 +1,7 @@
+namespace MibeTo.Core.Localization;
+
+public enum Idioma
+{
+    Espanol,
+    Ingles
+}

@@ -1,0 +1,9 @@
+namespace MibeTo.Core.Model;
+
+public enum ConstraintKind
+{
+    PrimaryKey,
+    Unique,
+    ForeignKey,
+    Check
+}

@@ -1,0 +1,15 @@
+namespace MibeTo.Core.Model;
+
+/// <summary>
+/// Tipos de columna generada que distingue MibeTo.
+/// </summary>
+public enum GeneratedColumnKind
+{
+    None,
+    RowChangeTimestamp,
+    Expression,
+    DataChangeOperation,
+    RowBegin,
+    RowEnd,
+    TransactionStartId
+}

@@ -1,0 +1,8 @@
+namespace MibeTo.Core.Model;
+
+public enum IdentityGeneration
+{
+    None,
+    Always,
+    ByDefault
+}

@@ -1,0 +1,7 @@
+namespace MibeTo.Core.Model;
+
+public enum KeyOrder
+{
+    Ascending,
+    Descending
+}

@@ -1,0 +1,10 @@
+namespace MibeTo.Core.Model;
+
+public enum ReferentialAction
+{
+    NoAction,
+    Restrict,
+    Cascade,
+    SetNull,
+    SetDefault
+}
