@@ -36,4 +36,10 @@ public enum PhysicalFileProblem
     NotPhysical,
     SourceFile,
     NotAuthorized,
+
+    /// <summary>No se pudo comprobar (error al leer el catálogo).</summary>
+    Unknown,
+
+    /// <summary>Otro nombre de <see cref="NotPhysical"/>.</summary>
+    NotPhysicalFile = NotPhysical,
 }

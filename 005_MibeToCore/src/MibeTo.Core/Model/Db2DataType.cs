@@ -28,5 +28,20 @@ public enum Db2DataType
     RowId,
     Xml,
     Boolean,
-    DataLink
+    DataLink,
+
+    /// <summary>Otro nombre de <see cref="DbClob"/>.</summary>
+    Dbclob = DbClob,
+
+    /// <summary>Otro nombre de <see cref="DecFloat"/>.</summary>
+    Decfloat = DecFloat,
+
+    /// <summary>Decimal empaquetado: el DECIMAL de Db2 for i.</summary>
+    Packed = Decimal,
+
+    /// <summary>Decimal con zona: el NUMERIC de Db2 for i.</summary>
+    Zoned = Numeric,
+
+    /// <summary>FLOAT es DOUBLE en Db2 for i.</summary>
+    Float = Double
 }

@@ -18,5 +18,17 @@ public enum Db2LengthKind
     Precision,
 
     /// <summary>Precisión con decimales (DECIMAL, NUMERIC).</summary>
-    DigitPrecision
+    DigitPrecision,
+
+    /// <summary>Otro nombre de <see cref="Required"/>: se escribe la longitud (y la escala) dada.</summary>
+    Length = Required,
+
+    /// <summary>Otro nombre de <see cref="Optional"/>: longitud de LOB, se escribe solo si difiere de la por omisión.</summary>
+    Blob = Optional,
+
+    /// <summary>
+    /// Otro nombre de <see cref="DigitPrecision"/>, con el que el generador DDL trata la precisión
+    /// que solo se escribe si difiere de la por omisión.
+    /// </summary>
+    DateTime = DigitPrecision
 }

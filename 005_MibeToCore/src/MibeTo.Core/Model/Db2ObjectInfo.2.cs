@@ -21,5 +21,29 @@ public enum Db2ObjectType
     /// <summary>Tipo de datos definido por el usuario.</summary>
     UserDefinedType = 9,
     /// <summary>Variable global.</summary>
-    Variable = 10
+    Variable = 10,
+
+    /// <summary>Archivo físico: en Db2 for i, una tabla.</summary>
+    PhysicalFile = Table,
+
+    /// <summary>Archivo lógico o vista.</summary>
+    LogicalView = View,
+
+    /// <summary>Otro nombre de <see cref="Procedure"/>.</summary>
+    StoredProcedure = Procedure,
+
+    /// <summary>Archivo físico descrito por programa.</summary>
+    ProgramPf = 11,
+
+    /// <summary>Archivo lógico descrito por programa.</summary>
+    ProgramLf = 12,
+
+    /// <summary>Mandato CL (*CMD).</summary>
+    Command = 13,
+
+    /// <summary>Paquete SQL (*SQLPKG).</summary>
+    Package = 14,
+
+    /// <summary>Archivo de mensajes (*MSGF).</summary>
+    Message = 15
 }

@@ -11,5 +11,8 @@ public enum GeneratedColumnKind
     DataChangeOperation,
     RowBegin,
     RowEnd,
-    TransactionStartId
+    TransactionStartId,
+
+    /// <summary>Otro nombre de <see cref="Expression"/> (GENERATED ALWAYS AS (expresión)).</summary>
+    AlwaysExpression = Expression
 }

@@ -4,5 +4,8 @@ public enum IdentityGeneration
 {
     None,
     Always,
-    ByDefault
+    ByDefault,
+
+    /// <summary>Otro nombre de <see cref="None"/>: la columna no es de identidad.</summary>
+    Never = None
 }

@@ -7,5 +7,11 @@ public enum IndexUniqueness
 {
     NonUnique,
     Unique,
-    UniqueWhereNotNull
+    UniqueWhereNotNull,
+
+    /// <summary>Otro nombre de <see cref="UniqueWhereNotNull"/>.</summary>
+    UniqueNotNull = UniqueWhereNotNull,
+
+    /// <summary>Otro nombre de <see cref="Unique"/>: clave única declarada (UNIQUE en DDS o SQL).</summary>
+    ExplicitUnique = Unique
 }

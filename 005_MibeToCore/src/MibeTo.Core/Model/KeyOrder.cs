@@ -3,5 +3,8 @@ namespace MibeTo.Core.Model;
 public enum KeyOrder
 {
     Ascending,
-    Descending
+    Descending,
+
+    /// <summary>Otro nombre de <see cref="Descending"/>.</summary>
+    Desc = Descending
 }

@@ -260,3 +260,94 @@ public sealed class ColumnDefinition : ObservableModel
 
     public override string ToString() => $"{Name} {TypeInfo.SqlName}";
 }
+
+/// <summary>
+/// Definición completa de una tabla: columnas, restricciones, índices y datos de catálogo.
+/// Es el modelo que editan el diseñador, valida <c>TableValidator</c> y guardan las instantáneas.
+/// </summary>
+public sealed class TableDefinition
+{
+    /// <summary>Biblioteca (schema) de la tabla.</summary>
+    public string Library { get; set; } = string.Empty;
+
+    /// <summary>Nombre SQL (máx. 128).</summary>
+    public string Name { get; set; } = string.Empty;
+
+    /// <summary>Nombre de sistema (máx. 10), si se conoce o se indicó.</summary>
+    public string? SystemName { get; set; }
+
+    /// <summary>Texto del objeto (LABEL ON, máx. 50).</summary>
+    public string? Text { get; set; }
+
+    /// <summary>Comentario largo (COMMENT ON).</summary>
+    public string? Comment { get; set; }
+
+    public TableOrigin Origin { get; set; }
+
+    public List<ColumnDefinition> Columns { get; set; } = [];
+
+    public PrimaryKeyDefinition? PrimaryKey { get; set; }
+
+    public List<UniqueConstraintDefinition> UniqueConstraints { get; set; } = [];
+
+    public List<ForeignKeyDefinition> ForeignKeys { get; set; } = [];
+
+    public List<CheckConstraintDefinition> CheckConstraints { get; set; } = [];
+
+    public List<IndexDefinition> Indexes { get; set; } = [];
+
+    /// <summary>
+    /// Vía de acceso con clave del propio archivo (DDS), cuando la tiene y no es una
+    /// restricción SQL.
+    /// </summary>
+    public IndexDefinition? KeyedAccessPath { get; set; }
+
+    /// <summary>Registrada en diario; null si no se ha leído.</summary>
+    public bool? IsJournaled { get; set; }
+
+    public string? JournalLibrary { get; set; }
+
+    public string? JournalName { get; set; }
+
+    /// <summary>Número de filas, si se han leído las estadísticas.</summary>
+    public long? RowCount { get; set; }
+
+    /// <summary>Nombre efectivo del objeto en el sistema (el de sistema o, en su defecto, el SQL).</summary>
+    public string EffectiveSystemName => string.IsNullOrWhiteSpace(SystemName) ? Name : SystemName!;
+
+    /// <summary>True si el nombre de sistema difiere del SQL y debe escribirse con FOR SYSTEM NAME.</summary>
+    public bool NeedsForSystemNameClause => !string.IsNullOrWhiteSpace(SystemName)
+                                            && !string.Equals(SystemName, Name, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Cadena <c>Library.Name</c> para mensajes y trazas.</summary>
+    public string QualifiedName => string.IsNullOrWhiteSpace(Library) ? Name : $"{Library}.{Name}";
+
+    /// <summary>Columna por nombre SQL o, si no, por nombre de sistema (sin distinguir mayúsculas).</summary>
+    public ColumnDefinition? FindColumn(string name) =>
+        Columns.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
+        ?? Columns.FirstOrDefault(c => string.Equals(c.SystemName, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Copia profunda: cambiar la copia no toca el original.</summary>
+    public TableDefinition Clone() => new()
+    {
+        Library = Library,
+        Name = Name,
+        SystemName = SystemName,
+        Text = Text,
+        Comment = Comment,
+        Origin = Origin,
+        Columns = Columns.Select(c => c.Clone()).ToList(),
+        PrimaryKey = (PrimaryKeyDefinition?)PrimaryKey?.CloneConstraint(),
+        UniqueConstraints = UniqueConstraints.Select(c => (UniqueConstraintDefinition)c.CloneConstraint()).ToList(),
+        ForeignKeys = ForeignKeys.Select(c => (ForeignKeyDefinition)c.CloneConstraint()).ToList(),
+        CheckConstraints = CheckConstraints.Select(c => (CheckConstraintDefinition)c.CloneConstraint()).ToList(),
+        Indexes = Indexes.Select(i => i.Clone()).ToList(),
+        KeyedAccessPath = KeyedAccessPath?.Clone(),
+        IsJournaled = IsJournaled,
+        JournalLibrary = JournalLibrary,
+        JournalName = JournalName,
+        RowCount = RowCount
+    };
+
+    public override string ToString() => QualifiedName;
+}

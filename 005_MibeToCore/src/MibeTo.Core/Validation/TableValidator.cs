@@ -1,5 +1,6 @@
 using MibeTo.Core.Model;
 using MibeTo.Core.Naming;
+using IdentityKind = MibeTo.Core.Model.IdentityGeneration;
 
 namespace MibeTo.Core.Validation;
 

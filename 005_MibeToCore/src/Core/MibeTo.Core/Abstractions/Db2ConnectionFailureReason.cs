@@ -44,5 +44,23 @@ public enum Db2ConnectionFailureReason
     NotAuthorized,
 
     /// <summary>El objeto al que apunta la sesión no existe.</summary>
-    ObjectNotFound
+    ObjectNotFound,
+
+    /// <summary>Otro nombre de <see cref="HostServersNotStarted"/>.</summary>
+    HostServersUnavailable = HostServersNotStarted,
+
+    /// <summary>Otro nombre de <see cref="UserProfileDisabled"/>.</summary>
+    UserDisabled = UserProfileDisabled,
+
+    /// <summary>Otro nombre de <see cref="TlsRequired"/>: el sistema no admite conexiones sin cifrar.</summary>
+    TlsNotSupported = TlsRequired,
+
+    /// <summary>Otro nombre de <see cref="TlsError"/>.</summary>
+    TlsHandshake = TlsError,
+
+    /// <summary>Otro nombre de <see cref="Timeout"/>.</summary>
+    ConnectionTimeout = Timeout,
+
+    /// <summary>Otro nombre de <see cref="NotAuthorized"/>.</summary>
+    AuthorizationFailure = NotAuthorized
 }

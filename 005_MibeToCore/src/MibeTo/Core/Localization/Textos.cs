@@ -596,9 +596,9 @@ public static class Textos
         ["Aud.Clase.Insert"] = "Inserción",
         ["Aud.Clase.Update"] = "Cambio",
         ["Aud.Clase.Delete"] = "Borrado",
-        ["Aud.Clase.BatchCommitted"] = "Lote: confirmado",
-        ["Aud.Clase.BatchRolledBack"] = "Lote: deshecho",
-        ["Aud.Clase.BatchFailed"] = "Lote: falló",
+        ["Aud.Clase.Commit"] = "Lote: confirmado",
+        ["Aud.Clase.Rollback"] = "Lote: deshecho",
+        ["Aud.Clase.Failure"] = "Lote: falló",
         ["Aud.Clase.Query"] = "Consulta",
 
         // Journal.
@@ -1730,9 +1730,9 @@ public static class Textos
         ["Aud.Clase.Insert"] = "Insert",
         ["Aud.Clase.Update"] = "Change",
         ["Aud.Clase.Delete"] = "Delete",
-        ["Aud.Clase.BatchCommitted"] = "Batch: committed",
-        ["Aud.Clase.BatchRolledBack"] = "Batch: undone",
-        ["Aud.Clase.BatchFailed"] = "Batch: failed",
+        ["Aud.Clase.Commit"] = "Batch: committed",
+        ["Aud.Clase.Rollback"] = "Batch: undone",
+        ["Aud.Clase.Failure"] = "Batch: failed",
         ["Aud.Clase.Query"] = "Query",
 
         // Journal.
