@@ -1,4 +1,5 @@
 using System.Text;
+using MibeTo.SourceAnalysis.Sql;
 
 namespace MibeTo.SourceAnalysis;
 
@@ -54,8 +55,8 @@ public sealed class RpgSourceParser
                 continue;
             }
 
-            if (esFormatoLibre || _enBloqueLibre || _lenguaje == SourceLanguage.Rpg400 ||
-                _lenguaje == SourceLanguage.Rpg450 || _lenguaje == SourceLanguage.RpgIilegacy)
+            if (esFormatoLibre || _enBloqueLibre || _lenguaje == SourceLanguage.RpgIvMixed ||
+                _lenguaje == SourceLanguage.SqlRpgLe)
             {
                 i = SentenciaLibre(lineas, i);
             }
@@ -64,7 +65,7 @@ public sealed class RpgSourceParser
         return new ParseResult
         {
             Language = _lenguaje,
-            Status = _parcial ? ParseStatus.Partial : ParseStatus.Success,
+            Status = _parcial ? ParseStatus.Partial : ParseStatus.Parsed,
             Message = _mensaje,
             Symbols = _simbolos,
             Usages = _usos,
@@ -84,7 +85,7 @@ public sealed class RpgSourceParser
         }
 
         var esBarra = contenido.StartsWith('/');
-        var esComentarioFijo = !esBarra && linea.Length > 6 && linea[6] == '/';
+        var esComentarioFijo = !esBarra && linea.Length > 6 && linea[6] == '/' && !EsSqlFijo(linea);
 
         if (!esBarra && !esComentarioFijo)
         {
@@ -420,7 +421,7 @@ public sealed class RpgSourceParser
         if (Opcodes.FactorExtendido.Contains(opcode))
         {
             var trozo = SourceText.Columns(linea, desdeFactor2, Math.Max(desdeFactor2, linea.Length));
-            Expresion(trozo, numero, linea, desdeFactor2);
+            Expresion(trozo, numero, linea, desdeFactor2, opcode);
 
             if (opcode == "CALLP")
             {
@@ -495,20 +496,20 @@ public sealed class RpgSourceParser
 
         if (texto.Length > 0)
         {
-            Sentencia(texto, inicio + 1, lineas[inicio]);
+            Sentencia(texto, inicio + 1, lineas[inicio], ultima + 1);
         }
 
         return ultima;
     }
 
-    private void Sentencia(string sentencia, int numero, string lineaOriginal)
+    private void Sentencia(string sentencia, int numero, string lineaOriginal, int ultimaLinea)
     {
         var palabra = PrimeraPalabra(sentencia).ToUpperInvariant();
 
         switch (palabra)
         {
             case "EXEC":
-                LeerSqlLibre(sentencia, numero, numero);
+                LeerSqlLibre(sentencia, numero, ultimaLinea);
                 return;
 
             case "DCL-F":
@@ -716,15 +717,16 @@ public sealed class RpgSourceParser
         }
     }
 
-    private void Expresion(string expresion, int numero, string lineaOriginal, int columnaBase)
+    private void Expresion(string expresion, int numero, string lineaOriginal, int columnaBase, string? opcode = null)
     {
         if (expresion.Length == 0)
         {
             return;
         }
 
-        // Una asignación escribe lo que hay a su izquierda y lee el resto.
-        var asignacion = PosicionDeAsignacion(expresion);
+        // Una asignación escribe lo que hay a su izquierda y lee el resto. En IF, DOW, WHEN... el = compara.
+        opcode ??= PrimeraPalabra(expresion).ToUpperInvariant();
+        var asignacion = opcode is "IF" or "ELSEIF" or "DOW" or "DOU" or "WHEN" or "RETURN" ? -1 : PosicionDeAsignacion(expresion);
 
         if (asignacion > 0)
         {
@@ -929,7 +931,7 @@ public sealed class RpgSourceParser
         var ultima = inicio;
 
         // La parte útil está a partir de la columna 8 de cada línea de la sentencia.
-        texto.Append(lineas[inicio][7..].Trim()[4..].Trim()).Append(' ');
+        texto.Append(Resto(Resto(lineas[inicio][7..]))).Append(' ');
 
         for (var i = inicio + 1; i < lineas.Count; i++)
         {

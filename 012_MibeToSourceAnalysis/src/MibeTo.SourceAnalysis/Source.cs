@@ -35,6 +35,9 @@ public enum ParseStatus
     NotAnalysed,
     /// <summary>El parser lanzó una excepción.</summary>
     Failed,
+    NotParsed = NotAnalysed,
+    NotImplemented = NotAnalysed,
+    ParserError = Failed,
 }
 
 /// <summary>Qué tipo de dato o estructura es un símbolo del fuente.</summary>
@@ -54,6 +57,11 @@ public enum SymbolKind
     KeyList,
     Label,
     ExternalField,
+    /// <summary>Programa al que se llama (CALL).</summary>
+    Program,
+    FormatCall,
+    ProceduresPointer,
+    FileUsage = File,
 }
 
 /// <summary>Cómo de seguro es lo que se afirma del fuente: <see cref="Exact"/>, lo que dice el código; <see cref="Likely"/>, una lectura con un supuesto más; <see cref="Guess"/>, únicamente por aproximación.</summary>
@@ -62,6 +70,7 @@ public enum UsageConfidence
     Exact,
     Likely,
     Guess,
+    Guessed = Guess,
 }
 
 /// <summary>Naturaleza de cada referencia.</summary>
@@ -79,6 +88,8 @@ public enum UsageKind
     Declaration,
     /// <summary>Se invoca —subrutina o procedimiento.</summary>
     Call,
+    /// <summary>Se borra.</summary>
+    Delete,
 }
 
 /// <summary>De dónde sale una referencia.</summary>

@@ -1,3 +1,5 @@
+using MibeTo.SourceAnalysis.Sql;
+
 namespace MibeTo.SourceAnalysis;
 
 public sealed record ParseResult

@@ -65,7 +65,7 @@ public static class Opcodes
         => ConArchivo.Contains(opcode)
             ? SymbolKind.File
             : opcode is "CALL" or "CALLB"
-                ? SymbolKind.ProgramName
+                ? SymbolKind.Program
                 : opcode == "EXSR" ? SymbolKind.Subroutine : SymbolKind.Unknown;
 
     public static SymbolKind ClaseDeResultado(string opcode)
