@@ -2,7 +2,6 @@ namespace com.ibm.as400.access {
     using IKVM.Attributes;
     using IKVM.Runtime;
     using java.lang;
-    using java.lang.invoke;
     using System.Runtime.CompilerServices;
 
     internal partial class ConvTable835 : ConvTableDoubleMap {

@@ -3,6 +3,7 @@ using IKVM.Attributes;
 using IKVM.Runtime;
 using java.lang;
 using java.net;
+using Boolean = java.lang.Boolean;
 
 namespace com.ibm.@as400
 {
@@ -84,7 +85,7 @@ namespace com.ibm.@as400
 				}
 
 				[LineNumberTable(36)]
-				public override string toString()
+				public virtual string toString()
 				{
 					return optionName;
 				}
