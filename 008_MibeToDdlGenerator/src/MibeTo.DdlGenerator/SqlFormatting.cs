@@ -13,7 +13,7 @@ public static class SqlFormatting
     /// <summary>
     /// Renders the complete type clause for a column (e.g. <c>VARCHAR(10) CCSID 273</c>).
     /// </summary>
-    public static string RenderDataType(ColumnDefinition column, bool includeCcsid = true)
+    public static string RenderDataType(ColumnDefinition column, bool alwaysRenderCcsid = true)
     {
         ArgumentNullException.ThrowIfNull(column);
 
@@ -43,7 +43,7 @@ public static class SqlFormatting
                     sb.Append('(').Append(column.Length.Value.ToString(CultureInfo.InvariantCulture)).Append(')');
                 break;
 
-            case Db2LengthKind.DateTime:
+            case Db2LengthKind.DigitPrecision:
                 if (column.Length is not null && column.Length.Value != ti.DefaultLength)
                     sb.Append('(').Append(column.Length.Value.ToString(CultureInfo.InvariantCulture)).Append(')');
                 break;
@@ -52,7 +52,7 @@ public static class SqlFormatting
         if (ti.SupportsAllocate && column.Allocate is >= 0)
             sb.Append(" ALLOCATE(").Append(column.Allocate.Value.ToString(CultureInfo.InvariantCulture)).Append(')');
 
-        if (includeCcsid && ti.SupportsCcsid && column.Ccsid is not null)
+        if (alwaysRenderCcsid && ti.SupportsCcsid && column.Ccsid is not null)
             sb.Append(" CCSID ").Append(column.Ccsid.Value.ToString(CultureInfo.InvariantCulture));
 
         return sb.ToString();

@@ -98,7 +98,7 @@ public sealed class AlterTableGenerator
             DdlStatementKind.AlterTable,
             DdlRisk.Recreates,
             $"Renombra la tabla {original.Name} a {modified.Name}.",
-            tableName: modified.Name,
+            targetObject: modified.Name,
             warnings: [$"Los programas que referencien {original.Name} por su nombre dejarán de encontrarla."]);
     }
 
@@ -284,7 +284,7 @@ public sealed class AlterTableGenerator
                 // note en el resumen.
                 c.Kind == ConstraintKind.PrimaryKey ? DdlRisk.Recreates : DdlRisk.Safe,
                 $"Elimina la restricción {DescribeKind(c.Kind)} '{c.Name}'.",
-                tableName: tableName,
+                targetObject: tableName,
                 warnings: c.Kind == ConstraintKind.PrimaryKey
                     ? ["Al quitar la llave primaria se elimina también su índice implícito."]
                     : []);
@@ -363,7 +363,7 @@ public sealed class AlterTableGenerator
 
             script.Add(sb.ToString(), c.Kind == ConstraintKind.ForeignKey ? DdlStatementKind.AddForeignKey : DdlStatementKind.AlterTable,
                 DdlRisk.Safe, $"Añade la restricción {DescribeKind(c.Kind)}" + (string.IsNullOrWhiteSpace(c.Name) ? "." : $" '{c.Name}'."),
-                tableName: tableName, warnings: warnings);
+                targetObject: tableName, warnings: warnings);
         }
     }
 
@@ -762,13 +762,13 @@ public sealed class AlterTableGenerator
         {
             script.Add(
                 $"LABEL ON TABLE {qualified} IS {SqlFormatting.QuoteText(modified.Text, 50)}",
-                DdlStatementKind.Label, DdlRisk.Safe, "Actualiza el texto descriptivo de la tabla.", tableName: modified.Name);
+                DdlStatementKind.Label, DdlRisk.Safe, "Actualiza el texto descriptivo de la tabla.", targetObject: modified.Name);
         }
         if (!string.Equals(original.Comment, modified.Comment, StringComparison.Ordinal))
         {
             script.Add(
                 $"COMMENT ON TABLE {qualified} IS {SqlFormatting.QuoteText(modified.Comment, 0)}",
-                DdlStatementKind.CommentOn, DdlRisk.Safe, "Actualiza el comentario de la tabla.", tableName: modified.Name);
+                DdlStatementKind.CommentOn, DdlRisk.Safe, "Actualiza el comentario de la tabla.", targetObject: modified.Name);
         }
 
         var labeled = modified.Columns
@@ -778,7 +778,7 @@ public sealed class AlterTableGenerator
         {
             var lines = labeled.Select(c => $"{opt.Indent}{Db2Identifier.Quote(c.Name)} IS {SqlFormatting.QuoteText(c.ColumnHeading, 60)}");
             script.Add($"LABEL ON COLUMN {qualified}{opt.NewLine}({opt.NewLine}{string.Join("," + opt.NewLine, lines)}{opt.NewLine})",
-                DdlStatementKind.Label, DdlRisk.Safe, $"Actualiza el encabezado de {labeled.Count} columna(s).", tableName: modified.Name);
+                DdlStatementKind.Label, DdlRisk.Safe, $"Actualiza el encabezado de {labeled.Count} columna(s).", targetObject: modified.Name);
         }
 
         var descriptions = modified.Columns
@@ -788,7 +788,7 @@ public sealed class AlterTableGenerator
         {
             var lines = descriptions.Select(c => $"{opt.Indent}{Db2Identifier.Quote(c.Name)} TEXT IS {SqlFormatting.QuoteText(c.Text, 50)}");
             script.Add($"LABEL ON COLUMN {qualified}{opt.NewLine}({opt.NewLine}{string.Join("," + opt.NewLine, lines)}{opt.NewLine})",
-                DdlStatementKind.Label, DdlRisk.Safe, $"Actualiza el texto de {descriptions.Count} columna(s).", tableName: modified.Name);
+                DdlStatementKind.Label, DdlRisk.Safe, $"Actualiza el texto de {descriptions.Count} columna(s).", targetObject: modified.Name);
         }
 
         var commented = modified.Columns
@@ -798,7 +798,7 @@ public sealed class AlterTableGenerator
         {
             var lines = commented.Select(c => $"{opt.Indent}{Db2Identifier.Quote(c.Name)} IS {SqlFormatting.QuoteText(c.Comment, 0)}");
             script.Add($"COMMENT ON COLUMN {qualified}{opt.NewLine}({opt.NewLine}{string.Join("," + opt.NewLine, lines)}{opt.NewLine})",
-                DdlStatementKind.CommentOn, DdlRisk.Safe, $"Actualiza el comentario de {commented.Count} columna(s).", tableName: modified.Name);
+                DdlStatementKind.CommentOn, DdlRisk.Safe, $"Actualiza el comentario de {commented.Count} columna(s).", targetObject: modified.Name);
         }
     }
 

@@ -24,11 +24,5 @@ public enum Db2LengthKind
     Length = Required,
 
     /// <summary>Otro nombre de <see cref="Optional"/>: longitud de LOB, se escribe solo si difiere de la por omisión.</summary>
-    Blob = Optional,
-
-    /// <summary>
-    /// Otro nombre de <see cref="DigitPrecision"/>, con el que el generador DDL trata la precisión
-    /// que solo se escribe si difiere de la por omisión.
-    /// </summary>
-    DateTime = DigitPrecision
+    Blob = Optional
 }

@@ -25,7 +25,27 @@ public enum DdlStatementKind
     ClCommand,
     InsertData,
     UpdateData,
-    DeleteData
+    DeleteData,
+
+    /// <summary>DROP de un objeto sin clase propia (trigger, secuencia, función, procedimiento).</summary>
+    Drop,
+
+    /// <summary>Sentencia que no es DDL de un objeto (COMMIT, …).</summary>
+    Other,
+
+    /// <summary>Otro nombre de <see cref="CreateRoutine"/>: el cuerpo de una rutina.</summary>
+    Create = CreateRoutine,
+
+    /// <summary>Otro nombre de <see cref="ClCommand"/>.</summary>
+    ControlCommand = ClCommand,
+
+    /// <summary>Otro nombre de <see cref="Other"/>: una sentencia SQL cualquiera a ejecutar.</summary>
+    RunSql = Other,
+
+    /// <summary>Otros nombres de <see cref="InsertData"/>, <see cref="UpdateData"/> y <see cref="DeleteData"/> con los que el editor de registros clasifica sus sentencias.</summary>
+    AlterAddColumn = InsertData,
+    AlterAlterColumn = UpdateData,
+    AlterDropColumn = DeleteData
 }
 
 /// <summary>
@@ -39,5 +59,13 @@ public enum DdlRisk
     Recreates,
 
     /// <summary>Perdida irreversible de datos.</summary>
-    DataLoss
+    DataLoss,
+
+    // Otros nombres con el mismo valor: MaxRisk compara por el orden numérico Safe < Recreates < DataLoss.
+    None = Safe,
+    NoDestructive = Safe,
+    Moderate = Recreates,
+    Warning = Recreates,
+    High = DataLoss,
+    Destructive = DataLoss
 }
