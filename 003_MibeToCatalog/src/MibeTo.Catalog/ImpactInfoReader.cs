@@ -485,7 +485,7 @@ public sealed class ImpactInfoReader : IImpactInfoReader
 
     private static FileUsage ToUsage(int code)
     {
-        FileUsage usage = FileUsage.None;
+        FileUsage usage = FileUsage.Unknown;
         if ((code & 0x1) != 0)
         {
             usage |= FileUsage.Input;
@@ -496,7 +496,7 @@ public sealed class ImpactInfoReader : IImpactInfoReader
         }
         if ((code & 0x4) != 0)
         {
-            usage |= FileUsage.Delete;
+            usage |= FileUsage.Update;
         }
         return usage;
     }

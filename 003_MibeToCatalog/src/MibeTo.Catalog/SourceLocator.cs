@@ -62,14 +62,14 @@ public sealed class SourceLocator : ISourceLocator
                 ? SourceLocation.NotFound
                 : new SourceLocation(
                     declarado.Library, declarado.File, declarado.Member,
-                    SourceState.NotFound, null, declarado.SourceChanged, candidatos);
+                    SourceState.Missing, null, declarado.SourceChanged, candidatos);
         }
 
         bool despues = creado is { } cre && source.Value > cre;
 
         return new SourceLocation(
             declarado.Library, declarado.File, declarado.Member,
-            despues ? SourceState.ChangedAfterBuild : SourceState.Located,
+            despues ? SourceState.Modified : SourceState.Exact,
             source, declarado.SourceChanged, null);
     }
 

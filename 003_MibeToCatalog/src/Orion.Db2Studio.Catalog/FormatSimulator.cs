@@ -131,7 +131,7 @@ public sealed class FormatSimulator : IFormatSimulator
 
             // Los cambios se aplican sobre la biblioteca de simulación. Se reescribe la
             // sentencia porque quien la construyó apuntaba a la tabla real.
-            foreach (var cambio in changes.Where(c => c.Severity != ChangeSeverity.None))
+            foreach (var cambio in changes.Where(c => c.Severity != ImpactSeverity.None))
             {
                 var sql = Reescribir(cambio.Sql, origen, archivo, simulacion);
                 try

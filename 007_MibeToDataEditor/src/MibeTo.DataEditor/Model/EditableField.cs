@@ -79,7 +79,7 @@ public sealed class EditableField
         Db2DataType.Clob or Db2DataType.Dbclob or Db2DataType.Blob
             or Db2DataType.DataLink or Db2DataType.Xml => FieldEditCategory.LargeObject,
         Db2DataType.Date or Db2DataType.Time or Db2DataType.Timestamp => FieldEditCategory.DateTime,
-        Db2DataType.Graphic or Db2DataType.VarGraphic => FieldEditCategory.Binary,
+        Db2DataType.Binary or Db2DataType.VarBinary => FieldEditCategory.Binary,
         Db2DataType.Boolean => FieldEditCategory.Boolean,
         Db2DataType.RowId => FieldEditCategory.SystemAssigned,
         _ when TypeInfo.IsNumeric => FieldEditCategory.Numeric,

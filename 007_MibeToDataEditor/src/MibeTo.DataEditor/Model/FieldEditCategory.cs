@@ -11,6 +11,11 @@ public enum FieldEditCategory
     Character,
 
     /// <summary>
+    /// Another name for <see cref="Character"/>: the fields a text search (LIKE) applies to.
+    /// </summary>
+    Text = Character,
+
+    /// <summary>
     /// INTEGER, DECIMAL, FLOAT and friends. Edited as a signed number, not as text.
     /// </summary>
     Numeric,

@@ -3,6 +3,9 @@ namespace MibeTo.Impact.Model;
 /// <summary>Cómo trata un programa afectado: recompilar, revisar su SQL o (ya roto) nada.</summary>
 public enum ProgramAction
 {
+    /// <summary>El cambio no le afecta: no hay nada que hacer.</summary>
+    None,
+
     /// <summary>La recompilación lo repara.</summary>
     Recompile,
 

@@ -31,7 +31,7 @@ public sealed class DependentObject
     public string? SharesFormatReason { get; init; }
 
     /// <summary>Registros del objeto; 0 en vistas e índices.</summary>
-    public long RecordCount { get; init; }
+    public long RecordCount { get; set; }
 
     /// <summary>Nombre calificado <c>LIB/NAME</c> en notación IBM i.</summary>
     public string QualifiedName => $"{Library}/{Name}";
@@ -41,6 +41,7 @@ public sealed class DependentObject
     {
         DependentKind.LogicalFile => "Lógico",
         DependentKind.Index => "Índice",
+        DependentKind.Table => "Tabla",
         _ => "Vista"
     };
 
@@ -60,5 +61,11 @@ public enum DependentKind
 {
     LogicalFile,
     Index,
-    View
+    View,
+
+    /// <summary>Un físico que depende del archivo (DSPDBR lo da y no es un lógico).</summary>
+    Table,
+
+    /// <summary>Otro nombre de <see cref="LogicalFile"/>.</summary>
+    Logical = LogicalFile
 }

@@ -4,6 +4,7 @@ namespace MibeTo.Impact.Model;
 [Flags]
 public enum FileUsage
 {
+    Unknown = 0,
     Input = 1,
     Output = 2,
     Update = 4

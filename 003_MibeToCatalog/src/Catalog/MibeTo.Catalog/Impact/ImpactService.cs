@@ -148,7 +148,7 @@ public sealed class ImpactService
 
             // El texto sólo si el daño está en columnas concretas y el fuente se puede
             // recompilar: así se afina de verdad, en vez de pedirlo sólo para marcarlo.
-            if (columnasRotas && referencia.Access.HasFlag(FileAccessKind.Reads) && ruta.CanRecompile)
+            if (columnasRotas && referencia.Access.HasFlag(FileAccessKind.Sql) && ruta.CanRecompile)
             {
                 var texto = await _locator.ReadSourceAsync(ruta, cancellationToken).ConfigureAwait(false);
                 if (texto is { Length: > 0 }) textos[referencia.QualifiedName] = texto;
@@ -174,10 +174,10 @@ public sealed class ImpactService
         reloj.Stop();
         progress?.Report(new ImpactProgress(ImpactStage.Done, 0, 0, ""));
         return ImpactAnalyzer.Analyze(request, hechos,
-            connectionSystem: _connection.SystemName,
+            systemName:       _connection.SystemName,
             userName:         _connection.UserName,
             elapsed:          reloj.Elapsed,
-            checkedAt:        DateTimeOffset.Now);
+            runAt:            DateTimeOffset.Now);
     }
 
     /// <summary>

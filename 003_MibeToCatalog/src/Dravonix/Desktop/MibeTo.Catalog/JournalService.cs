@@ -274,7 +274,7 @@ public sealed class JournalService
             {
                 continue;
             }
-            var parsed = FieldValueParser.Parse(field, jf.Text, allowEmpty: false);
+            var parsed = FieldValueParser.Parse(field, jf.Text, isNull: false);
             if (parsed.Ok)
             {
                 row.SetValue(i, parsed.Value);
