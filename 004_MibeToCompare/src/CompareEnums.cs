@@ -12,6 +12,9 @@ public enum ComparisonStatus
     Different,
     OnlyInSource,
     OnlyInTarget,
+
+    /// <summary>Otro nombre de <see cref="Different"/>: el generador de sincronización y los informes solo miran <c>Different</c>.</summary>
+    Changed = Different,
 }
 
 public enum DifferenceSeverity
@@ -20,12 +23,4 @@ public enum DifferenceSeverity
     Info,
     Warning,
     Critical,
-}
-
-public enum FieldComparisonStatus
-{
-    Equal,
-    Different,
-    OnlyInSource,
-    OnlyInTarget,
 }

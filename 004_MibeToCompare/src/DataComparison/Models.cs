@@ -47,6 +47,10 @@ public enum DataComparisonStage
     OnlyInTarget,
     Differences,
     Done,
+
+    /// <summary>Otros nombres de <see cref="Validating"/> y <see cref="Done"/>, con los que los usa el motor de comparación.</summary>
+    Validation = Validating,
+    Completed = Done,
 }
 
 /// <summary>La familia de tipo en que cae un campo, para decidir si dos campos se pueden
@@ -68,6 +72,9 @@ public enum DataDifferenceKind
     OnlyInSource,
     OnlyInTarget,
     Different,
+
+    /// <summary>Otro nombre de <see cref="Different"/>, con el que lo usa el motor de comparación.</summary>
+    Difference = Different,
 }
 
 /// <summary>Cómo se casan los registros de los dos archivos.</summary>

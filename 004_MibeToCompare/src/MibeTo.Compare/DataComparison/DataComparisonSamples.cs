@@ -104,10 +104,10 @@ public static class DataComparisonSamples
     /// <summary>Un avance a mitad de la etapa más larga.</summary>
     public static DataComparisonProgress Progreso() => new(
         DataComparisonStage.Differences,
-        StageIndex: 4,
-        StageCount: 13,
-        StageElapsed: TimeSpan.FromSeconds(161),
-        CurrentOperation: "Leyendo DESARROLLO/FACTDET y PRODUCCION/FACTDET por rango de llave");
+        Chunk: 4,
+        ChunkCount: 13,
+        Elapsed: TimeSpan.FromSeconds(161),
+        Detail: "Leyendo DESARROLLO/FACTDET y PRODUCCION/FACTDET por rango de llave");
 
     /// <summary>
     /// Ejemplos de diferencias en todos sus tipos, con un valor en blanco y un campo binario.

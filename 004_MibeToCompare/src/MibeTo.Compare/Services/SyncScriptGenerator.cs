@@ -319,7 +319,7 @@ public sealed class SyncScriptGenerator
         DdlGeneratorOptions opt)
     {
         var indexItems = items.Where(i => i.ObjectType == Db2ObjectType.Index).ToList();
-        if (indexItems.Count == 0)
+        if (indexItems.Count == 0 && !items.Any(i => i.ObjectType == Db2ObjectType.Table && i.Status == ComparisonStatus.Different))
         {
             return;
         }

@@ -24,9 +24,9 @@ public sealed record RecordStatement(
     /// <summary>Tipo de cambio equivalente, a efectos de planificación por lotes.</summary>
     public DdlStatementKind StatementKind => Kind switch
     {
-        PendingChangeKind.Insert => DdlStatementKind.AlterAddColumn,
-        PendingChangeKind.Update => DdlStatementKind.AlterAlterColumn,
-        _ => DdlStatementKind.AlterDropColumn,
+        PendingChangeKind.Insert => DdlStatementKind.InsertData,
+        PendingChangeKind.Update => DdlStatementKind.UpdateData,
+        _ => DdlStatementKind.DeleteData,
     };
 
     /// <summary>Texto SQL de la sentencia.</summary>

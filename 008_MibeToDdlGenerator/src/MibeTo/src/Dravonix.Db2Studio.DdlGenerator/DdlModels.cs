@@ -40,12 +40,7 @@ public enum DdlStatementKind
     ControlCommand = ClCommand,
 
     /// <summary>Otro nombre de <see cref="Other"/>: una sentencia SQL cualquiera a ejecutar.</summary>
-    RunSql = Other,
-
-    /// <summary>Otros nombres de <see cref="InsertData"/>, <see cref="UpdateData"/> y <see cref="DeleteData"/> con los que el editor de registros clasifica sus sentencias.</summary>
-    AlterAddColumn = InsertData,
-    AlterAlterColumn = UpdateData,
-    AlterDropColumn = DeleteData
+    RunSql = Other
 }
 
 /// <summary>
