@@ -15,4 +15,8 @@ public enum AnalysisPhase
     EmbeddedSql,
     Saving,
     Done,
+    Preparation = Starting,
+    Sources = Source,
+    Cleanup = Saving,
+    Completion = Done,
 }

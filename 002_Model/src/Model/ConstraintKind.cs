@@ -10,4 +10,6 @@ public enum ConstraintKind
     Unique,
     ForeignKey,
     Check,
+    Foreign = ForeignKey,
+    Other = Unknown,
 }

@@ -10,4 +10,9 @@ public enum FactSource
     Source,
     EmbeddedSql,
     Inferred,
+
+    /// <summary>
+    /// The output file of a CL command (DSPPGMREF, DSPDBR, DSPFD).
+    /// </summary>
+    Command,
 }

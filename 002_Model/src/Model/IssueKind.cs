@@ -14,4 +14,12 @@ public enum IssueKind
     NotAuthorized,
     PartialData,
     LevelCheckRisk,
+
+    /// <summary>
+    /// The text of source members could not be read (locked by another job or not authorised).
+    /// </summary>
+    UnreadableSource,
+    CollectionGap = PartialData,
+    UnanalysableSource = LanguageNotAnalysed,
+    CopyResolution = IncludeNotResolved,
 }

@@ -7,4 +7,9 @@ public enum ObjectUsage
     Output,
     InputOutput,
     Update,
+
+    /// <summary>
+    /// A usage the compiler marks beyond input, output and update.
+    /// </summary>
+    Other,
 }

@@ -9,4 +9,7 @@ public enum ProgramLinkKind
     ServiceProgram,
     ProcedureExport,
     ProcedureImport,
+    Program = Call,
+    Procedure = ProcedureImport,
+    ExportedProcedure = ProcedureExport,
 }

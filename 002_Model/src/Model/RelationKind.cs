@@ -9,4 +9,5 @@ public enum RelationKind
     SharedFormat,
     Trigger,
     Inferred,
+    DependentFile = DatabaseDependent,
 }

@@ -9,4 +9,5 @@ public enum SnapshotState
     Completed,
     Cancelled,
     Failed,
+    Complete = Completed,
 }

@@ -107,9 +107,9 @@ public sealed class AppAnalysisCollector
                     cancellationToken).ConfigureAwait(false);
             }
 
-            if (scope.HasFlag(AnalysisScope.Sources))
+            if (scope.HasFlag(AnalysisScope.Source))
             {
-                await EjecutarFaseAsync(AnalysisScope.Sources, AnalysisPhase.Sources, lib, progress,
+                await EjecutarFaseAsync(AnalysisScope.Source, AnalysisPhase.Sources, lib, progress,
                     () => RecogerFuentesAsync(snapshotId, lib, anterior, progress, cancellationToken),
                     r => logrado |= r, cancellationToken).ConfigureAwait(false);
             }

@@ -25,3 +25,50 @@ public sealed record WhereUsedResult
     public IEnumerable<WhereUsedHit> Writes =>
         Hits.Where(h => h.Usage is UsageKind.Write or UsageKind.Delete);
 }
+
+/// <summary>Consulta where-used: qué nombre se busca y cómo.</summary>
+public sealed record WhereUsedRequest
+{
+    /// <summary>El nombre del campo, objeto, variable o procedimiento.</summary>
+    public required string Name { get; init; }
+
+    public WhereUsedKind Kind { get; init; }
+
+    /// <summary>Para un objeto, el archivo cuyos prefijos declarados también se buscan; null, todos.</summary>
+    public string? File { get; init; }
+
+    /// <summary>Sólo los usos de este miembro; null, todos.</summary>
+    public string? Member { get; init; }
+
+    /// <summary>Si cuentan los usos deducidos por aproximación.</summary>
+    public bool IncludeGuesses { get; init; }
+}
+
+/// <summary>Un uso encontrado.</summary>
+public sealed record WhereUsedHit
+{
+    public required AnalysedMember Member { get; init; }
+
+    public int Line { get; init; }
+
+    public int Column { get; init; }
+
+    public string? LineText { get; init; }
+
+    public UsageKind Usage { get; init; }
+
+    public UsageOrigin Origin { get; init; }
+
+    public UsageConfidence Confidence { get; init; }
+
+    /// <summary>El nombre tal como aparece en el fuente (con su prefijo, si lo lleva).</summary>
+    public required string MatchedName { get; init; }
+
+    /// <summary>Clave de texto que explica por qué cuenta el uso (por ejemplo, un prefijo); null si es el nombre tal cual.</summary>
+    public string? NoteKey { get; init; }
+
+    public IReadOnlyList<object> NoteArguments { get; init; } = [];
+}
+
+/// <summary>Por qué un nombre distinto del buscado cuenta como uso: clave de texto y sus argumentos.</summary>
+internal sealed record Motivo(string Key, IReadOnlyList<object> Arguments);

@@ -7,7 +7,7 @@ using MibeTo.SourceAnalysis;
 /// Consultas where-used sobre un snapshot del repositorio: dónde se usa un objeto o un
 /// procedimiento.
 ///
-/// Busca los usos por nombre normalizado y, para los objetos, también con los prefijos
+/// Busca los usos por nombre normalizado y, para los campos, también con los prefijos
 /// declarados en cada archivo.
 /// </summary>
 public sealed class WhereUsedService(AnalysisRepository repository)
@@ -34,7 +34,7 @@ public sealed class WhereUsedService(AnalysisRepository repository)
         // Los símbolos de cada miembro: con un prefijo declarado, el nombre se busca
         // también como "<prefijo><nombre>".
         IReadOnlyDictionary<string, IReadOnlyList<SourceSymbol>> porArchivo =
-            request.Kind == WhereUsedKind.Object
+            request.Kind == WhereUsedKind.Field
                 ? await _repositorio.GetFileSymbolsAsync(snapshotId, cancellationToken)
                     .ConfigureAwait(false)
                 : new Dictionary<string, IReadOnlyList<SourceSymbol>>(StringComparer.Ordinal);
@@ -44,7 +44,7 @@ public sealed class WhereUsedService(AnalysisRepository repository)
         foreach ((string hash, AnalysedMember _) in porHash)
         {
             Dictionary<string, Motivo?> nombres = new(StringComparer.OrdinalIgnoreCase) { [nombre] = null };
-            if (request.Kind == WhereUsedKind.Object && porArchivo.TryGetValue(hash, out IReadOnlyList<SourceSymbol>? archivo))
+            if (request.Kind == WhereUsedKind.Field && porArchivo.TryGetValue(hash, out IReadOnlyList<SourceSymbol>? archivo))
             {
                 foreach (SourceSymbol símbolo in archivo)
                 {
