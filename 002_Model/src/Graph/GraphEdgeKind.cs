@@ -12,4 +12,5 @@ public enum GraphEdgeKind
     Calls,
     ForeignKey,
     Inferred,
+    Risk,
 }

@@ -13,4 +13,8 @@ public enum GraphNodeKind
     Program,
     ServiceProgram,
     Module,
+    Routine,
+    Trigger,
+    Impact,
+    Risk,
 }

@@ -66,9 +66,9 @@ public static class AnalysisChartRenderer
         switch (chart.Form)
         {
             case ChartForm.Donut: ancho = 1200; return Anillo(chart, language, culture, out alto);
-            case ChartForm.VerticalBars: ancho = 1200; return Columnas(chart, language, culture, out alto);
-            case ChartForm.GroupedBars: ancho = 1400; return ColumnasAgrupadas(chart, language, culture, out alto);
-            case ChartForm.TimeLine: return LineaDeTiempo(chart, culture, out alto);
+            case ChartForm.Columns: ancho = 1200; return Columnas(chart, language, culture, out alto);
+            case ChartForm.GroupedColumns: ancho = 1400; return ColumnasAgrupadas(chart, language, culture, out alto);
+            case ChartForm.Timeline: return LineaDeTiempo(chart, culture, out alto);
             case ChartForm.Heatmap: ancho = 1300; return MapaDeCalor(chart, language, culture, out alto);
             default: return Barras(chart, language, culture, out alto);
         }

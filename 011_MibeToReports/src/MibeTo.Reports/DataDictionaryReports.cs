@@ -232,6 +232,7 @@ escribió los programas.</p>
     private static void Pdf(DataDictionary diccionario, string ruta, string? diagrama)
     {
         QuestPdfSetup.Register();
+        DravonixFontResolver.Register();
         CultureInfo cultura = CultureInfo.CurrentCulture;
 
         Document.Create(documento =>
@@ -466,7 +467,7 @@ escribió los programas.</p>
             relaciones.Cell(fila, 1).Value = relacion.FromObject;
             relaciones.Cell(fila, 2).Value = relacion.ToObject;
             relaciones.Cell(fila, 3).Value = relacion.Kind.ToString();
-            relaciones.Cell(fila, 4).Value = relacion.Kind != RelationKind.InferredField;
+            relaciones.Cell(fila, 4).Value = relacion.Kind != RelationKind.Inferred;
             relaciones.Cell(fila, 5).Value = relacion.Detail;
             fila++;
         }

@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace MibeTo.Reports;
 
@@ -34,15 +34,19 @@ public sealed class DravonixFontResolver : IFontResolver
     ];
 
     /// <summary>
-    /// Registra el resolvedor si PDFsharp aún no tiene uno; repetirlo es inocuo.
+    /// Registra el resolvedor; repetirlo es inocuo. PdfSharpCore trae uno propio,
+    /// así que se instala siempre que no sea ya este.
     /// </summary>
     public static void Register()
     {
-        if (GlobalFontSettings.FontResolver is null)
+        if (GlobalFontSettings.FontResolver is not DravonixFontResolver)
         {
             GlobalFontSettings.FontResolver = new DravonixFontResolver();
         }
     }
+
+    /// <inheritdoc />
+    public string DefaultFontName => Sans;
 
     /// <inheritdoc />
     public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)

@@ -79,7 +79,7 @@ public static class GraphSvgRenderer
     private static string ColorDeNodo(GraphNodeKind clase) => clase switch
     {
         GraphNodeKind.Program => "#2F6FB5",
-        GraphNodeKind.Table => "#4A9A8F",
+        GraphNodeKind.PhysicalFile => "#4A9A8F",
         GraphNodeKind.View => "#45788C",
         GraphNodeKind.Routine => "#6E8C4A",
         GraphNodeKind.Trigger => "#C98A2B",
@@ -90,10 +90,10 @@ public static class GraphSvgRenderer
 
     private static string ColorDeArista(GraphEdgeKind clase) => clase switch
     {
-        GraphEdgeKind.Write => "#B5593F",
-        GraphEdgeKind.Call => "#8E6CB5",
-        GraphEdgeKind.Data => "#2F6FB5",
-        GraphEdgeKind.Open => "#C98A2B",
+        GraphEdgeKind.Writes => "#B5593F",
+        GraphEdgeKind.Calls => "#8E6CB5",
+        GraphEdgeKind.DatabaseDependent => "#2F6FB5",
+        GraphEdgeKind.Reads => "#C98A2B",
         GraphEdgeKind.Risk => "#8A8A8A",
         _ => "#666666",
     };

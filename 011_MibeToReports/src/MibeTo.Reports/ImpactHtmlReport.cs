@@ -96,8 +96,8 @@ public sealed class ImpactHtmlReport
     {
         string css = analysis.Level switch
         {
-            ImpactLevel.Difference => "diferente",
-            ImpactLevel.Destructive => "destino",
+            ImpactLevel.Yellow => "diferente",
+            ImpactLevel.Red => "destino",
             _ => "igual"
         };
 
@@ -106,7 +106,7 @@ public sealed class ImpactHtmlReport
           .Append(E(analysis.LevelText)).Append("</span></p>")
           .Append("<p>").Append(E(analysis.Summary)).Append("</p>");
 
-        if (analysis.Level == ImpactLevel.Destructive)
+        if (analysis.Level == ImpactLevel.Red)
         {
             sb.Append("<p><strong>Por qué requiere atención:</strong> ")
               .Append(E(WhyRed(analysis))).Append("</p>");
@@ -119,7 +119,7 @@ public sealed class ImpactHtmlReport
     {
         var motivos = new List<string>();
 
-        if (analysis.MaxSeverity == ImpactSeverity.Lose)
+        if (analysis.MaxSeverity == ImpactSeverity.Destructive)
         {
             motivos.Add("hay cambios que pierden datos");
         }
@@ -155,8 +155,8 @@ public sealed class ImpactHtmlReport
         {
             string css = change.Severity switch
             {
-                ImpactSeverity.Lose => "destino",
-                ImpactSeverity.Differ => "diferente",
+                ImpactSeverity.Destructive => "destino",
+                ImpactSeverity.FormatChange => "diferente",
                 _ => "igual"
             };
 
@@ -227,7 +227,7 @@ public sealed class ImpactHtmlReport
     /// </summary>
     private static void Blockers(StringBuilder sb, ImpactAnalysis analysis)
     {
-        var sinFuente = analysis.Programs.Where(p => p.Action == ProgramAction.ReviewSource).ToList();
+        var sinFuente = analysis.Programs.Where(p => p.Action == ProgramAction.CannotRecompile).ToList();
         var yaRotos = analysis.Programs.Where(p => p.Action == ProgramAction.AlreadyBroken).ToList();
 
         if (sinFuente.Count == 0 && yaRotos.Count == 0)
@@ -272,7 +272,7 @@ public sealed class ImpactHtmlReport
     private static void Programs(StringBuilder sb, ImpactAnalysis analysis)
     {
         var concerned = analysis.Programs
-            .Where(p => p.Action != ProgramAction.Ok)
+            .Where(p => p.Action != ProgramAction.None)
             .ToList();
 
         if (concerned.Count == 0)

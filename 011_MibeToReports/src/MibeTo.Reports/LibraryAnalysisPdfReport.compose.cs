@@ -558,18 +558,31 @@ public sealed partial class LibraryAnalysisPdfReport
         string.Join(", ", Enum.GetValues<AnalysisScope>()
             .Where(p => p is not AnalysisScope.None and not AnalysisScope.All and not (AnalysisScope)0b11111)
             .Where(p => faltan.HasFlag(p))
-            .Select(p => _opciones.T($"Ana.Parte.{p}")));
+            .Select(p => _opciones.T($"Ana.Parte.{SufijoDeParte(p)}")));
+
+    /// <summary>Sufijo en español con el que <c>Textos</c> guarda cada parte del análisis.</summary>
+    private static string SufijoDeParte(AnalysisScope parte) => parte switch
+    {
+        AnalysisScope.Inventory => "Inventario",
+        AnalysisScope.Files => "Archivos",
+        AnalysisScope.Members => "Miembros",
+        AnalysisScope.References => "Referencias",
+        AnalysisScope.Relations => "Relaciones",
+        AnalysisScope.Source => "Fuentes",
+        AnalysisScope.EmbeddedSql => "Sql",
+        _ => parte.ToString()
+    };
 
     /// <summary>Clave de traducción de la clase de cambio, como en el comparador.</summary>
     private static string ClaveDe(ChangeKind clase) => clase switch
     {
         ChangeKind.Added => "Cam.Clase.Nuevo",
         ChangeKind.Removed => "Cam.Clase.Desaparecido",
-        ChangeKind.Recompiled => "Cam.Clase.Recompilado",
+        ChangeKind.Rebuilt => "Cam.Clase.Recompilado",
         ChangeKind.SourceChanged => "Cam.Clase.Fuente",
-        ChangeKind.FingerprintChanged => "Cam.Clase.Huella",
-        ChangeKind.ColumnsChanged => "Cam.Clase.Campo",
-        ChangeKind.TriggerEvent => "Cam.Clase.Diario",
+        ChangeKind.FormatChanged => "Cam.Clase.Huella",
+        ChangeKind.FieldChanged => "Cam.Clase.Campo",
+        ChangeKind.JournalChanged => "Cam.Clase.Diario",
         _ => "Cam.Clase.Atributos"
     };
 }

@@ -47,6 +47,7 @@ public sealed partial class LibraryAnalysisPdfReport
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         QuestPdfSetup.Register();
+        DravonixFontResolver.Register();
 
         var imagenes = await Task.Run(
             () => DibujarGraficas(progress, cancellationToken), cancellationToken).ConfigureAwait(false);

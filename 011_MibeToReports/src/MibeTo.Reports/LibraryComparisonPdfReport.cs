@@ -1,7 +1,7 @@
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using MibeTo.Compare;
 
 namespace MibeTo.Reports;
@@ -102,20 +102,20 @@ public sealed class LibraryComparisonPdfReport
 
         Paragraph izquierda = fila.Cells[0].AddParagraph();
         izquierda.AddFormattedText("MIBETO",
-            new MigraDoc.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Tinta });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Tinta });
         izquierda.AddLineBreak();
         izquierda.AddFormattedText("Comparación de bibliotecas",
-            new MigraDoc.DocumentObjectModel.Font { Size = 8, Color = Tenue });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 8, Color = Tenue });
 
         Paragraph derecha = fila.Cells[1].AddParagraph();
         derecha.Format.Alignment = ParagraphAlignment.Right;
         derecha.AddFormattedText(r.ComparedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm",
                 CultureInfo.CurrentCulture),
-            new MigraDoc.DocumentObjectModel.Font { Size = 8, Color = Tenue });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 8, Color = Tenue });
         derecha.AddLineBreak();
         derecha.AddFormattedText(
             string.Join(" · ", new[] { sistema, usuario }.Where(s => !string.IsNullOrWhiteSpace(s))),
-            new MigraDoc.DocumentObjectModel.Font { Size = 8, Color = Tenue });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 8, Color = Tenue });
 
         Paragraph linea = seccion.Headers.Primary.AddParagraph();
         linea.Format.Borders.Bottom = new Border { Width = 1.5, Color = Marca };
@@ -199,7 +199,7 @@ public sealed class LibraryComparisonPdfReport
             igual.Format.SpaceAfter = Unit.FromMillimeter(5);
             igual.Format.LeftIndent = Unit.FromMillimeter(2);
             igual.AddFormattedText("Las dos bibliotecas son equivalentes.",
-                new MigraDoc.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Marca });
+                new MigraDocCore.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Marca });
             return;
         }
 
@@ -293,7 +293,7 @@ public sealed class LibraryComparisonPdfReport
             nombre.Format.SpaceAfter = Unit.FromMillimeter(1);
             nombre.Format.KeepWithNext = true;
             nombre.AddFormattedText(item.ObjectTypeText + " · " + item.Name,
-                new MigraDoc.DocumentObjectModel.Font { Size = 9, Bold = true, Color = Tinta });
+                new MigraDocCore.DocumentObjectModel.Font { Size = 9, Bold = true, Color = Tinta });
 
             Table tabla = seccion.AddTable();
             tabla.Format.SpaceAfter = Unit.FromMillimeter(2);

@@ -1,7 +1,7 @@
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using MibeTo.Compare;
 
 namespace MibeTo.Reports;
@@ -37,23 +37,23 @@ public sealed class PhysicalFileComparisonPdfReport
 
     // ── Documento ───────────────────────────────────────────────────────────
 
-    private static readonly MigraDoc.DocumentObjectModel.Color Tinta = new(22, 32, 46);
-    private static readonly MigraDoc.DocumentObjectModel.Color Tenue = new(83, 98, 122);
-    private static readonly MigraDoc.DocumentObjectModel.Color Borde = new(201, 211, 224);
-    private static readonly MigraDoc.DocumentObjectModel.Color Marca = new(30, 158, 87);
-    private static readonly MigraDoc.DocumentObjectModel.Color Critico = new(179, 38, 30);
-    private static readonly MigraDoc.DocumentObjectModel.Color Aviso = new(138, 90, 0);
-    private static readonly MigraDoc.DocumentObjectModel.Color Informativo = new(23, 85, 143);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoCritico = new(255, 245, 244);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoAviso = new(255, 251, 240);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoInformativo = new(243, 247, 252);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoSuave = new(242, 245, 249);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Tinta = new(22, 32, 46);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Tenue = new(83, 98, 122);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Borde = new(201, 211, 224);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Marca = new(30, 158, 87);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Critico = new(179, 38, 30);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Aviso = new(138, 90, 0);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Informativo = new(23, 85, 143);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoCritico = new(255, 245, 244);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoAviso = new(255, 251, 240);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoInformativo = new(243, 247, 252);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoSuave = new(242, 245, 249);
 
-    private static MigraDoc.DocumentObjectModel.Document Build(PhysicalFileComparisonResult r)
+    private static MigraDocCore.DocumentObjectModel.Document Build(PhysicalFileComparisonResult r)
     {
         DravonixFontResolver.Register();
 
-        MigraDoc.DocumentObjectModel.Document document = new()
+        MigraDocCore.DocumentObjectModel.Document document = new()
         {
             Info =
             {
@@ -63,7 +63,7 @@ public sealed class PhysicalFileComparisonPdfReport
             },
         };
 
-        MigraDoc.DocumentObjectModel.Style style = document.Styles["Normal"];
+        MigraDocCore.DocumentObjectModel.Style style = document.Styles["Normal"];
         style.Font.Name = "Arial";
         style.Font.Size = 9;
         style.Font.Color = Tinta;
@@ -165,14 +165,14 @@ public sealed class PhysicalFileComparisonPdfReport
             Paragraph sin = seccion.AddParagraph();
             sin.Format.Borders.Width = 1;
             sin.Format.Borders.Color = Marca;
-            sin.Format.Shading.Color = new MigraDoc.DocumentObjectModel.Color(242, 251, 246);
+            sin.Format.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(242, 251, 246);
             sin.Format.SpaceAfter = Unit.FromMillimeter(5);
             sin.Format.LeftIndent = Unit.FromMillimeter(2);
             sin.AddFormattedText("Los dos archivos son idénticos.", new Font { Size = 11, Bold = true, Color = Marca });
             return;
         }
 
-        Table tabla = NuevaTabla(seccion, MigraDoc.DocumentObjectModel.Color.Empty);
+        Table tabla = NuevaTabla(seccion, MigraDocCore.DocumentObjectModel.Color.Empty);
         tabla.AddColumn(Unit.FromCentimeter(5.6));
         tabla.AddColumn(Unit.FromCentimeter(0.3));
         tabla.AddColumn(Unit.FromCentimeter(5.6));
@@ -188,7 +188,7 @@ public sealed class PhysicalFileComparisonPdfReport
         Contador(fila.Cells[4], r.InfoCount, "INFORMATIVAS", Informativo);
     }
 
-    private static void Contador(Cell celda, int cantidad, string etiqueta, MigraDoc.DocumentObjectModel.Color color)
+    private static void Contador(Cell celda, int cantidad, string etiqueta, MigraDocCore.DocumentObjectModel.Color color)
     {
         celda.Shading.Color = color;
 
@@ -196,23 +196,23 @@ public sealed class PhysicalFileComparisonPdfReport
         numero.Format.Alignment = ParagraphAlignment.Center;
         numero.Format.Font.Size = 18;
         numero.Format.Font.Bold = true;
-        numero.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;
+        numero.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;
 
         Paragraph rotulo = celda.AddParagraph(etiqueta);
         rotulo.Format.Alignment = ParagraphAlignment.Center;
         rotulo.Format.Font.Size = 7;
-        rotulo.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;
+        rotulo.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;
     }
 
     private static void NivelFormato(Section seccion, PhysicalFileComparisonResult r)
     {
         bool igual = r.LevelIdMatches;
-        MigraDoc.DocumentObjectModel.Color color = igual ? Marca : Critico;
+        MigraDocCore.DocumentObjectModel.Color color = igual ? Marca : Critico;
 
         Paragraph p = seccion.AddParagraph();
         p.Format.Borders.Width = 0.75;
         p.Format.Borders.Color = color;
-        p.Format.Shading.Color = igual ? new MigraDoc.DocumentObjectModel.Color(242, 251, 246) : FondoCritico;
+        p.Format.Shading.Color = igual ? new MigraDocCore.DocumentObjectModel.Color(242, 251, 246) : FondoCritico;
         p.Format.SpaceBefore = Unit.FromMillimeter(4);
         p.Format.SpaceAfter = Unit.FromMillimeter(4);
         p.Format.LeftIndent = Unit.FromMillimeter(2);
@@ -250,7 +250,7 @@ public sealed class PhysicalFileComparisonPdfReport
     {
         Titulo(seccion, "VÍA DE ACCESO");
 
-        Table tabla = NuevaTabla(seccion, MigraDoc.DocumentObjectModel.Color.Empty);
+        Table tabla = NuevaTabla(seccion, MigraDocCore.DocumentObjectModel.Color.Empty);
         tabla.Borders.Width = 0.75;
         tabla.Borders.Color = Borde;
         tabla.AddColumn(Unit.FromCentimeter(8.0));
@@ -311,7 +311,7 @@ public sealed class PhysicalFileComparisonPdfReport
         ayuda.Format.Font.Color = Tenue;
         ayuda.Format.SpaceAfter = Unit.FromMillimeter(2);
 
-        Table tabla = NuevaTabla(seccion, MigraDoc.DocumentObjectModel.Color.Empty);
+        Table tabla = NuevaTabla(seccion, MigraDocCore.DocumentObjectModel.Color.Empty);
         tabla.AddColumn(Unit.FromCentimeter(3.2));
         tabla.AddColumn(Unit.FromCentimeter(3.4));
         tabla.AddColumn(Unit.FromCentimeter(3.4));
@@ -352,7 +352,7 @@ public sealed class PhysicalFileComparisonPdfReport
 
     // ── Construcción del PDF ────────────────────────────────────────────────
 
-    private static Table NuevaTabla(Section seccion, MigraDoc.DocumentObjectModel.Color fondo)
+    private static Table NuevaTabla(Section seccion, MigraDocCore.DocumentObjectModel.Color fondo)
     {
         Table tabla = seccion.AddTable();
         tabla.Format.SpaceAfter = Unit.FromMillimeter(4);
@@ -360,7 +360,7 @@ public sealed class PhysicalFileComparisonPdfReport
         tabla.BottomPadding = Unit.FromMillimeter(1.5);
         tabla.LeftPadding = Unit.FromMillimeter(2);
         tabla.RightPadding = Unit.FromMillimeter(2);
-        if (fondo != MigraDoc.DocumentObjectModel.Color.Empty)
+        if (fondo != MigraDocCore.DocumentObjectModel.Color.Empty)
         {
             tabla.Shading.Color = fondo;
         }
@@ -370,7 +370,7 @@ public sealed class PhysicalFileComparisonPdfReport
 
     private static Table TablaDiferencias(Section seccion)
     {
-        Table tabla = NuevaTabla(seccion, MigraDoc.DocumentObjectModel.Color.Empty);
+        Table tabla = NuevaTabla(seccion, MigraDocCore.DocumentObjectModel.Color.Empty);
         tabla.AddColumn(Unit.FromCentimeter(5.6));
         tabla.AddColumn(Unit.FromCentimeter(4.9));
         tabla.AddColumn(Unit.FromCentimeter(4.9));
@@ -391,7 +391,7 @@ public sealed class PhysicalFileComparisonPdfReport
             Paragraph p = fila.Cells[i].AddParagraph(titulos[i]);
             p.Format.Font.Size = 7.5;
             p.Format.Font.Bold = true;
-            p.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;
+            p.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;
         }
     }
 
@@ -437,7 +437,7 @@ public sealed class PhysicalFileComparisonPdfReport
         v.Format.Font.Name = "Consolas";
     }
 
-    private static void Texto(Cell celda, string valor, bool mono = false, MigraDoc.DocumentObjectModel.Color? color = null, bool negrita = false)
+    private static void Texto(Cell celda, string valor, bool mono = false, MigraDocCore.DocumentObjectModel.Color? color = null, bool negrita = false)
     {
         Paragraph p = celda.AddParagraph(valor);
         p.Format.Font.Size = 7.5;
@@ -448,13 +448,13 @@ public sealed class PhysicalFileComparisonPdfReport
             p.Format.Font.Name = "Consolas";
         }
 
-        if (color is MigraDoc.DocumentObjectModel.Color c)
+        if (color is MigraDocCore.DocumentObjectModel.Color c)
         {
             p.Format.Font.Color = c;
         }
     }
 
-    private static void Linea(Cell celda, string etiqueta, MigraDoc.DocumentObjectModel.Color color, string resto)
+    private static void Linea(Cell celda, string etiqueta, MigraDocCore.DocumentObjectModel.Color color, string resto)
     {
         Paragraph p = celda.AddParagraph();
         p.Format.Font.Size = 7;
@@ -480,15 +480,15 @@ public sealed class PhysicalFileComparisonPdfReport
         p.Format.SpaceAfter = Unit.FromMillimeter(4);
     }
 
-    private static MigraDoc.DocumentObjectModel.Color FondoDe(DifferenceSeverity gravedad) => gravedad switch
+    private static MigraDocCore.DocumentObjectModel.Color FondoDe(DifferenceSeverity gravedad) => gravedad switch
     {
         DifferenceSeverity.Critical => FondoCritico,
         DifferenceSeverity.Warning => FondoAviso,
         DifferenceSeverity.Info => FondoInformativo,
-        _ => MigraDoc.DocumentObjectModel.Colors.White,
+        _ => MigraDocCore.DocumentObjectModel.Colors.White,
     };
 
-    private static MigraDoc.DocumentObjectModel.Color ColorDe(DifferenceSeverity gravedad) => gravedad switch
+    private static MigraDocCore.DocumentObjectModel.Color ColorDe(DifferenceSeverity gravedad) => gravedad switch
     {
         DifferenceSeverity.Critical => Critico,
         DifferenceSeverity.Warning => Aviso,

@@ -116,7 +116,7 @@ public sealed class ImpactExcelReport
             sheet.Cell(row, 2).Value = change.Sql;
             sheet.Cell(row, 3).Value = change.Description;
 
-            if (change.Severity == ImpactSeverity.Breaking)
+            if (change.Severity == ImpactSeverity.Destructive)
             {
                 sheet.Cell(row, 1).Style.Font.FontColor = XLColor.DarkRed;
                 sheet.Cell(row, 1).Style.Font.Bold = true;
@@ -150,12 +150,12 @@ public sealed class ImpactExcelReport
             sheet.Cell(row, 11).Value = affected.ActionText;
             sheet.Cell(row, 12).Value = affected.Explanation;
 
-            if (affected.Action is ProgramAction.NowBroken or ProgramAction.BreaksForSure)
+            if (affected.Action is ProgramAction.AlreadyBroken or ProgramAction.CannotRecompile)
             {
                 sheet.Cell(row, 11).Style.Font.FontColor = XLColor.DarkRed;
                 sheet.Cell(row, 11).Style.Font.Bold = true;
             }
-            else if (affected.Action == ProgramAction.MayBeAffected)
+            else if (affected.Action == ProgramAction.Review)
             {
                 sheet.Cell(row, 11).Style.Font.FontColor = XLColor.DarkOrange;
             }

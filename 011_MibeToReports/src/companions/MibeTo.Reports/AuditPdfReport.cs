@@ -1,8 +1,8 @@
 using System.Globalization;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
 using MibeTo.Audit;
 using MibeTo.Core.Localization;
@@ -33,7 +33,7 @@ public static class AuditPdfReport
 
     private static Document Build(IReadOnlyList<AuditEntry> entradas, CancellationToken cancellationToken)
     {
-        OrionFontResolver.Register();
+        DravonixFontResolver.Register();
 
         var documento = new Document
         {
@@ -45,7 +45,7 @@ public static class AuditPdfReport
         normal.Font.Color = Tinta;
 
         var seccion = documento.AddSection();
-        seccion.PageSetup.PageFormat = MigraDoc.DocumentObjectModel.PageFormat.A4;
+        seccion.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.A4;
         seccion.PageSetup.TopMargin = Unit.FromCentimeter(1.6);
         seccion.PageSetup.BottomMargin = Unit.FromCentimeter(1.6);
         seccion.PageSetup.LeftMargin = Unit.FromCentimeter(1.7);
@@ -79,13 +79,13 @@ public static class AuditPdfReport
         var fila = tabla.AddRow();
         fila.VerticalAlignment = VerticalAlignment.Center;
         var marca = fila.Cells[0].AddParagraph();
-        marca.AddFormattedText("MIBETO", new MigraDoc.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Tinta });
+        marca.AddFormattedText("MIBETO", new MigraDocCore.DocumentObjectModel.Font { Size = 11, Bold = true, Color = Tinta });
         marca.AddLineBreak();
-        marca.AddFormattedText(Textos.T("Aud.Titulo"), new MigraDoc.DocumentObjectModel.Font { Size = 8, Color = Tenue });
+        marca.AddFormattedText(Textos.T("Aud.Titulo"), new MigraDocCore.DocumentObjectModel.Font { Size = 8, Color = Tenue });
         var derecha = fila.Cells[1].AddParagraph();
         derecha.Format.Alignment = ParagraphAlignment.Right;
         derecha.AddFormattedText(DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture),
-            new MigraDoc.DocumentObjectModel.Font { Size = 8, Color = Tenue });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 8, Color = Tenue });
     }
 
     private static void Pie(Section seccion)
@@ -109,7 +109,7 @@ public static class AuditPdfReport
             $"#{e.Sequence.ToString(CultureInfo.InvariantCulture)}  "
             + $"{e.Timestamp.LocalDateTime.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture)}  "
             + Textos.T("Aud.Clase." + e.Kind),
-            new MigraDoc.DocumentObjectModel.Font { Size = 10, Bold = true, Color = Tinta });
+            new MigraDocCore.DocumentObjectModel.Font { Size = 10, Bold = true, Color = Tinta });
 
         var cuerpo = seccion.AddParagraph();
         cuerpo.Format.Font.Size = 8;
@@ -135,7 +135,7 @@ public static class AuditPdfReport
 
         var tabla = seccion.AddTable();
         tabla.Borders.Width = 0.25;
-        tabla.Borders.Color = new MigraDoc.DocumentObjectModel.Color(213, 221, 231);
+        tabla.Borders.Color = new MigraDocCore.DocumentObjectModel.Color(213, 221, 231);
         tabla.AddColumn(Unit.FromCentimeter(4));
         tabla.AddColumn(Unit.FromCentimeter(6.5));
         tabla.AddColumn(Unit.FromCentimeter(6.5));
@@ -168,9 +168,9 @@ public static class AuditPdfReport
         }
     }
 
-    private static readonly MigraDoc.DocumentObjectModel.Color Tinta = new(22, 32, 46);
-    private static readonly MigraDoc.DocumentObjectModel.Color Tenue = new(83, 98, 122);
-    private static readonly MigraDoc.DocumentObjectModel.Color Cambio = new(138, 90, 0);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoCambio = new(255, 251, 240);
-    private static readonly MigraDoc.DocumentObjectModel.Color FondoSuave = new(242, 245, 249);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Tinta = new(22, 32, 46);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Tenue = new(83, 98, 122);
+    private static readonly MigraDocCore.DocumentObjectModel.Color Cambio = new(138, 90, 0);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoCambio = new(255, 251, 240);
+    private static readonly MigraDocCore.DocumentObjectModel.Color FondoSuave = new(242, 245, 249);
 }
