@@ -17,7 +17,8 @@ CREATE VIEW sysibm.sysdummy1 (ibmreqd) AS VALUES ('Y'::char(1));
 GRANT SELECT ON sysibm.sysdummy1 TO PUBLIC;
 
 -- System values: a plain table (PostgreSQL has no notion of them), which a test or a try
--- fills. The release the system reports is the value QRELEASE.
+-- fills or changes. The release the system reports is the value QRELEASE; the date format
+-- and separators are the system's as shipped (QDATFMT MDY, QDATSEP '/', QTIMSEP ':').
 CREATE TABLE qsys2.system_value_info (
     system_value_name       varchar(10) PRIMARY KEY,
     current_numeric_value   bigint,
@@ -26,7 +27,7 @@ CREATE TABLE qsys2.system_value_info (
 GRANT SELECT ON qsys2.system_value_info TO PUBLIC;
 
 INSERT INTO qsys2.system_value_info (system_value_name, current_character_value)
-VALUES ('QRELEASE', :'release');
+VALUES ('QRELEASE', :'release'), ('QDATFMT', 'MDY'), ('QDATSEP', '/'), ('QTIMSEP', ':');
 
 CREATE FUNCTION systools.get_system_value(name varchar) RETURNS varchar
 LANGUAGE sql STABLE AS $$

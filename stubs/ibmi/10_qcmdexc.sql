@@ -1,7 +1,9 @@
 -- Stand-in for QSYS2.QCMDEXC, the procedure that runs a CL command, and for the CL
 -- commands it runs. Each command is a procedure qsys2.cl_<verb>(command varchar) that
 -- does the command's work on the stand-in's state, registered in qsys2.cl_commands:
--- further files add their commands the same way. A failing command raises SQLSTATE 38501.
+-- further files add their commands the same way. A failing command raises SQLSTATE 38501
+-- (SQL0443, as QCMDEXC reports a failed command) with the system's message id first; a
+-- command the system does not have fails with CPD0030 and CPF0006.
 --
 -- A library is a schema (lower case, see 00_base.sql); QTEMP is the session's own
 -- temporary schema (pg_temp).
@@ -131,7 +133,8 @@ DECLARE
 BEGIN
     SELECT c.handler INTO handler FROM qsys2.cl_commands c WHERE c.command_name = verb;
     IF handler IS NULL THEN
-        PERFORM qsys2.cl_fail(format('El mandato %s no existe en el sistema.', coalesce(verb, '')));
+        PERFORM qsys2.cl_fail(format('CPF0006: Se han producido errores en el mandato. CPD0030: El mandato %s de la biblioteca *LIBL no se encuentra.',
+                                     coalesce(verb, '')));
     END IF;
     EXECUTE format('CALL %s($1)', handler) USING command;
 END
@@ -145,10 +148,10 @@ DECLARE
     description varchar := qsys2.cl_string(qsys2.cl_parm(command, 'TEXT'));
 BEGIN
     IF library IS NULL THEN
-        PERFORM qsys2.cl_fail('CRTLIB: falta el parámetro LIB.');
+        PERFORM qsys2.cl_fail('CPD0071: CRTLIB: falta el parámetro LIB.');
     END IF;
     IF library = 'QTEMP' OR EXISTS (SELECT 1 FROM pg_namespace WHERE nspname = qsys2.cl_schema(library)) THEN
-        PERFORM qsys2.cl_fail(format('La biblioteca %s ya existe.', library));
+        PERFORM qsys2.cl_fail(format('CPF2111: La biblioteca %s ya existe.', library));
     END IF;
     EXECUTE format('CREATE SCHEMA %I', qsys2.cl_schema(library));
     IF description IS NOT NULL AND description NOT LIKE '*%' THEN
@@ -166,52 +169,32 @@ DECLARE
 BEGIN
     IF library IS NULL OR library = 'QTEMP'
        OR NOT EXISTS (SELECT 1 FROM pg_namespace WHERE nspname = qsys2.cl_schema(library)) THEN
-        PERFORM qsys2.cl_fail(format('La biblioteca %s no existe o no se puede borrar.', coalesce(library, '')));
+        PERFORM qsys2.cl_fail(format('CPF2110: No se encuentra la biblioteca %s.', coalesce(library, '')));
     END IF;
     EXECUTE format('DROP SCHEMA %I CASCADE', qsys2.cl_schema(library));
+    PERFORM qsys2.si_forget_library(library);
     RAISE NOTICE 'Biblioteca % borrada.', library;
 END
 $$;
 
--- DLTF FILE(library/name): a table or a view; *LIBL or no library looks along the path.
+-- DLTF FILE(library/name): a table, a view, an alias or an index (20_catalog.sql says
+-- which is which); *LIBL or no library looks along the path.
 CREATE PROCEDURE qsys2.cl_dltf(command varchar)
 LANGUAGE plpgsql AS $$
 DECLARE
-    file     varchar := upper(qsys2.cl_parm(command, 'FILE', 1));
-    library  varchar;
-    object   varchar;
-    relation regclass;
-    kind     "char";
+    file varchar := qsys2.cl_parm(command, 'FILE', 1);
+    f    record;
 BEGIN
     IF file IS NULL THEN
-        PERFORM qsys2.cl_fail('DLTF: falta el parámetro FILE.');
+        PERFORM qsys2.cl_fail('CPD0071: DLTF: falta el parámetro FILE.');
     END IF;
-    IF position('/' in file) > 0 THEN
-        library := split_part(file, '/', 1);
-        object := split_part(file, '/', 2);
-    ELSE
-        library := '*LIBL';
-        object := file;
+    SELECT * INTO f FROM qsys2.cl_files(file, 'TVIA', false) LIMIT 1;
+    IF f.file_oid IS NULL THEN
+        PERFORM qsys2.cl_fail(format('CPF2105: No se encuentra el objeto %s de tipo *FILE.', upper(file)));
     END IF;
-
-    IF library IN ('*LIBL', '*CURLIB') THEN
-        relation := to_regclass(quote_ident(lower(object)));
-    ELSIF library = 'QTEMP' THEN
-        SELECT c.oid INTO relation FROM pg_class c
-         WHERE c.relnamespace = pg_my_temp_schema() AND c.relname = lower(object);
-    ELSE
-        relation := to_regclass(quote_ident(qsys2.cl_schema(library)) || '.' || quote_ident(lower(object)));
-    END IF;
-
-    SELECT c.relkind INTO kind FROM pg_class c WHERE c.oid = relation;
-    IF relation IS NULL OR kind NOT IN ('r', 'p', 'v', 'm', 'f') THEN
-        PERFORM qsys2.cl_fail(format('El archivo %s de la biblioteca %s no existe.', object, library));
-    END IF;
-    EXECUTE format('DROP %s %s',
-                   CASE kind WHEN 'v' THEN 'VIEW' WHEN 'm' THEN 'MATERIALIZED VIEW'
-                             WHEN 'f' THEN 'FOREIGN TABLE' ELSE 'TABLE' END,
-                   relation);
-    RAISE NOTICE 'Archivo % de la biblioteca % borrado.', object, library;
+    EXECUTE format('DROP %s %s', CASE f.kind WHEN 'T' THEN 'TABLE' WHEN 'I' THEN 'INDEX' ELSE 'VIEW' END,
+                   f.file_oid::regclass);
+    RAISE NOTICE 'Archivo % de la biblioteca % borrado.', f.system_name, f.library;
 END
 $$;
 

@@ -19,11 +19,19 @@ internal static partial class Db2SqlRewriter
     {
         List<Token> tokens = Tokenize(sql);
         int parameters = NumberParameters(tokens);
+        if (RewriteAlias(tokens) is { } alias)
+            return (alias, parameters);
         FoldQuotedNames(tokens);
         tokens = RewriteQtemp(tokens);
         tokens = RewriteSpecialRegisters(tokens);
         tokens = RewriteDataTypes(tokens);
         tokens = RewriteSqlProcedure(tokens);
+        tokens = RewriteTableFunctions(tokens);
+        tokens = RewriteReadOnly(tokens);
+        tokens = RewriteCcsidCasts(tokens);
+        tokens = RewriteFunctions(tokens);
+        tokens = RewriteConcat(tokens);
+        tokens = RewriteExceptionJoins(tokens);
         return (string.Concat(tokens.Select(t => t.Text)), parameters);
     }
 
@@ -210,6 +218,271 @@ internal static partial class Db2SqlRewriter
                 statementStart = token.Text == ";" || token.Is("BEGIN") || token.Is("THEN") || token.Is("ELSE") || token.Is("DO");
             yield return token;
         }
+    }
+
+    /// <summary>
+    /// CREATE ALIAS lib.alias FOR lib.file [(member)] and DROP ALIAS lib.alias call the
+    /// stand-in's procedures (stubs/ibmi/60_functions.sql), with the names as Db2 reads them.
+    /// </summary>
+    private static string? RewriteAlias(List<Token> tokens)
+    {
+        var words = tokens.Where(t => t.Kind is not (Kind.Space or Kind.Comment) && t.Text != ";").ToList();
+        bool create = words.Count > 2 && words[0].Is("CREATE") && words[1].Is("ALIAS");
+        bool drop = words.Count > 2 && words[0].Is("DROP") && words[1].Is("ALIAS");
+        if (!create && !drop)
+            return null;
+
+        int i = 2;
+        (string aliasLibrary, string aliasName) = QualifiedName(words, ref i);
+        if (drop)
+            return $"CALL qsys2.drop_alias({Literal(aliasLibrary)}, {Literal(aliasName)})";
+
+        if (i >= words.Count || !words[i].Is("FOR"))
+            return null;
+        i++;
+        (string fileLibrary, string fileName) = QualifiedName(words, ref i);
+        string member = "NULL";
+        if (i + 2 < words.Count && words[i].Text == "(" && words[i + 2].Text == ")")
+            member = Literal(Db2Name(words[i + 1]));
+        return $"CALL qsys2.create_alias({Literal(aliasLibrary)}, {Literal(aliasName)}, " +
+               $"{Literal(fileLibrary)}, {Literal(fileName)}, {member})";
+    }
+
+    /// <summary>[library.]name, as Db2 reads it; no library is the first of the path (*LIBL).</summary>
+    private static (string Library, string Name) QualifiedName(List<Token> words, ref int i)
+    {
+        string first = Db2Name(words[i]);
+        if (i + 2 < words.Count && words[i + 1].Text == ".")
+        {
+            string name = Db2Name(words[i + 2]);
+            i += 3;
+            return (first, name);
+        }
+        i++;
+        return ("*LIBL", first);
+    }
+
+    /// <summary>An ordinary name folds to upper case; a delimited name keeps its spelling.</summary>
+    private static string Db2Name(Token token) => token.Kind == Kind.QuotedName
+        ? token.Text[1..^1].Replace("\"\"", "\"", StringComparison.Ordinal)
+        : token.Text.ToUpperInvariant();
+
+    private static string Literal(string text) => "'" + text.Replace("'", "''", StringComparison.Ordinal) + "'";
+
+    /// <summary>TABLE(f(...)) X in a FROM clause is the table function f(...) X.</summary>
+    private static List<Token> RewriteTableFunctions(List<Token> tokens)
+    {
+        var output = new List<Token>(tokens.Count);
+        var dropClose = new HashSet<int>();
+        for (int i = 0; i < tokens.Count; i++)
+        {
+            if (dropClose.Contains(i))
+                continue;
+            if (tokens[i].Is("TABLE") && NextSignificant(tokens, i, out int open) && tokens[open].Text == "("
+                && PreviousSignificant(output) is { } before
+                && (before.Is("FROM") || before.Is("JOIN") || before.Is("LATERAL") || before.Text == ","))
+            {
+                dropClose.Add(Matching(tokens, open));
+                i = open;
+                continue;
+            }
+            output.Add(tokens[i]);
+        }
+        return output;
+    }
+
+    /// <summary>FOR READ ONLY / FOR FETCH ONLY and the isolation clause WITH NC (UR, CS, RS, RR) go.</summary>
+    private static List<Token> RewriteReadOnly(List<Token> tokens)
+    {
+        var output = new List<Token>(tokens.Count);
+        for (int i = 0; i < tokens.Count; i++)
+        {
+            if (tokens[i].Is("FOR") && NextWord(tokens, i, out int second) && (tokens[second].Is("READ") || tokens[second].Is("FETCH"))
+                && NextWord(tokens, second, out int third) && tokens[third].Is("ONLY"))
+            {
+                i = third;
+                continue;
+            }
+            if (tokens[i].Is("WITH") && NextWord(tokens, i, out int level) && IsolationLevels.Any(tokens[level].Is)
+                && (!NextSignificant(tokens, level, out int after) || tokens[after].Text is ")" or ";"))
+            {
+                i = level;
+                continue;
+            }
+            output.Add(tokens[i]);
+        }
+        return output;
+    }
+
+    private static readonly string[] IsolationLevels = ["NC", "UR", "CS", "RS", "RR"];
+
+    /// <summary>
+    /// CAST(x AS CHAR(n) CCSID c): the stand-in keeps character data in one CCSID (UTF-8), so
+    /// the CCSID clause goes; binary data cast to character is read in it (stubs/ibmi).
+    /// </summary>
+    private static List<Token> RewriteCcsidCasts(List<Token> tokens)
+    {
+        var output = new List<Token>(tokens.Count);
+        for (int i = 0; i < tokens.Count; i++)
+        {
+            if (tokens[i].Is("CCSID") && PreviousSignificant(output) is { Text: ")" }
+                && NextSignificant(tokens, i, out int number) && tokens[number].Kind == Kind.Number)
+            {
+                i = number;
+                continue;
+            }
+            output.Add(tokens[i]);
+        }
+        return output;
+    }
+
+    /// <summary>
+    /// Functions of Db2 that PostgreSQL lacks or spells otherwise: RRN(a) (the row's position),
+    /// HEX, HASH_SHA256, CHAR(x [, ISO]) and DECFLOAT(n) (numeric).
+    /// </summary>
+    private static List<Token> RewriteFunctions(List<Token> tokens)
+    {
+        var output = new List<Token>(tokens.Count);
+        for (int i = 0; i < tokens.Count; i++)
+        {
+            Token token = tokens[i];
+            bool call = NextSignificant(tokens, i, out int open) && tokens[open].Text == "(";
+            bool qualified = output.Count > 0 && output[^1].Text == ".";
+            if (token.Kind != Kind.Word || qualified)
+            {
+                output.Add(token);
+                continue;
+            }
+            if (token.Is("RRN") && call && NextSignificant(tokens, open, out int alias) && NextSignificant(tokens, alias, out int close)
+                && tokens[close].Text == ")")
+            {
+                output.Add(new Token(Kind.Word, $"qsys2.rrn({tokens[alias].Text}.ctid)"));
+                i = close;
+            }
+            else if ((token.Is("HEX") || token.Is("HASH_SHA256")) && call)
+                output.Add(new Token(Kind.Word, "qsys2." + token.Text.ToLowerInvariant()));
+            else if (token.Is("CHAR") && call && !IsLength(tokens, open))
+            {
+                output.Add(new Token(Kind.Word, "qsys2.char"));
+                int end = Matching(tokens, open);
+                for (int j = open; j <= end; j++)
+                {
+                    bool format = DateFormats.Any(tokens[j].Is) && PreviousSignificant(tokens, j) is { Text: "," };
+                    output.Add(format ? new Token(Kind.Literal, "'" + tokens[j].Text.ToUpperInvariant() + "'") : tokens[j]);
+                }
+                i = end;
+            }
+            else if (token.Is("DECFLOAT"))
+            {
+                output.Add(new Token(Kind.Word, "numeric"));
+                if (call && SkipLength(tokens, i, out int end))
+                    i = end;
+            }
+            else
+                output.Add(token);
+        }
+        return output;
+    }
+
+    private static readonly string[] DateFormats = ["ISO", "USA", "EUR", "JIS", "LOCAL"];
+
+    /// <summary>(n) after a type name: a length, not an argument list.</summary>
+    private static bool IsLength(List<Token> tokens, int open)
+        => NextSignificant(tokens, open, out int first) && tokens[first].Kind == Kind.Number
+           && NextSignificant(tokens, first, out int after) && tokens[after].Text == ")";
+
+    /// <summary>The infix operator CONCAT is ||; CONCAT(a, b) stays a function.</summary>
+    private static List<Token> RewriteConcat(List<Token> tokens)
+    {
+        var output = new List<Token>(tokens.Count);
+        foreach (Token token in tokens)
+        {
+            if (token.Is("CONCAT") && PreviousSignificant(output) is { } before
+                && (before.Kind is Kind.Literal or Kind.Number or Kind.QuotedName or Kind.Parameter || before.Text == ")"
+                    || before.Kind == Kind.Word && !Keywords.Any(before.Is)))
+            {
+                output.Add(new Token(Kind.Symbol, "||"));
+                continue;
+            }
+            output.Add(token);
+        }
+        return output;
+    }
+
+    private static readonly string[] Keywords =
+        ["SELECT", "WHERE", "AND", "OR", "ON", "BY", "SET", "WHEN", "THEN", "ELSE", "VALUES", "NOT", "IN", "AS", "FROM",
+         "RETURN", "CASE", "HAVING", "DISTINCT", "ALL"];
+
+    /// <summary>
+    /// A LEFT EXCEPTION JOIN b keeps the rows of the left side that have no match in b: a
+    /// LEFT JOIN with b.ctid IS NULL added to the WHERE clause of its query.
+    /// </summary>
+    private static List<Token> RewriteExceptionJoins(List<Token> tokens)
+    {
+        for (int i = 0; i < tokens.Count; i++)
+        {
+            if (!tokens[i].Is("LEFT") || !NextWord(tokens, i, out int exception) || !tokens[exception].Is("EXCEPTION")
+                || !NextWord(tokens, exception, out int join) || !tokens[join].Is("JOIN"))
+                continue;
+
+            // The right side's correlation name: the word before its ON.
+            int depth = 0, on = -1;
+            for (int j = join + 1; j < tokens.Count && on < 0; j++)
+            {
+                if (tokens[j].Text == "(") depth++;
+                else if (tokens[j].Text == ")") depth--;
+                else if (depth == 0 && tokens[j].Is("ON")) on = j;
+            }
+            if (on < 0 || PreviousSignificant(tokens, on) is not { } correlation)
+                continue;
+
+            // The WHERE clause of this query, or where it would start.
+            int where = -1, end = tokens.Count;
+            depth = 0;
+            for (int j = on + 1; j < tokens.Count; j++)
+            {
+                if (tokens[j].Text == "(") depth++;
+                else if (tokens[j].Text == ")" && --depth < 0) { end = j; break; }
+                else if (depth == 0 && tokens[j].Is("WHERE") && where < 0) where = j;
+                else if (depth == 0 && (ClauseEnds.Any(tokens[j].Is) || tokens[j].Text == ";")) { end = j; break; }
+            }
+
+            string missing = correlation.Text + ".ctid IS NULL";
+            if (where >= 0)
+            {
+                tokens.Insert(end, new Token(Kind.Symbol, ")"));
+                tokens.Insert(where + 1, new Token(Kind.Space, $" {missing} AND ("));
+            }
+            else
+                tokens.Insert(end, new Token(Kind.Space, $" WHERE {missing} "));
+            tokens[exception] = new Token(Kind.Space, string.Empty);
+        }
+        return tokens;
+    }
+
+    private static readonly string[] ClauseEnds =
+        ["GROUP", "HAVING", "ORDER", "FETCH", "OFFSET", "LIMIT", "UNION", "EXCEPT", "INTERSECT", "FOR", "WITH"];
+
+    /// <summary>The index of the parenthesis that closes the one at <paramref name="open"/>.</summary>
+    private static int Matching(List<Token> tokens, int open)
+    {
+        int depth = 0;
+        for (int j = open; j < tokens.Count; j++)
+        {
+            if (tokens[j].Text == "(") depth++;
+            else if (tokens[j].Text == ")" && --depth == 0) return j;
+        }
+        return tokens.Count - 1;
+    }
+
+    private static Token? PreviousSignificant(List<Token> tokens, int i = -1)
+    {
+        for (int j = (i < 0 ? tokens.Count : i) - 1; j >= 0; j--)
+        {
+            if (tokens[j].Kind is not (Kind.Space or Kind.Comment))
+                return tokens[j];
+        }
+        return null;
     }
 
     private static int Skip(List<Token> tokens, int i)
