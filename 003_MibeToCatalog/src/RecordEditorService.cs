@@ -274,11 +274,12 @@ public sealed class RecordEditorService : IAsyncDisposable
                 {
                     // Cero filas afectadas en un UPDATE o DELETE es un conflicto:
                     // la fila ya no está como se leyó.
-                    var conflict = new ApplyFailure(statement, row, Textos.T("Ed.Conflicto.NoEncontrado"), WasRolledBack: true);
+                    var conflict = new ApplyFailure(statement, row, Textos.T("Ed.Conflicto.NoEncontrado"), IsConflict: true);
                     return await FailAsync(transaction, applied, conflict, plan, batchId).ConfigureAwait(false);
                 }
 
-                progress?.Report((++applied, changes.Statements.Count));
+                applied++;
+                progress?.Report((applied, changes.Statements.Count));
             }
         }
         catch (OperationCanceledException)
@@ -290,7 +291,7 @@ public sealed class RecordEditorService : IAsyncDisposable
         catch (Db2Exception ex)
         {
             var failedStatement = Math.Min(applied, changes.Statements.Count - 1);
-            var failure = new ApplyFailure(changes.Statements[failedStatement], changes.Rows[failedStatement], ex.Message, WasRolledBack: false);
+            var failure = new ApplyFailure(changes.Statements[failedStatement], changes.Rows[failedStatement], ex.Message, IsConflict: false);
             return await FailAsync(transaction, applied, failure, plan, batchId).ConfigureAwait(false);
         }
 
@@ -298,7 +299,7 @@ public sealed class RecordEditorService : IAsyncDisposable
         {
             _pending = transaction;
             _pendingBatchId = batchId;
-            return new ApplyOutcome(applied, Failure: null, WasRolledBack: false, WaitsForConfirmation: true);
+            return new ApplyOutcome(applied, Failure: null, RolledBack: false, PendingCommit: true);
         }
 
         if (transaction is not null)
@@ -309,7 +310,7 @@ public sealed class RecordEditorService : IAsyncDisposable
 
         changes.AcceptAll();
         await AuditBatchEndAsync(plan, batchId, AuditEntryKind.Commit, AuditOutcome.Success, Textos.T("Ed.Bitacora.Aplicado", applied), cancellationToken).ConfigureAwait(false);
-        return new ApplyOutcome(applied, Failure: null, WasRolledBack: false, WaitsForConfirmation: false);
+        return new ApplyOutcome(applied, Failure: null, RolledBack: false, PendingCommit: false);
     }
 
     /// <summary>Confirma los cambios que <see cref="ApplyAsync"/> dejó pendientes de confirmación.</summary>

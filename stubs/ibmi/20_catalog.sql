@@ -338,20 +338,27 @@ LANGUAGE sql STABLE AS $$
       FROM n
 $$;
 
--- Row counts of a member: live rows and deleted rows not yet reused.
+-- Row counts of a member: live rows and deleted rows not yet reused. A member that another
+-- job drops while the catalog is being read is no longer there: it has no count (NULL).
 CREATE FUNCTION qsys2.si_row_count(member_oid oid) RETURNS bigint
 LANGUAGE plpgsql STABLE AS $$
 DECLARE
     n bigint;
 BEGIN
+    IF to_regclass(member_oid::regclass::text) IS NULL THEN
+        RETURN NULL;
+    END IF;
     EXECUTE format('SELECT count(*) FROM ONLY %s', member_oid::regclass) INTO n;
     RETURN n;
+EXCEPTION WHEN undefined_table THEN
+    RETURN NULL;
 END
 $$;
 
 CREATE FUNCTION qsys2.si_deleted_rows(member_oid oid) RETURNS bigint
 LANGUAGE sql STABLE SECURITY DEFINER SET search_path = pg_catalog, qsys2 AS $$
     SELECT dead_tuple_count FROM qsys2.pgstattuple(member_oid::regclass)
+     WHERE to_regclass(member_oid::regclass::text) IS NOT NULL
 $$;
 
 -- A source physical file: its fields are SRCSEQ, SRCDAT and SRCDTA.

@@ -27,6 +27,13 @@
 --                                     its journal. Rows added to a journaled file are
 --                                     journaled from then on (50_journal.sql).
 --   qsys2.other_objects               any other object (*MODULE, *QRYDFN, *JRN, ...).
+--   qsys2.invalid_decimal_data        bytes of a packed or zoned field that do not form a
+--                                     number, which SQL cannot write but a program writing
+--                                     the record image can (CPYF FMTOPT(*NOCHK), an RPG
+--                                     output without checks): field FIELD of record RRN of
+--                                     LIBRARY/FILE holds BYTES; HEX(a.FIELD) shows them
+--                                     (60_functions.sql). An UPDATE of the row writes a new
+--                                     record (a new RRN here), which holds the value written.
 -- System values are rows of qsys2.system_value_info (00_base.sql).
 
 CREATE TABLE qsys2.program_info (
@@ -158,9 +165,18 @@ CREATE TABLE qsys2.other_objects (
     PRIMARY KEY (objlib, objname, objtype)
 );
 
+CREATE TABLE qsys2.invalid_decimal_data (
+    library varchar(10) NOT NULL,
+    file    varchar(10) NOT NULL,
+    rrn     bigint      NOT NULL,
+    field   varchar(10) NOT NULL,
+    bytes   bytea       NOT NULL,
+    PRIMARY KEY (library, file, rrn, field)
+);
+
 GRANT SELECT, INSERT, UPDATE, DELETE ON qsys2.program_info, qsys2.bound_module_info, qsys2.bound_srvpgm_info,
     qsys2.program_export_import_info, qsys2.sysprogramstmtstat, qsys2.program_references, qsys2.data_area_info,
-    qsys2.user_spaces, qsys2.journaled_objects, qsys2.other_objects TO PUBLIC;
+    qsys2.user_spaces, qsys2.journaled_objects, qsys2.other_objects, qsys2.invalid_decimal_data TO PUBLIC;
 
 -- A file as a program saw it when it was compiled: its current format, if not given.
 CREATE FUNCTION qsys2.si_reference_compiled() RETURNS trigger

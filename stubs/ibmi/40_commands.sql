@@ -128,7 +128,8 @@ BEGIN
               LEFT JOIN pg_index i ON i.indexrelid = f.file_oid
               LEFT JOIN qsys2.si_files b ON b.file_oid = i.indrelid
               LEFT JOIN LATERAL unnest(i.indkey[0:i.indnkeyatts - 1]) WITH ORDINALITY k(attnum, n) ON true
-              LEFT JOIN LATERAL (SELECT * FROM qsys2.si_fields(i.indrelid) s WHERE s.attnum = k.attnum) c ON true$q$,
+              LEFT JOIN LATERAL (SELECT * FROM qsys2.si_fields(i.indrelid) s WHERE s.attnum = k.attnum) c ON true
+             ORDER BY f.system_name, k.n$q$,
             target) USING file, kinds;
     ELSIF type = '*ATR' AND fileatr = '*PF' THEN
         target := qsys2.cl_outfile(command, 'PHFILE char(10), PHLIB char(10), PHFTYP char(1), PHFILA char(4), '
@@ -485,6 +486,7 @@ BEGIN
     DELETE FROM qsys2.user_spaces WHERE user_space_library = lib;
     DELETE FROM qsys2.journaled_objects WHERE object_library = lib;
     DELETE FROM qsys2.other_objects WHERE objlib = lib;
+    DELETE FROM qsys2.invalid_decimal_data d WHERE d.library = lib;
     DELETE FROM qsys2.member_attributes m WHERE m.library = lib;
     DELETE FROM qsys2.journal_entries WHERE journal_library = lib;
     IF si_forget_library.created IS NOT NULL THEN

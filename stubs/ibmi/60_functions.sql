@@ -3,6 +3,10 @@
 -- SQL at them:
 --   HEX(x)                    qsys2.hex(x): the stored bytes in hexadecimal (character data in
 --                             the stand-in's CCSID, UTF-8; decimals packed; integers binary).
+--   HEX(a.column)             qsys2.hex(a.column, a.*, a.ctid, 'column'): the field's bytes in
+--                             the record: a decimal packed with the column's precision, or the
+--                             bytes of qsys2.invalid_decimal_data (30_objects.sql) when the
+--                             record's field holds some that do not form a number.
 --   HASH_SHA256(x)            qsys2.hash_sha256(x): BINARY(32).
 --   CHAR(x), CHAR(x, ISO)     qsys2.char(x [, 'ISO' | 'USA' | 'EUR' | 'JIS' | 'LOCAL']).
 --   CAST(bytes AS CHAR(n))    the bytes read as text in the stand-in's CCSID (UTF-8), as Db2
@@ -38,6 +42,33 @@ CREATE FUNCTION qsys2.hex(value time) RETURNS varchar
 LANGUAGE sql IMMUTABLE STRICT AS $$ SELECT qsys2.hex(to_char(value, 'HH24.MI.SS')) $$;
 CREATE FUNCTION qsys2.hex(value timestamp) RETURNS varchar
 LANGUAGE sql IMMUTABLE STRICT AS $$ SELECT qsys2.hex(to_char(value, 'YYYY-MM-DD-HH24.MI.SS.US')) $$;
+CREATE FUNCTION qsys2.hex(value anyelement, row_value record, row_position tid, column_name text) RETURNS varchar
+LANGUAGE plpgsql STABLE AS $$
+DECLARE
+    relation oid;
+    typmod int;
+    stored bytea;
+BEGIN
+    IF pg_typeof(value) <> 'numeric'::regtype THEN
+        RETURN qsys2.hex(value);
+    END IF;
+    SELECT t.typrelid INTO relation FROM pg_type t WHERE t.oid = pg_typeof(row_value);
+    IF EXISTS (SELECT 1 FROM qsys2.invalid_decimal_data d WHERE d.rrn = qsys2.rrn(row_position) AND d.field = qsys2.db2_name(column_name)) THEN
+        SELECT d.bytes INTO stored
+          FROM qsys2.invalid_decimal_data d
+          JOIN qsys2.si_files f ON f.library = d.library AND f.system_name = d.file
+         WHERE f.file_oid = relation AND d.rrn = qsys2.rrn(row_position) AND d.field = qsys2.db2_name(column_name);
+        IF stored IS NOT NULL THEN
+            RETURN upper(encode(stored, 'hex'));
+        END IF;
+    END IF;
+    SELECT a.atttypmod INTO typmod FROM pg_attribute a WHERE a.attrelid = relation AND a.attname = column_name;
+    IF value IS NULL OR coalesce(typmod, -1) < 4 THEN
+        RETURN qsys2.hex(value);
+    END IF;
+    RETURN upper(encode(qsys2.si_packed(value::numeric, ((typmod - 4) >> 16) & 65535, (typmod - 4) & 65535), 'hex'));
+END
+$$;
 
 CREATE FUNCTION qsys2.hash_sha256(value text) RETURNS bytea
 LANGUAGE sql IMMUTABLE STRICT AS $$ SELECT sha256(convert_to(value, 'UTF8')) $$;

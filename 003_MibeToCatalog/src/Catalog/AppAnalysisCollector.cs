@@ -573,7 +573,7 @@ public sealed class AppAnalysisCollector
                 Uniqueness    = fila.GetTrimmedString("IS_UNIQUE")?.ToUpperInvariant() switch
                 {
                     "U" => "UNIQUE",
-                    "N" => "UNIQUE WHERE NOT NULL",
+                    "V" => "UNIQUE WHERE NOT NULL",
                     _   => null,
                 },
                 Columns       = columnas.TryGetValue(nombre, out List<string>? cols)
@@ -652,7 +652,7 @@ public sealed class AppAnalysisCollector
                 Library            = fila.GetTrimmedString("CONSTRAINT_SCHEMA") ?? lib,
                 File               = archivo,
                 Name               = nombre,
-                SystemName         = fila.GetTrimmedString("SYSTEM_CONSTRAINT_NAME"),
+                SystemName         = fila.TryGetString("SYSTEM_CONSTRAINT_NAME"),
                 Kind               = ClaseDe(fila.GetTrimmedString("CONSTRAINT_TYPE")),
                 Columns            = columnas.TryGetValue(nombre, out List<string>? cols)
                                      ? string.Join(", ", cols)
@@ -881,6 +881,45 @@ public sealed class AppAnalysisCollector
         }
 
         return campos;
+    }
+
+    /// <summary>
+    /// Las claves de las vías de acceso de todos los archivos, del archivo de salida de
+    /// <c>DSPFD TYPE(*ACCPTH)</c>: una fila por campo clave, con su número y su orden. Los
+    /// archivos en secuencia de llegada traen una fila sin campo clave, que se salta.
+    /// </summary>
+    private async Task<List<KeyFieldInfo>> LeerClavesAsync(string lib, CancellationToken cancellationToken)
+    {
+        await LimpiarOutfileAsync(OutAccPth, cancellationToken).ConfigureAwait(false);
+        await _connection.ExecuteReadOnlyCommandAsync(
+            $"DSPFD FILE({lib}/*ALL) TYPE(*ACCPTH) OUTPUT(*OUTFILE) " +
+            $"OUTFILE(QTEMP/{OutAccPth}) OUTMBR(*FIRST *REPLACE)", cancellationToken).ConfigureAwait(false);
+
+        Db2QueryResult salida = await _connection.QueryAsync(
+            "SELECT APFILE, APKEYF, APKEYN, APKSEQ FROM QTEMP." + OutAccPth + " ORDER BY APFILE, APKEYN",
+            cancellationToken: cancellationToken).ConfigureAwait(false);
+
+        var claves = new List<KeyFieldInfo>(salida.RowCount);
+        foreach (Db2Row fila in salida.Rows)
+        {
+            string? archivo = fila.GetTrimmedString("APFILE");
+            string? campo   = fila.GetTrimmedString("APKEYF");
+            if (archivo is not { Length: > 0 } || campo is not { Length: > 0 })
+            {
+                continue;
+            }
+
+            claves.Add(new KeyFieldInfo
+            {
+                Library    = lib,
+                File       = archivo,
+                Field      = campo,
+                Position   = fila.TryGetInt("APKEYN") ?? claves.Count(c => c.File == archivo) + 1,
+                Descending = fila.GetTrimmedString("APKSEQ") is "D" or "d",
+            });
+        }
+
+        return claves;
     }
 
     /// <summary>
@@ -1191,13 +1230,13 @@ public sealed class AppAnalysisCollector
         return referencias;
     }
 
-    /// <summary>El byte de uso: 1 salida, 2 entrada, 3 actualización; 4 o más lo marca el compilador.</summary>
-    private static ObjectUsage Uso(int valor) => (valor & 3) switch
+    /// <summary>El byte de uso, en bits: 1 entrada, 2 salida, 4 actualización; 8 o más lo marca el compilador.</summary>
+    private static ObjectUsage Uso(int valor) => (valor & 4) != 0 ? ObjectUsage.Update : (valor & 3) switch
     {
-        1 => ObjectUsage.Output,
-        2 => ObjectUsage.Input,
-        3 => ObjectUsage.Update,
-        _ => valor >= 4 ? ObjectUsage.Other : ObjectUsage.Unknown,
+        1 => ObjectUsage.Input,
+        2 => ObjectUsage.Output,
+        3 => ObjectUsage.InputOutput,
+        _ => valor >= 8 ? ObjectUsage.Other : ObjectUsage.Unknown,
     };
 
     /// <summary>

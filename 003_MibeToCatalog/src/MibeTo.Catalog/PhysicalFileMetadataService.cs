@@ -400,10 +400,10 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
     private static string? Text(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    /// <summary>CCSID o <c>null</c>. El valor 65535 indica que no hay CCSID propio y se informa como <c>null</c>,
-    /// igual que un valor no positivo.</summary>
+    /// <summary>CCSID o <c>null</c> si no es positivo. El valor 65535 se conserva: marca los campos binarios
+    /// (FOR BIT DATA), que quien compara o edita debe tratar sin conversión.</summary>
     private static int? Ccsid(int? value)
-        => value is > 0 and < 65535 ? value : null;
+        => value is > 0 ? value : null;
 
     private static string? DuplicateOrder(string? code) => code?.Trim().ToUpperInvariant() switch
     {

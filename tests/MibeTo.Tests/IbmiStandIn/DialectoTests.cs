@@ -55,7 +55,7 @@ public class DialectoTests(BibliotecaDePrueba b) : IClassFixture<BibliotecaDePru
 
         Assert.Equal(["2 20.00"], await b.FilasAsync("SELECT \"ID\", S1, S2 FROM QTEMP.\"ODBDSRC\" ORDER BY \"ID\" " +
                                                      "OFFSET 0 ROWS FETCH FIRST 10 ROWS ONLY FOR READ ONLY WITH NC"));
-        Assert.Equal(["1 SALDO 01000F 2024-01-31/Ana"], await b.FilasAsync("SELECT * FROM (SELECT \"ID\", 'SALDO' AS ODBFLD, S1 AS ODBSRC, " +
+        Assert.Equal(["1 SALDO 000001000F 2024-01-31/Ana"], await b.FilasAsync("SELECT * FROM (SELECT \"ID\", 'SALDO' AS ODBFLD, S1 AS ODBSRC, " +
             "T1 AS ODBTGT FROM QTEMP.\"ODBDDIF\" WHERE D1 = 0) x ORDER BY \"ID\", ODBFLD OFFSET 0 ROWS FETCH FIRST 10 ROWS ONLY FOR READ ONLY WITH NC"));
         Assert.Empty(await b.FilasAsync("SELECT 0 AS N FROM SYSIBM.SYSDUMMY1 WHERE 1 = 0"));
     }

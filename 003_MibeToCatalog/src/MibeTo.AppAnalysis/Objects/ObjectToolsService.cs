@@ -112,7 +112,7 @@ public sealed class ObjectToolsService(IDb2Connection connection,
         // SUBSTR en HEX: el visor pide la ventana en hexadecimal, y leerla ya
         // transformada evita traer hasta 2 GB a memoria para mostrar una página.
         var sql = $"""
-            SELECT HEX(SUBSTR(SPACE_DATA, {(offset + 1).ToString(CultureInfo.InvariantCulture)},
+            SELECT HEX(SUBSTR(DATA_BINARY, {(offset + 1).ToString(CultureInfo.InvariantCulture)},
                               {length.ToString(CultureInfo.InvariantCulture)})) AS ODBHEX
               FROM TABLE(QSYS2.USER_SPACE(USER_SPACE => ?, USER_SPACE_LIBRARY => ?)) X
             """;

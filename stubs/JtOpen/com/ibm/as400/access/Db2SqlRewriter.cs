@@ -25,6 +25,7 @@ internal static partial class Db2SqlRewriter
         tokens = RewriteQtemp(tokens);
         tokens = RewriteSpecialRegisters(tokens);
         tokens = RewriteDataTypes(tokens);
+        tokens = RewriteIndexName(tokens);
         tokens = RewriteSqlProcedure(tokens);
         tokens = RewriteTableFunctions(tokens);
         tokens = RewriteReadOnly(tokens);
@@ -112,6 +113,25 @@ internal static partial class Db2SqlRewriter
             output.Add(token);
         }
         return output;
+    }
+
+    /// <summary>
+    /// CREATE [UNIQUE] INDEX lib.name ON lib.table (...): PostgreSQL makes an index in the schema
+    /// of its table and takes no library before its name, so the library goes.
+    /// </summary>
+    private static List<Token> RewriteIndexName(List<Token> tokens)
+    {
+        int k = Skip(tokens, 0);
+        if (k >= tokens.Count || !tokens[k].Is("CREATE"))
+            return tokens;
+        k = Skip(tokens, k + 1);
+        if (k < tokens.Count && tokens[k].Is("UNIQUE"))
+            k = Skip(tokens, k + 1);
+        if (k >= tokens.Count || !tokens[k].Is("INDEX") || !NextSignificant(tokens, k, out int library)
+            || !NextSignificant(tokens, library, out int dot) || tokens[dot].Text != ".")
+            return tokens;
+        tokens.RemoveRange(library, dot - library + 1);
+        return tokens;
     }
 
     /// <summary>A length in parentheses after a type name: (n), (nK), (nM), (nG).</summary>
@@ -359,6 +379,15 @@ internal static partial class Db2SqlRewriter
                 output.Add(new Token(Kind.Word, $"qsys2.rrn({tokens[alias].Text}.ctid)"));
                 i = close;
             }
+            else if (token.Is("HEX") && call && ColumnOfRow(tokens, open, out int row, out int column, out int last))
+            {
+                // HEX(a.COLUMN): the field's bytes in the record, which the row tells (60_functions.sql).
+                string name = tokens[column].Kind == Kind.QuotedName
+                    ? tokens[column].Text[1..^1].Replace("\"\"", "\"") : tokens[column].Text.ToLowerInvariant();
+                output.Add(new Token(Kind.Word, $"qsys2.hex({tokens[row].Text}.{tokens[column].Text}, {tokens[row].Text}.*, " +
+                                                $"{tokens[row].Text}.ctid, '{name.Replace("'", "''")}')"));
+                i = last;
+            }
             else if ((token.Is("HEX") || token.Is("HASH_SHA256")) && call)
                 output.Add(new Token(Kind.Word, "qsys2." + token.Text.ToLowerInvariant()));
             else if (token.Is("CHAR") && call && !IsLength(tokens, open))
@@ -385,6 +414,16 @@ internal static partial class Db2SqlRewriter
     }
 
     private static readonly string[] DateFormats = ["ISO", "USA", "EUR", "JIS", "LOCAL"];
+
+    /// <summary>(q.c): a column c of the row q, up to the closing parenthesis.</summary>
+    private static bool ColumnOfRow(List<Token> tokens, int open, out int row, out int column, out int close)
+    {
+        column = close = -1;
+        return NextSignificant(tokens, open, out row) && tokens[row].Kind is Kind.Word or Kind.QuotedName
+            && NextSignificant(tokens, row, out int dot) && tokens[dot].Text == "."
+            && NextSignificant(tokens, dot, out column) && tokens[column].Kind is Kind.Word or Kind.QuotedName
+            && NextSignificant(tokens, column, out close) && tokens[close].Text == ")";
+    }
 
     /// <summary>(n) after a type name: a length, not an argument list.</summary>
     private static bool IsLength(List<Token> tokens, int open)
