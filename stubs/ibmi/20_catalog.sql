@@ -231,7 +231,8 @@ LANGUAGE sql STABLE AS $$
      ORDER BY f.system_name = upper($2) DESC LIMIT 1
 $$;
 
--- The members of the files: a partition of a multi-member file, or the file itself.
+-- The members of the files: a partition of a multi-member file (which has none until one is
+-- added), or the file itself.
 CREATE VIEW qsys2.si_members AS
 SELECT f.file_oid, f.library, f.system_name AS file, f.kind,
        coalesce(rtrim(substring(pg_get_expr(c.relpartbound, c.oid) from $re$IN \('(.*)'\)$re$)), f.system_name) AS member,
@@ -242,7 +243,7 @@ SELECT f.file_oid, f.library, f.system_name AS file, f.kind,
   LEFT JOIN pg_inherits h ON f.multi_member AND h.inhparent = f.file_oid
   LEFT JOIN pg_class c ON c.oid = h.inhrelid
   LEFT JOIN qsys2.si_objects o ON o.classid = 'pg_class'::regclass AND o.objid = c.oid
- WHERE f.kind IN ('T', 'V', 'I');
+ WHERE f.kind IN ('T', 'V', 'I') AND NOT (f.multi_member AND c.oid IS NULL);
 
 -- Types ----------------------------------------------------------------------------------
 
