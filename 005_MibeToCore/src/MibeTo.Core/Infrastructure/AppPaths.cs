@@ -4,20 +4,11 @@ namespace MibeTo.Core.Infrastructure;
 /// Carpetas y ficheros locales del programa, bajo la carpeta de datos del usuario
 /// (<c>%APPDATA%\MibeTo</c> en Windows, <c>~/.config/MibeTo</c> en Linux).
 /// </summary>
-/// <remarks>
-/// La variable de entorno <see cref="BaseDirectoryVariable"/> sustituye esa carpeta base: la usan
-/// las pruebas y las instalaciones portables para no escribir en el perfil del usuario.
-/// </remarks>
 public static class AppPaths
 {
-    /// <summary>Variable de entorno que, si tiene valor, sustituye la carpeta base.</summary>
-    public const string BaseDirectoryVariable = "MIBETO_HOME";
-
     /// <summary>Carpeta base de los datos locales.</summary>
     private static string BaseDirectory =>
-        Environment.GetEnvironmentVariable(BaseDirectoryVariable) is { Length: > 0 } propia
-            ? propia
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MibeTo");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MibeTo");
 
     /// <summary>Configuración y secretos locales (licencia, conexiones).</summary>
     public static string ConfigDirectory => BaseDirectory;
