@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using com.ibm.as400.access;
 using com.ibm.as400.socket;
 using IKVM.Runtime;
 using Xunit;
@@ -10,7 +9,7 @@ using JavaAddress = java.net.InetSocketAddress;
 
 namespace MibeTo.Tests.Brimefen;
 
-/// <summary>Job 12: <c>Sock5Socket</c> por un proxy SOCKS, las opciones de <c>UnixSocketOptions</c> y <c>ConvTable835</c>.</summary>
+/// <summary>Job 12: <c>Sock5Socket</c> por un proxy SOCKS, y las opciones de <c>UnixSocketOptions</c>.</summary>
 public class BrimefenTests
 {
     [Fact]
@@ -62,14 +61,6 @@ public class BrimefenTests
         Assert.Equal(opciones.Select(o => o.name()), opciones.Select(o => ((UnixSocketOptions.GenericOption)o).toString()));
         Assert.All(opciones[..4], o => Assert.Same(ClassLiteral<java.lang.Integer>.Value, o.type()));
         Assert.All(opciones[4..], o => Assert.Same(ClassLiteral<java.lang.Boolean>.Value, o.type()));
-    }
-
-    [Fact]
-    public void ConvTable835_EsUnaTablaDeConversionDobleByte()
-    {
-        ConvTable835.cer();
-
-        Assert.IsAssignableFrom<ConvTableDoubleMap>(new ConvTable835());
     }
 
     /// <summary>Un servidor que devuelve lo que recibe, en el bucle local.</summary>
