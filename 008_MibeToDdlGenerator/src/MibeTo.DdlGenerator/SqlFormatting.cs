@@ -22,7 +22,6 @@ public static class SqlFormatting
 
         switch (ti.LengthKind)
         {
-            case Db2LengthKind.Precision:
             case Db2LengthKind.Length:
                 if (column.Length is > 0)
                 {
@@ -43,6 +42,7 @@ public static class SqlFormatting
                     sb.Append('(').Append(column.Length.Value.ToString(CultureInfo.InvariantCulture)).Append(')');
                 break;
 
+            case Db2LengthKind.Precision:
             case Db2LengthKind.DigitPrecision:
                 if (column.Length is not null && column.Length.Value != ti.DefaultLength)
                     sb.Append('(').Append(column.Length.Value.ToString(CultureInfo.InvariantCulture)).Append(')');

@@ -64,6 +64,22 @@ public class SyncScriptGeneratorTests
     }
 
     [Fact]
+    public void Generate_UnIndiceQueEsElementoNoSeRepiteEnSuTabla()
+    {
+        // Como los lee Db2CatalogReader.ReadLibraryModelAsync: cada índice en su tabla y en la lista de la biblioteca.
+        var desa = Desa();
+        var prod = Prod();
+        prod.Tables[0].Indexes.Add(new IndexDefinition { Library = "PROD", Name = "CLIENTES_IX9", TableLibrary = "PROD", TableName = "CLIENTES", Columns = [new KeyColumn("NOMBRE")] });
+        foreach (var lib in new[] { desa, prod }) lib.Indexes.AddRange(lib.Tables.SelectMany(t => t.Indexes));
+
+        var sql = Sql(new SyncScriptGenerator().Generate(new LibraryComparer().Compare(desa, prod), new SyncOptions { OnlySelected = false, DropObjectsOnlyInTarget = true }));
+
+        Assert.Single(sql, s => s == "DROP INDEX PROD.PEDIDOS_IX1");
+        Assert.Single(sql, s => s.StartsWith("CREATE INDEX PROD.PEDIDOS_IX1", StringComparison.Ordinal));
+        Assert.Single(sql, s => s == "DROP INDEX PROD.CLIENTES_IX9");
+    }
+
+    [Fact]
     public void Generate_CreaLasTablasPadreAntesYLasBorraDespues()
     {
         var empty = new LibraryModel { Name = "VACIA" };

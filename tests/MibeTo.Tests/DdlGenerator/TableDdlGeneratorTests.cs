@@ -90,6 +90,8 @@ public class TableDdlGeneratorTests
     [InlineData(Db2DataType.Clob, 1048576, null, null, true, "CLOB")]
     [InlineData(Db2DataType.Clob, 2000, null, null, true, "CLOB(2000)")]
     [InlineData(Db2DataType.Timestamp, 12, null, null, true, "TIMESTAMP(12)")]
+    [InlineData(Db2DataType.Timestamp, 6, null, null, true, "TIMESTAMP")]
+    [InlineData(Db2DataType.Timestamp, 0, null, null, true, "TIMESTAMP(0)")]
     [InlineData(Db2DataType.Integer, null, null, null, true, "INTEGER")]
     public void RenderDataType_SegunComoTrataLaLongitudElTipo(Db2DataType type, int? length, int? scale, int? ccsid, bool ccsidOn, string expected)
     {

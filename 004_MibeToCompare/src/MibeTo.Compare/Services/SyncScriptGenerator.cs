@@ -353,7 +353,8 @@ public sealed class SyncScriptGenerator
             }
         }
 
-        // Índices que sobran o cambian dentro de tablas modificadas.
+        // Índices que sobran o cambian dentro de tablas modificadas (los que ya son elementos, arriba o en la fase 2).
+        var listados = indexItems.Select(i => i.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var tableItem in items.Where(i => i.ObjectType == Db2ObjectType.Table && i.Status == ComparisonStatus.Different))
         {
             if (tableItem.SourceObject is not TableDefinition source ||
@@ -362,7 +363,7 @@ public sealed class SyncScriptGenerator
                 continue;
             }
 
-            foreach (var index in source.Indexes)
+            foreach (var index in source.Indexes.Where(i => !listados.Contains(i.Name)))
             {
                 var existing = target.Indexes.FirstOrDefault(i =>
                     string.Equals(i.Name, index.Name, StringComparison.OrdinalIgnoreCase));
@@ -385,7 +386,7 @@ public sealed class SyncScriptGenerator
 
             if (sync.DropObjectsOnlyInTarget)
             {
-                foreach (var index in target.Indexes)
+                foreach (var index in target.Indexes.Where(i => !listados.Contains(i.Name)))
                 {
                     var stillExists = source.Indexes.Any(i =>
                         string.Equals(i.Name, index.Name, StringComparison.OrdinalIgnoreCase));
