@@ -1,5 +1,6 @@
 using MibeTo.AppAnalysis.Model;
 using MibeTo.AppAnalysis.Repository;
+using MibeTo.AppAnalysis.WhereUsed;
 using MibeTo.SourceAnalysis;
 
 namespace MibeTo.AppAnalysis.Relations;
@@ -15,6 +16,7 @@ public sealed class RelationViews
     // Lo que se lee una vez por instantánea y sirve para todos los archivos.
     private readonly Dictionary<long, IReadOnlyList<KeyFieldInfo>> _claves = [];
     private readonly Dictionary<long, HashSet<string>> _contenidos = [];
+    private readonly Dictionary<long, IReadOnlyDictionary<string, IReadOnlyList<SourceSymbol>>> _simbolos = [];
 
     public RelationViews(AnalysisRepository repository)
     {
@@ -74,12 +76,26 @@ public sealed class RelationViews
             _contenidos[snapshotId] = contenidos;
         }
 
+        if (!_simbolos.TryGetValue(snapshotId, out IReadOnlyDictionary<string, IReadOnlyList<SourceSymbol>>? simbolos))
+        {
+            simbolos = await _repositorio.GetFileSymbolsAsync(snapshotId, cancellationToken).ConfigureAwait(false);
+            _simbolos[snapshotId] = simbolos;
+        }
+
+        // Como en WhereUsedService: en un miembro que declara el archivo con PREFIX, el campo se usa como "<prefijo><nombre>".
+        var prefijos = simbolos
+            .SelectMany(m => m.Value
+                .Where(s => !string.IsNullOrEmpty(s.Prefix) && WhereUsedService.CorrespondeAlArchivo(s, file))
+                .Select(s => (Hash: m.Key, Prefijo: s.Prefix!)))
+            .Distinct()
+            .ToList();
+
         HashSet<string> deClave = new(
             claves.Where(k => k.File.Equals(file, StringComparison.OrdinalIgnoreCase)).Select(k => k.Field),
             StringComparer.OrdinalIgnoreCase);
 
         string[] nombres = [.. campos.SelectMany(c => new[] { c.Name, c.SystemName })
-            .OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase)];
+            .OfType<string>().SelectMany(n => prefijos.Select(p => p.Prefijo + n).Prepend(n)).Distinct(StringComparer.OrdinalIgnoreCase)];
         IReadOnlyList<(string File, SourceUsage Usage)> usos =
             await _repositorio.FindUsagesAsync(nombres, cancellationToken).ConfigureAwait(false);
 
@@ -90,9 +106,11 @@ public sealed class RelationViews
 
         return [.. campos.Select(c =>
         {
-            var delCampo = porNombre[c.Name]
+            IEnumerable<(string File, SourceUsage Usage)> Usos(string nombre) => porNombre[nombre]
+                .Concat(prefijos.SelectMany(p => porNombre[p.Prefijo + nombre].Where(u => u.File == p.Hash)));
+            var delCampo = Usos(c.Name)
                 .Concat(c.SystemName is { } sistema && !sistema.Equals(c.Name, StringComparison.OrdinalIgnoreCase)
-                    ? porNombre[sistema]
+                    ? Usos(sistema)
                     : [])
                 .ToList();
             return new FieldUsageSummary

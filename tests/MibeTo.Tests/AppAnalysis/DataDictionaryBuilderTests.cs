@@ -27,7 +27,7 @@ public class DataDictionaryBuilderTests
         Assert.Equal("CODIGO", clientes.KeyText);
         Assert.Equal("CLIREC", Assert.Single(clientes.Formats).Name);
         Assert.Equal(
-            [("CODIGO", true, 0, false), ("NOMBRE", false, 2, false), ("SALDO", false, 1, true)],
+            [("CODIGO", true, 0, false), ("NOMBRE", false, 3, true), ("SALDO", false, 1, true)],
             clientes.Fields.Select(f => (f.Field.Name, f.IsKey, f.Members, f.Written)));
         Assert.Equal([RelationKind.DatabaseDependent, RelationKind.SharedFormat], clientes.Dependents.Select(r => r.Kind));
         Assert.Equal(ConstraintKind.PrimaryKey, Assert.Single(clientes.Constraints).Kind);

@@ -52,6 +52,7 @@ public class WhereUsedServiceTests
             [("FACTURAR", 2, UsageKind.Declaration), ("FACTURAR", 4, UsageKind.Read), ("LISTAR", 4, UsageKind.Read), ("LISTAR", 5, UsageKind.ReadWrite)],
             todos.Hits.Select(h => (h.Member.Name, h.Line, h.Usage)));
         Assert.Equal(["CLIENTES"], todos.SearchedNames);
+        Assert.Equal(("LISTAR", 5), todos.Writes.Select(h => (h.Member.Name, h.Line)).Single());
         Assert.Equal([UsageOrigin.EmbeddedSql, UsageOrigin.EmbeddedSql], listar.Hits.Select(h => h.Origin));
     }
 

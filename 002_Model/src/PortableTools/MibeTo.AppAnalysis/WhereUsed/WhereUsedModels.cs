@@ -23,7 +23,7 @@ public sealed record WhereUsedResult
 
     /// <summary>Usos que escriben o borran el objeto.</summary>
     public IEnumerable<WhereUsedHit> Writes =>
-        Hits.Where(h => h.Usage is UsageKind.Write or UsageKind.Delete);
+        Hits.Where(h => h.Usage is UsageKind.Write or UsageKind.ReadWrite or UsageKind.Delete);
 }
 
 /// <summary>Consulta where-used: qué nombre se busca y cómo.</summary>

@@ -119,7 +119,7 @@ public sealed class WhereUsedService(AnalysisRepository repository)
         };
     }
 
-    private static bool CorrespondeAlArchivo(SourceSymbol archivo, string? buscado) =>
+    internal static bool CorrespondeAlArchivo(SourceSymbol archivo, string? buscado) =>
         string.IsNullOrEmpty(buscado)
         || archivo.Name.Equals(buscado, StringComparison.OrdinalIgnoreCase)
         || (archivo.ExternalSource?.Equals(buscado, StringComparison.OrdinalIgnoreCase) ?? false)
