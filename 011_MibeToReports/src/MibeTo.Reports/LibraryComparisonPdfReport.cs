@@ -33,7 +33,7 @@ public sealed class LibraryComparisonPdfReport
         ArgumentNullException.ThrowIfNull(result);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
-        PdfDocumentRenderer renderer = new() { Document = Build(result, systemName, userName) };
+        PdfDocumentRenderer renderer = new(unicode: true) { Document = Build(result, systemName, userName) };
         renderer.RenderDocument();
         renderer.PdfDocument.Save(path);
     }

@@ -18,7 +18,7 @@ public sealed class PhysicalFileComparisonPdfReport
         ArgumentNullException.ThrowIfNull(result);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
-        PdfDocumentRenderer renderer = new() { Document = Build(result) };
+        PdfDocumentRenderer renderer = new(unicode: true) { Document = Build(result) };
         renderer.RenderDocument();
         renderer.PdfDocument.Save(path);
     }
@@ -27,7 +27,7 @@ public sealed class PhysicalFileComparisonPdfReport
     {
         ArgumentNullException.ThrowIfNull(result);
 
-        PdfDocumentRenderer renderer = new() { Document = Build(result) };
+        PdfDocumentRenderer renderer = new(unicode: true) { Document = Build(result) };
         renderer.RenderDocument();
 
         using MemoryStream stream = new();

@@ -35,6 +35,7 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("DESA", contenido);
         Assert.Contains("HISTORICO", contenido);
         Assert.Contains("IMPORTE >= 0", contenido);
+        Assert.Contains("ORIGEN DESA → DESTINO PROD", contenido);
         Assert.StartsWith("COMPARA_DESA_vs_PROD_", LibraryComparisonPdfReport.SuggestedName(r));
     }
 
@@ -72,7 +73,8 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("CLIENTES", texto);
         Assert.Contains("CLINOM", texto);
         Assert.Contains("CLIMAIL", texto);
-        Assert.Contains("99AA88BB77CC6", texto);
+        Assert.Contains("3A1B2C4D5E6F7 ≠ 99AA88BB77CC6", texto);
+        Assert.Contains("ORIGEN DESA/CLIENTES ↔ DESTINO PROD/CLIENTES", texto);
     }
 
     private static DataComparisonResult Datos() => new()
@@ -107,6 +109,7 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("CLIENTES", texto);
         Assert.Contains("CLINOM", texto);
         Assert.Contains("Pérez; Juan", texto);
+        Assert.Contains("ORIGEN DESA/CLIENTES → DESTINO PROD/CLIENTES", texto);
         Assert.StartsWith("DATOS_CLIENTES_DESA_vs_PROD_", DataComparisonPdfReport.SuggestedName(Datos()));
     }
 

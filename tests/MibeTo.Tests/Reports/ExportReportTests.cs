@@ -139,7 +139,7 @@ public sealed class ExportReportTests : IDisposable
             Library = "VENTAS", File = "CLIENTES", RecordKey = "CODIGO=7", LocalUser = "ana", IbmiUser = "ANA", System = "PUB400",
             IsProduction = true, Outcome = AuditOutcome.Success, Hash = "ab12",
             Before = new Dictionary<string, string?> { ["SALDO"] = "10.00", ["NOMBRE"] = "Pérez" },
-            After = new Dictionary<string, string?> { ["SALDO"] = "10.00", ["NOMBRE"] = "PEREZ" },
+            After = new Dictionary<string, string?> { ["SALDO"] = "10.00", ["NOMBRE"] = "Dvořák s.r.o." },
         },
         new()
         {
@@ -167,7 +167,7 @@ public sealed class ExportReportTests : IDisposable
         var (_, texto) = Informes.LeerPdf(pdf);
         Assert.Contains("#41", texto);
         Assert.Contains("VENTAS/CLIENTES · CODIGO=7 · ana / ANA@PUB400 · PRODUCCIÓN", texto);
-        Assert.Contains("PEREZ", texto);
+        Assert.Contains("Dvořák s.r.o.", texto);
     }
 
     [Fact]
@@ -181,7 +181,7 @@ public sealed class ExportReportTests : IDisposable
         IXLWorksheet campos = libro.Worksheet("Campos");
         Assert.Equal(
         [
-            ("NOMBRE", "Pérez", "PEREZ", "SÍ"),
+            ("NOMBRE", "Pérez", "Dvořák s.r.o.", "SÍ"),
             ("SALDO", "10.00", "10.00", ""),
             ("NOMBRE", "«nulo»", "«nulo»", ""),
         ], Enumerable.Range(2, 3).Select(f => (campos.Cell(f, 5).GetString(), campos.Cell(f, 6).GetString(), campos.Cell(f, 7).GetString(), campos.Cell(f, 8).GetString())));

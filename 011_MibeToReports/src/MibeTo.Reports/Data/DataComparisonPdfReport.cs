@@ -48,7 +48,7 @@ public sealed class DataComparisonPdfReport
         ArgumentNullException.ThrowIfNull (result);
         ArgumentException   .ThrowIfNullOrWhiteSpace (path);
 
-        var renderer = new PdfDocumentRenderer
+        var renderer = new PdfDocumentRenderer (unicode: true)
         {
             Document = Build (result, rows ?? result.Sample)
         };

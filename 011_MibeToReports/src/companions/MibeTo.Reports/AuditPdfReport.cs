@@ -25,7 +25,7 @@ public static class AuditPdfReport
 
         return Task.Run(() =>
         {
-            var renderer = new PdfDocumentRenderer { Document = Build(entries, cancellationToken) };
+            var renderer = new PdfDocumentRenderer(unicode: true) { Document = Build(entries, cancellationToken) };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(path);
         }, cancellationToken);
