@@ -74,7 +74,7 @@ public sealed class LibraryComparisonPdfReport
 
         Section seccion = documento.AddSection();
         seccion.PageSetup.PageFormat = PageFormat.A4;
-        seccion.PageSetup.TopMargin = Unit.FromCentimeter(1.6);
+        seccion.PageSetup.TopMargin = Unit.FromCentimeter(2.9);
         seccion.PageSetup.BottomMargin = Unit.FromCentimeter(1.6);
         seccion.PageSetup.LeftMargin = Unit.FromCentimeter(1.7);
         seccion.PageSetup.RightMargin = Unit.FromCentimeter(1.7);

@@ -70,7 +70,7 @@ public sealed class PhysicalFileComparisonPdfReport
 
         Section section = document.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
-        section.PageSetup.TopMargin = Unit.FromCentimeter(1.6);
+        section.PageSetup.TopMargin = Unit.FromCentimeter(2.9);
         section.PageSetup.BottomMargin = Unit.FromCentimeter(1.6);
         section.PageSetup.LeftMargin = Unit.FromCentimeter(1.7);
         section.PageSetup.RightMargin = Unit.FromCentimeter(1.7);

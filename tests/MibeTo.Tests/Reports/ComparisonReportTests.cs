@@ -36,6 +36,7 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("HISTORICO", contenido);
         Assert.Contains("IMPORTE >= 0", contenido);
         Assert.Contains("ORIGEN DESA → DESTINO PROD", contenido);
+        Informes.CuerpoBajoLaCabecera(pdf);
         Assert.StartsWith("COMPARA_DESA_vs_PROD_", LibraryComparisonPdfReport.SuggestedName(r));
     }
 
@@ -75,6 +76,7 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("CLIMAIL", texto);
         Assert.Contains("3A1B2C4D5E6F7 ≠ 99AA88BB77CC6", texto);
         Assert.Contains("ORIGEN DESA/CLIENTES ↔ DESTINO PROD/CLIENTES", texto);
+        Informes.CuerpoBajoLaCabecera(ruta);
     }
 
     private static DataComparisonResult Datos() => new()
@@ -110,6 +112,7 @@ public sealed class ComparisonReportTests : IDisposable
         Assert.Contains("CLINOM", texto);
         Assert.Contains("Pérez; Juan", texto);
         Assert.Contains("ORIGEN DESA/CLIENTES → DESTINO PROD/CLIENTES", texto);
+        Informes.CuerpoBajoLaCabecera(ruta);
         Assert.StartsWith("DATOS_CLIENTES_DESA_vs_PROD_", DataComparisonPdfReport.SuggestedName(Datos()));
     }
 

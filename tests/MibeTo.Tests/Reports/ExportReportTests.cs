@@ -168,6 +168,7 @@ public sealed class ExportReportTests : IDisposable
         Assert.Contains("#41", texto);
         Assert.Contains("VENTAS/CLIENTES · CODIGO=7 · ana / ANA@PUB400 · PRODUCCIÓN", texto);
         Assert.Contains("Dvořák s.r.o.", texto);
+        Informes.CuerpoBajoLaCabecera(pdf);
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public static class AuditPdfReport
 
         var seccion = documento.AddSection();
         seccion.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.A4;
-        seccion.PageSetup.TopMargin = Unit.FromCentimeter(1.6);
+        seccion.PageSetup.TopMargin = Unit.FromCentimeter(2.5);
         seccion.PageSetup.BottomMargin = Unit.FromCentimeter(1.6);
         seccion.PageSetup.LeftMargin = Unit.FromCentimeter(1.7);
         seccion.PageSetup.RightMargin = Unit.FromCentimeter(1.7);
