@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using MibeTo.DdlGenerator;
 using MibeTo.Impact.Model;
 
@@ -77,7 +78,10 @@ public static class ImpactPlanBuilder
         script.AddComment((useSubstitute ? "3." : "2.") + " Cambio de tabla");
         foreach (var change in analysis.Request.Changes)
         {
-            script.Add(change.Sql, DdlStatementKind.AlterTable, Riesgo(change.Severity), change.Description, tableTarget,
+            // Con el lógico sustituto, el nombre original es ya el lógico: el cambio va al físico renombrado.
+            string sql = useSubstitute ? Regex.Replace(change.Sql, @"(?<![\w#$@])" + Regex.Escape(tableSource) + @"(?![\w#$@])",
+                _ => analysis.Request.Library + "." + substitute!.RenamedPhysical, RegexOptions.IgnoreCase) : change.Sql;
+            script.Add(sql, DdlStatementKind.AlterTable, Riesgo(change.Severity), change.Description, tableTarget,
                 change.Severity == ImpactSeverity.Destructive ? [change.Description ?? "Cambio destructivo."] : []);
         }
 

@@ -143,6 +143,11 @@ public class ImpactPlanBuilderTests
         Assert.Equal(incluir
             ? ["CL: RNMOBJ OBJ(VENTAS/CLIENTES) OBJTYPE(*FILE) NEWOBJ(CLIENTEST)", "CL: CRTLF FILE(VENTAS/CLIENTES) SRCFILE(VENTAS/QDDSSRC)"]
             : Array.Empty<string>(), cl);
+        // Los ALTER van al físico: con sustituto, VENTAS.CLIENTES es ya el lógico.
+        Assert.Equal(incluir
+            ? ["ALTER TABLE VENTAS.CLIENTEST DROP COLUMN CLIFAX", "ALTER TABLE VENTAS.CLIENTEST ADD COLUMN CLIMAIL VARCHAR(60)"]
+            : ["ALTER TABLE VENTAS.CLIENTES DROP COLUMN CLIFAX", "ALTER TABLE VENTAS.CLIENTES ADD COLUMN CLIMAIL VARCHAR(60)"],
+            plan.Script.Statements.Where(s => s.Sql.StartsWith("ALTER", StringComparison.Ordinal)).Select(s => s.Sql));
     }
 }
 
