@@ -87,8 +87,7 @@ public static class RecompilePlanner
         // el programa con él.
         if (programa.Reference.IsMultiModule && objectType == "*PGM")
         {
-            return $"CRTRPGMOD MODULE({programa.Reference.Library}/{programa.Reference.Name}) " +
-                   $"SRCFILE({origen}) SRCMBR({miembro})" + Environment.NewLine +
+            return Mandato(tipo, "*MODULE", programa, fuente, notas) + Environment.NewLine +
                    $"UPDPGM PGM({objetivo}) MODULE({programa.Reference.Library}/{programa.Reference.Name})";
         }
 
