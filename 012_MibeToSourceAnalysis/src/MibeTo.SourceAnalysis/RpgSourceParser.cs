@@ -431,6 +431,7 @@ public sealed class RpgSourceParser
         }
 
         var factor2 = SourceText.Columns(linea, desdeFactor2, hastaFactor2);
+        factor2 = opcode is "CALL" or "CALLB" ? factor2.Trim('\'') : factor2; // CALL 'PGM': el literal nombra el programa
         Anotar(factor1, numero, linea, desdeFactor1, UsageKind.Read, Opcodes.ClaseDeFactor1(opcode));
         Anotar(factor2, numero, linea, desdeFactor2, Opcodes.UsoDeFactor2(opcode), Opcodes.ClaseDeFactor2(opcode));
         Anotar(resultado, numero, linea, desdeResultado, Opcodes.UsoDeResultado(opcode),

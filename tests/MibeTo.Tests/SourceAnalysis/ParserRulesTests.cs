@@ -87,6 +87,17 @@ public class ParserRulesTests
         Assert.Equal(UsageKind.Write, Uso(r, "X", 3).Usage);
     }
 
+    [Theory]
+    [InlineData("CALL")]
+    [InlineData("CALLB")]
+    public void Rpg_CallConLiteral_AnotaElProgramaSinComillas(string opcode)
+    {
+        var r = SourceParsers.Parse($"     C                   {opcode,-10}'AVISAR'\n     C                   {opcode,-10}WPGM", "RPGLE");
+
+        Assert.Equal((SymbolKind.Program, UsageKind.Call), (Uso(r, "AVISAR", 1).Kind, Uso(r, "AVISAR", 1).Usage));
+        Assert.Equal(UsageKind.Call, Uso(r, "WPGM", 2).Usage);
+    }
+
     // ---------- CL ----------
 
     [Fact]
