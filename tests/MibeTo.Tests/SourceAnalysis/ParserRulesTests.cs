@@ -98,6 +98,17 @@ public class ParserRulesTests
         Assert.Equal(UsageKind.Call, Uso(r, "WPGM", 2).Usage);
     }
 
+    [Theory]
+    [InlineData("     D Avisar          PR                  EXTPGM('AVISAR')\n     D Sumar           PR                  EXTPROC('SUMAR')")]
+    [InlineData("**FREE\ndcl-pr Avisar extpgm('AVISAR');\ndcl-pr Sumar extproc('SUMAR');")]
+    public void Rpg_ExtpgmYExtproc_ElProgramaOProcedimientoNombradoEsUnUso(string texto)
+    {
+        var r = SourceParsers.Parse(texto, "RPGLE");
+
+        Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "AVISAR").Usage);
+        Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "SUMAR").Usage);
+    }
+
     // ---------- CL ----------
 
     [Fact]

@@ -52,7 +52,7 @@ public static class Palabras
     public static IReadOnlyList<string> Referidos(string keywords)
     {
         List<string> resultado = [];
-        foreach (string palabra in new[] { "LIKE", "LIKEDS", "LIKEREC", "LIKEFILE", "EXTNAME" })
+        foreach (string palabra in new[] { "LIKE", "LIKEDS", "LIKEREC", "LIKEFILE", "EXTNAME", "EXTPGM", "EXTPROC" })
         {
             string? nombre = Nombre(Valor(keywords, palabra));
             if (nombre is { Length: > 0 })
