@@ -694,6 +694,14 @@ public sealed class RpgSourceParser
         // CHAIN/SETLL/SETGT/READE/READPE llevan primero la clave o el RRN y luego el archivo.
         var posicion = opcode is "CHAIN" or "SETLL" or "SETGT" or "READE" or "READPE" ? 1 : 0;
 
+        // Una lista de claves entre paréntesis ocupa varios tokens: el archivo va tras el que la cierra.
+        var abiertos = 0;
+        while (posicion > 0 && posicion < tokens.Count
+               && (abiertos += tokens[posicion - 1].Count(c => c == '(') - tokens[posicion - 1].Count(c => c == ')')) > 0)
+        {
+            posicion++;
+        }
+
         for (var i = 0; i < tokens.Count; i++)
         {
             var limpio = tokens[i].Trim('(', ')', ':', ';', ',');

@@ -109,6 +109,17 @@ public class ParserRulesTests
         Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "SUMAR").Usage);
     }
 
+    [Theory]
+    [InlineData("chain (pCliente: wTipo) CLIENTES;")]
+    [InlineData("setll ( pCliente : wTipo ) CLIENTES;")]
+    public void Rpg_ClaveCompuesta_ElArchivoVaTrasLaListaDeClaves(string sentencia)
+    {
+        var r = SourceParsers.Parse("**FREE\n" + sentencia, "RPGLE");
+
+        Assert.Equal("CLIENTES", Assert.Single(r.Usages, u => u.Kind == SymbolKind.File).Name);
+        Assert.Equal(UsageKind.Read, Uso(r, "wTipo", 2).Usage);
+    }
+
     // ---------- CL ----------
 
     [Fact]
