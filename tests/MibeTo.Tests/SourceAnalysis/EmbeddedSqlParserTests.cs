@@ -29,6 +29,7 @@ public class EmbeddedSqlParserTests
     [InlineData("SELECT * FROM A, B WHERE A.X = B.X", "SELECT", "A,B", "")]
     [InlineData("DECLARE C1 CURSOR FOR SELECT X FROM T FOR READ ONLY", "DECLARE", "T", "")]
     [InlineData("FETCH C1 INTO :A, :B", "FETCH", "", "")]
+    [InlineData("DECLARE C2 CURSOR FOR SELECT PEDIMP FROM PEDIDOS FOR UPDATE OF PEDIMP", "DECLARE", "PEDIDOS", "")]
     [InlineData("WITH X AS (SELECT 1 FROM SYSIBM.SYSDUMMY1) SELECT * FROM X", null, "SYSDUMMY1,X", "")]
     public void Parse_TablasYColumnasSegunElVerbo(string sql, string? verbo, string tablas, string columnas)
     {

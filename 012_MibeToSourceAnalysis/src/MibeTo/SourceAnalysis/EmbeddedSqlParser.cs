@@ -26,7 +26,7 @@ public static class EmbeddedSqlParser
         "OPEN", "CLOSE", "COMMIT", "ROLLBACK", "CALL", "INSERT", "DELETE", "MERGE", "USING",
         "WHEN", "MATCHED", "THEN", "ELSE", "END", "CASE", "ASC", "DESC", "OPTIMIZE", "ISOLATION",
         "SKIP", "LOCKED", "DATA", "TABLE", "COUNT", "SUM", "MIN", "MAX", "AVG", "COALESCE",
-        "CAST", "CURRENT", "DATE", "TIME", "TIMESTAMP", "USER", "SESSION",
+        "CAST", "CURRENT", "DATE", "TIME", "TIMESTAMP", "USER", "SESSION", "OF",
     };
 
     /// <summary>
