@@ -27,6 +27,8 @@ public class EmbeddedSqlParserTests
     [InlineData("INSERT INTO T (A, B) VALUES(:X, :Y)", "INSERT", "T", "A,B")]
     [InlineData("DELETE FROM T WHERE A = 1", "DELETE", "T", "")]
     [InlineData("SELECT * FROM A, B WHERE A.X = B.X", "SELECT", "A,B", "")]
+    [InlineData("SELECT P.PEDIMP FROM PEDIDOS P, VENTAS.CLIENTES C WHERE P.CLI = C.CLI", "SELECT", "PEDIDOS,CLIENTES", "PEDIMP")]
+    [InlineData("SELECT * FROM PEDIDOS AS P, CLIENTES AS C, TARIFAS", "SELECT", "PEDIDOS,CLIENTES,TARIFAS", "")]
     [InlineData("DECLARE C1 CURSOR FOR SELECT X FROM T FOR READ ONLY", "DECLARE", "T", "")]
     [InlineData("FETCH C1 INTO :A, :B", "FETCH", "", "")]
     [InlineData("DECLARE C2 CURSOR FOR SELECT PEDIMP FROM PEDIDOS FOR UPDATE OF PEDIMP", "DECLARE", "PEDIDOS", "")]

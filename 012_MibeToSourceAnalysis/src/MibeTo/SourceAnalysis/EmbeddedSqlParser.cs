@@ -176,9 +176,15 @@ public static class EmbeddedSqlParser
                     tablas.Add(Simplificar(candidata));
                 }
 
-                if (j + 1 < palabras.Length && palabras[j + 1] == ",")
+                // Entre la tabla y la coma puede ir su alias, con o sin AS.
+                int coma = j + 1 < palabras.Length && palabras[j + 1].Equals("AS", StringComparison.OrdinalIgnoreCase) ? j + 2 : j + 1;
+                if (coma < palabras.Length && EsNombreDeTabla(palabras[coma]) && !EsPalabraClave(palabras[coma]))
                 {
-                    j++;
+                    coma++;
+                }
+                if (coma < palabras.Length && palabras[coma] == ",")
+                {
+                    j = coma;
                     continue;
                 }
                 break;
