@@ -118,7 +118,7 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
             "SELECT TABLE_PARTITION, NUMBER_ROWS, NUMBER_DELETED_ROWS, PARTITION_TEXT\n" +
             "  FROM QSYS2.SYSPARTITIONSTAT\n" +
             " WHERE SYSTEM_TABLE_SCHEMA = ? AND SYSTEM_TABLE_NAME = ?\n" +
-            " ORDER BY TABLE_PARTITION",
+            " ORDER BY PARTITION_NUMBER",
             new object?[] { schema, name }, 0, cancellationToken).ConfigureAwait(false);
 
         var members = new List<PhysicalFileMember>();
@@ -211,7 +211,7 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
         var result = await _connection.QueryAsync(
             "SELECT WHFLDI, WHFLDE, WHIBO, WHFLDB, WHFLDT, WHFLDD, WHFLDP,\n" +
             "       WHCSID, WHNULL, WHDFT, WHALIS, WHFTXT, WHCHD1, WHCHD2, WHCHD3,\n" +
-            "       WHFIOB, WHNAME, WHSEQ, WHRLEN, WHSQLT\n" +
+            "       WHFIOB, WHNAME, WHSEQ, WHRLEN, WHSQLT, WHVARL\n" +
             "  FROM QTEMP." + outFile,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -238,6 +238,8 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
 
             var digits = row.TryGetInt("WHFLDD") ?? 0;
             var bytes = row.TryGetInt("WHFLDB") ?? 0;
+            // Un campo de longitud variable lleva en el buffer 2 bytes más, los de su longitud.
+            var varying = string.Equals(row.GetTrimmedString("WHVARL"), "Y", StringComparison.OrdinalIgnoreCase);
 
             fields.Add(new PhysicalFieldMetadata
             {
@@ -245,7 +247,7 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
                 Ordinal = fields.Count + 1,
                 BufferPosition = row.TryGetInt("WHIBO") ?? 0,
                 DataType = row.GetTrimmedString("WHFLDT") ?? "A",
-                Length = digits > 0 ? digits : bytes,
+                Length = digits > 0 ? digits : varying ? bytes - 2 : bytes,
                 Decimals = row.TryGetInt("WHFLDP") ?? 0,
                 ByteLength = bytes,
                 Ccsid = Ccsid(row.TryGetInt("WHCSID")),
@@ -363,7 +365,7 @@ public sealed class PhysicalFileMetadataService : IPhysicalFileMetadataService
         return new FileAttributes(
             Text(row.GetTrimmedString("PHTXT")),
             string.Equals(row.GetTrimmedString("PHRUSE"), "Y", StringComparison.OrdinalIgnoreCase),
-            Text(row.GetTrimmedString("PHMAXM")),
+            row.TryGetInt("PHMAXM") == 0 ? "*NOMAX" : Text(row.GetTrimmedString("PHMAXM")),
             size);
     }
 

@@ -28,6 +28,7 @@ public class PhysicalFileMetadataServiceTests(LibraryFixture fixture) : IClassFi
         Assert.Equal([1, 2, 3, 4], meta.Fields.Select(f => f.Ordinal));
         Assert.Equal(("P", 9, 2), (meta.Fields[2].DataType, meta.Fields[2].Length, meta.Fields[2].Decimals));
         Assert.True(meta.Fields[1].IsNullable);
+        Assert.Equal((30, 32), (meta.Fields[1].Length, meta.Fields[1].ByteLength));   // VARCHAR: sin sus 2 bytes de longitud
         Assert.Equal(meta.Fields[0].BufferPosition + meta.Fields[0].ByteLength, meta.Fields[1].BufferPosition);
         Assert.Equal(meta.Fields.Sum(f => f.ByteLength), meta.RecordLength);
         Assert.Equal(65535, meta.FindField("foto")!.Ccsid);   // binario: el CCSID 65535 no se pierde
@@ -38,6 +39,22 @@ public class PhysicalFileMetadataServiceTests(LibraryFixture fixture) : IClassFi
         Assert.Equal(0, await service.CountRecordsAsync(Lib, "ARTICULOS", "OTRO"));
         Assert.True((await service.CheckAsync(Lib, "ARTICULOS")).IsValid);
         Assert.Contains(await service.ListPhysicalFilesAsync(Lib), o => o.Name == "ARTICULOS");
+    }
+
+    [Fact]
+    public async Task UnArchivoDeVariosMiembros_FirstEsElAnadidoAntesYNoTieneMaximo()
+    {
+        await Db.ExecuteAsync($"CREATE TABLE {Lib}.VENTAS (MIEMBRO VARCHAR(10), ID INTEGER) PARTITION BY LIST (MIEMBRO)");
+        foreach (var (tabla, miembro, filas) in new[] { ("VENTAS_1", "FEBRERO", "(1), (2)"), ("VENTAS_2", "ENERO", "(1), (2), (3)") })
+        {
+            await Db.ExecuteAsync($"CREATE TABLE {Lib}.{tabla} PARTITION OF {Lib}.VENTAS FOR VALUES IN ('{miembro}')");
+            await Db.ExecuteAsync($"INSERT INTO {Lib}.{tabla} (ID) VALUES {filas}");
+        }
+        var service = new PhysicalFileMetadataService(Db);
+
+        Assert.Equal(["FEBRERO", "ENERO"], (await service.ListMembersAsync(Lib, "VENTAS")).Select(m => m.Name));
+        Assert.Equal(2, await service.CountRecordsAsync(Lib, "VENTAS", "*FIRST"));
+        Assert.Equal("*NOMAX", (await service.ReadAsync(Lib, "VENTAS")).MaxMembers);
     }
 
     [Fact]
