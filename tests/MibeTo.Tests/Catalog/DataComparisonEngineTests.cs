@@ -1,6 +1,7 @@
 using MibeTo.Catalog;
 using MibeTo.Compare.DataComparison;
 using MibeTo.Core.Abstractions;
+using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
@@ -57,6 +58,21 @@ public class DataComparisonEngineTests(DosBibliotecas libs) : IClassFixture<DosB
         Assert.Equal([1, 2, 3, 4, 5], destino.Rows.Select(r => r.Get<int>("ID")));
         Assert.Equal("Pío", destino.Rows[3].GetTrimmedString("NOMBRE"));
         await engine.LimpiarAsync();
+    }
+
+    [Fact]
+    public async Task EnUnaConexionDeSoloLecturaSeComparaDosVeces()
+    {
+        await CrearAsync("LECTURA", "(1, 'a', 1), (2, 'b', 2)", "(1, 'a', 1), (3, 'c', 3)");
+        await using var lectura = await IbmiStandIn.OpenAsync(readOnly: true);
+        var engine = new DataComparisonEngine(lectura);
+
+        for (var vez = 0; vez < 2; vez++)
+        {
+            var preflight = await engine.PreflightAsync(Request("LECTURA"));
+            var result = await engine.RunAsync(preflight.Plan, preflight);
+            Assert.Equal((1L, 1L, 1L), (result.EqualCount, result.OnlyInSourceCount, result.OnlyInTargetCount));
+        }
     }
 
     [Fact]

@@ -677,7 +677,7 @@ public sealed class DataComparisonEngine
 
                 if (!existe) continue;
 
-                await _connection.ExecuteCommandAsync($"DLTF FILE(QTEMP/{objeto})", cancellationToken).ConfigureAwait(false);
+                await _connection.ExecuteReadOnlyCommandAsync($"DLTF FILE(QTEMP/{objeto})", cancellationToken).ConfigureAwait(false);
             }
             catch (Db2Exception ex)
             {
