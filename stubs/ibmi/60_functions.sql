@@ -12,6 +12,7 @@
 --   CAST(bytes AS CHAR(n))    the bytes read as text in the stand-in's CCSID (UTF-8), as Db2
 --                             reads binary data cast to character; the driver drops a CCSID
 --                             clause, since all character data here has that one CCSID.
+--   INTERPRET(x AS SMALLINT)  qsys2.interpret_smallint(x): two bytes read as a binary integer.
 --   CREATE ALIAS a FOR lib.file (member), DROP ALIAS a
 --                             qsys2.create_alias / qsys2.drop_alias: an alias is a view of
 --                             the file's member that also shows each row's position (ctid),
@@ -111,6 +112,12 @@ LANGUAGE sql IMMUTABLE STRICT AS $$
 $$;
 CREATE CAST (bytea AS bpchar) WITH FUNCTION qsys2.si_bytes_to_char(bytea, int, boolean);
 CREATE CAST (bytea AS varchar) WITH FUNCTION qsys2.si_bytes_to_varchar(bytea, int, boolean);
+
+-- INTERPRET(bytes AS SMALLINT): a 2-byte binary integer, high byte first, signed.
+CREATE FUNCTION qsys2.interpret_smallint(value bytea) RETURNS smallint
+LANGUAGE sql IMMUTABLE STRICT AS $$
+    SELECT (get_byte(value, 0) * 256 + get_byte(value, 1) - CASE WHEN get_byte(value, 0) > 127 THEN 65536 ELSE 0 END)::smallint
+$$;
 
 -- CREATE ALIAS library.alias FOR library.file (member): names as Db2 writes them.
 CREATE PROCEDURE qsys2.create_alias(alias_library varchar, alias_name varchar, file_library varchar, file_name varchar,

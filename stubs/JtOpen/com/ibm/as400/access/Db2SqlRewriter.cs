@@ -358,7 +358,7 @@ internal static partial class Db2SqlRewriter
 
     /// <summary>
     /// Functions of Db2 that PostgreSQL lacks or spells otherwise: RRN(a) (the row's position),
-    /// HEX, HASH_SHA256, CHAR(x [, ISO]) and DECFLOAT(n) (numeric).
+    /// HEX, HASH_SHA256, CHAR(x [, ISO]), DECFLOAT(n) (numeric) and INTERPRET(x AS SMALLINT).
     /// </summary>
     private static List<Token> RewriteFunctions(List<Token> tokens)
     {
@@ -399,6 +399,16 @@ internal static partial class Db2SqlRewriter
                     bool format = DateFormats.Any(tokens[j].Is) && PreviousSignificant(tokens, j) is { Text: "," };
                     output.Add(format ? new Token(Kind.Literal, "'" + tokens[j].Text.ToUpperInvariant() + "'") : tokens[j]);
                 }
+                i = end;
+            }
+            else if (token.Is("INTERPRET") && call)
+            {
+                // INTERPRET(x AS type): the bytes x read as the type (60_functions.sql).
+                int end = Matching(tokens, open), at = end;
+                while (!tokens[at].Is("AS")) at--;
+                output.Add(new Token(Kind.Word, "qsys2.interpret_" + tokens[Skip(tokens, at + 1)].Text.ToLowerInvariant()));
+                output.AddRange(tokens.GetRange(open, at - open));
+                output.Add(new Token(Kind.Symbol, ")"));
                 i = end;
             }
             else if (token.Is("DECFLOAT"))
