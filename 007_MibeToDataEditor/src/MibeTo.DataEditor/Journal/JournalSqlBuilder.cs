@@ -107,7 +107,11 @@ public sealed class JournalSqlBuilder
             var field = Layout[i];
             var position = field.BufferPosition.ToString(CultureInfo.InvariantCulture);
             var length = field.ByteLength.ToString(CultureInfo.InvariantCulture);
-            var slice = $"SUBSTR(JOESD, {position}, {length})";
+            // Un VARCHAR (ByteLength = Length + 2) lleva delante 2 bytes con la longitud del valor: se
+            // corta detrás de ellos, tantos bytes como digan.
+            var slice = ReadsAsText(field) && field.ByteLength == field.Length + 2
+                ? $"SUBSTR(JOESD, {field.BufferPosition + 2}, INTERPRET(SUBSTR(JOESD, {position}, 2) AS SMALLINT))"
+                : $"SUBSTR(JOESD, {position}, {length})";
 
             sb.Append(", ");
             if (!ReadsAsText(field))

@@ -270,7 +270,9 @@ public sealed class JournalService
             var jf = entry.Fields.FirstOrDefault(f =>
                 string.Equals(f.Name, field.SystemName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(f.Name, field.Name, StringComparison.OrdinalIgnoreCase));
-            if (jf?.Ok != true || jf.Text is null)
+            // Un campo que se muestra con los bytes del diario (un binario) no se decodificó: solo un
+            // campo binario los toma como valor.
+            if (jf?.Ok != true || jf.Text is null || (jf.Text == jf.Hex && field.Category != FieldEditCategory.Binary))
             {
                 continue;
             }
