@@ -63,6 +63,10 @@ public sealed class FormatSimulator : IFormatSimulator
                 cancellationToken).ConfigureAwait(false);
             return true;
         }
+        catch (Db2Exception error) when (YaExiste(error))
+        {
+            return true;
+        }
         catch (Db2Exception error)
         {
             _logger.LogInformation(error, "No hay autoridad para crear la biblioteca de simulación.");
@@ -97,9 +101,16 @@ public sealed class FormatSimulator : IFormatSimulator
 
         try
         {
-            await _connection.ExecuteCommandAsync(
-                $"CRTLIB LIB({simulacion}) TEXT('MibeTo - simulacion de huella')",
-                cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await _connection.ExecuteCommandAsync(
+                    $"CRTLIB LIB({simulacion}) TEXT('MibeTo - simulacion de huella')",
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (Db2Exception error) when (YaExiste(error))
+            {
+                // La biblioteca indicada ya existe: se usa tal cual.
+            }
 
             // La tabla y los dependientes sólo con su formato, que es lo único que mira
             // el sistema.
@@ -223,6 +234,10 @@ public sealed class FormatSimulator : IFormatSimulator
 
         return nombre;
     }
+
+    /// <summary>CPF2111 al crear la biblioteca indicada por quien llama: ya existe, y se reutiliza.</summary>
+    private bool YaExiste(Db2Exception error) =>
+        _fixedLibrary is not null && error.Message.Contains("CPF2111", StringComparison.Ordinal);
 
     private string Nombre()
     {

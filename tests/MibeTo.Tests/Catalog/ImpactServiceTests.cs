@@ -51,6 +51,25 @@ public class ImpactServiceTests(LibraryFixture fixture) : IClassFixture<LibraryF
             $"WHERE OBJNAME LIKE '{FormatSimulator.LibraryPrefix}%'")).Rows);   // la biblioteca de simulación no queda
     }
 
+    [Fact]
+    public async Task AnalyzeAsync_ConUnaBibliotecaDeSimulacionIndicadaQueYaExisteSimulaUnaVezYOtra()
+    {
+        var simulacion = IbmiStandIn.NewLibrary();
+        await Db.ExecuteAsync($"CREATE TABLE {Lib}.PEDIDOS (ID INTEGER NOT NULL)");
+        await Db.ExecuteCommandAsync($"CRTLIB LIB({simulacion})");
+        var request = new ImpactRequest
+        {
+            Library = Lib, Table = "PEDIDOS", Changes = ImpactClassifier.ClassifyAll([$"ALTER TABLE {Lib}.PEDIDOS ADD COLUMN NOTA CHAR(10)"]),
+        };
+        var service = new ImpactService(Db, simulator: new FormatSimulator(Db, simulacion));
+
+        var analisis = new[] { await service.AnalyzeAsync(request), await service.AnalyzeAsync(request) };
+        await Db.ExecuteCommandAsync($"DLTLIB LIB({simulacion})");
+
+        Assert.All(analisis, a => Assert.Equal((false, analisis[0].NewLevelId), (a.LevelIdEstimated, a.NewLevelId)));
+        Assert.NotEqual(analisis[0].Format!.LevelId, analisis[0].NewLevelId);
+    }
+
     [Theory]
     [InlineData("ARTICULOS", "ALTER TABLE {0}.ARTICULOS ADD COLUMN NOTA CHAR(10)", true, ProgramAction.CannotRecompile)]
     [InlineData("FAMILIAS", "LABEL ON COLUMN {0}.FAMILIAS.ID IS 'Codigo'", false, ProgramAction.None)]
