@@ -46,7 +46,7 @@ public class JournalServiceTests(LibraryFixture fixture) : IClassFixture<Library
         var borrada = JournalService.ToRow(entries[0], fields);
         Assert.Equal(("Uno", 10.5m), (borrada.Current(1), Convert.ToDecimal(borrada.Current(2), CultureInfo.InvariantCulture)));
         Assert.Equal(("2024-03-01", "Nota uno", "Nota uno"), (entries[0].Fields[3].Text, entries[0].Fields[4].Text, borrada.Current(4)));
-        Assert.False(borrada.IsAssigned(0));   // el binario se ve en hexadecimal (00000010): no se lee como el número 10
+        Assert.Equal(16L, Convert.ToInt64(borrada.Current(0)));   // el binario se ve en hexadecimal (00000010), no es el número 10
     }
 
     [Fact]

@@ -270,13 +270,23 @@ public sealed class JournalService
             var jf = entry.Fields.FirstOrDefault(f =>
                 string.Equals(f.Name, field.SystemName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(f.Name, field.Name, StringComparison.OrdinalIgnoreCase));
-            // Un campo que se muestra con los bytes del diario (un binario) no se decodificó: solo un
-            // campo binario los toma como valor.
-            if (jf?.Ok != true || jf.Text is null || (jf.Text == jf.Hex && field.Category != FieldEditCategory.Binary))
+            if (jf?.Ok != true || jf.Text is null)
             {
                 continue;
             }
-            var parsed = FieldValueParser.Parse(field, jf.Text, isNull: false);
+            // Un binario se muestra con los bytes del diario: un entero se lee de ellos (con su escala);
+            // un campo que no es binario no toma el hexadecimal como número.
+            string text = jf.Text;
+            if (jf.Text == jf.Hex && field.Category != FieldEditCategory.Binary)
+            {
+                if (field.DataType is not (Db2DataType.SmallInt or Db2DataType.Integer or Db2DataType.BigInt))
+                {
+                    continue;
+                }
+                decimal entero = (decimal)new System.Numerics.BigInteger(Convert.FromHexString(text), isBigEndian: true);
+                text = (entero / (decimal)Math.Pow(10, field.Scale ?? 0)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+            var parsed = FieldValueParser.Parse(field, text, isNull: false);
             if (parsed.Ok)
             {
                 row.SetValue(i, parsed.Value);
