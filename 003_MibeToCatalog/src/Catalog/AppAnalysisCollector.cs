@@ -830,7 +830,7 @@ public sealed class AppAnalysisCollector
         Db2QueryResult salida = await _connection.QueryAsync(
             """
             SELECT WHFILE, WHNAME, WHFLDE, WHFLDI, WHFLDT, WHFLDB, WHFLDD,
-                   WHFLDP, WHCSID, WHNULL, WHFTXT, WHCHD1, WHCHD2, WHCHD3
+                   WHFLDP, WHCSID, WHNULL, WHFTXT, WHCHD1, WHCHD2, WHCHD3, WHVARL
               FROM QTEMP.ODBAFD
             """, cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -860,6 +860,8 @@ public sealed class AppAnalysisCollector
 
             int digitos = fila.TryGetInt("WHFLDD") ?? 0;
             int longitud = fila.TryGetInt("WHFLDB") ?? 0;
+            // Un campo de longitud variable lleva en el buffer 2 bytes más, los de su longitud.
+            bool variable = EsSi(fila.GetTrimmedString("WHVARL"));
             int decimales = fila.TryGetInt("WHFLDP") ?? 0;
 
             campos.Add(new FieldInfo
@@ -870,7 +872,7 @@ public sealed class AppAnalysisCollector
                 Name      = fila.GetTrimmedString("WHFLDI") ?? sistema,
                 SystemName = sistema,
                 DataType  = TipoDds(fila.GetTrimmedString("WHFLDT"), decimales),
-                Length    = digitos > 0 ? digitos : longitud,
+                Length    = digitos > 0 ? digitos : variable ? longitud - 2 : longitud,
                 Scale     = digitos > 0 ? decimales : null,
                 Nullable  = EsSi(fila.GetTrimmedString("WHNULL")),
                 Ccsid     = Ccsid(fila.TryGetInt("WHCSID")),

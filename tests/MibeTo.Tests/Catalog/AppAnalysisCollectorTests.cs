@@ -21,7 +21,7 @@ public sealed class AppAnalysisCollectorTests(LibraryFixture fixture) : IClassFi
     {
         string[] sentencias =
         [
-            $"CREATE TABLE {Lib}.CLIENTES (CODIGO DECIMAL(7, 0) NOT NULL PRIMARY KEY, NOMBRE CHAR(30))",
+            $"CREATE TABLE {Lib}.CLIENTES (CODIGO DECIMAL(7, 0) NOT NULL PRIMARY KEY, NOMBRE CHAR(30), CORREO VARCHAR(40))",
             $"CREATE TABLE {Lib}.QRPGLESRC (MIEMBRO VARCHAR(10), SRCSEQ DECIMAL(6, 2), SRCDAT DECIMAL(6, 0), SRCDTA CHAR(80)) " +
             "PARTITION BY LIST (MIEMBRO)",
             $"CREATE TABLE {Lib}.QRPGLESRC_1 PARTITION OF {Lib}.QRPGLESRC (MIEMBRO DEFAULT 'FACTURAR') FOR VALUES IN ('FACTURAR')",
@@ -45,6 +45,9 @@ public sealed class AppAnalysisCollectorTests(LibraryFixture fixture) : IClassFi
         var referencia = Assert.Single(await repositorio.GetReferencesAsync(instantanea.Id), r => r.Program == "FACTURAR");
         Assert.Equal(("CLIENTES", ObjectUsage.Update, "RPGLE"), (referencia.ObjectName, referencia.Usage, referencia.Attribute));
         Assert.Contains(await repositorio.GetFilesAsync(instantanea.Id), f => f.Name == "CLIENTES" && f.Attribute == "PF");
+        // La longitud de un VARCHAR no cuenta los 2 bytes de su prefijo.
+        Assert.Equal([("CODIGO", 7), ("NOMBRE", 30), ("CORREO", 40)],
+            (await repositorio.GetFieldsAsync(instantanea.Id, "CLIENTES")).Select(c => (c.Name, c.Length)));
         Assert.Equal([("FACTURAR", 2, UsageKind.Declaration), ("FACTURAR", 3, UsageKind.Read)],
             usos.Hits.Select(h => (h.Member.Name, h.Line, h.Usage)));
     }
