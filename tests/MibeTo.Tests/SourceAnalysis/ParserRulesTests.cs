@@ -99,14 +99,19 @@ public class ParserRulesTests
     }
 
     [Theory]
-    [InlineData("     D Avisar          PR                  EXTPGM('AVISAR')\n     D Sumar           PR                  EXTPROC('SUMAR')")]
-    [InlineData("**FREE\ndcl-pr Avisar extpgm('AVISAR');\ndcl-pr Sumar extproc('SUMAR');")]
+    [InlineData("     D Avisar          PR                  EXTPGM('AVISAR')\n     D Sumar           PR                  EXTPROC('SUMAR')\n" +
+                "     D Ejecutar        PR                  EXTPROC(*CL:'QCMDEXC')\n     D Local           PR                  EXTPROC(*DCLCASE)")]
+    [InlineData("**FREE\ndcl-pr Avisar extpgm('AVISAR');\ndcl-pr Sumar extproc('SUMAR');\n" +
+                "dcl-pr Ejecutar extproc(*CL:'QCMDEXC');\ndcl-pr Local extproc(*dclcase);")]
     public void Rpg_ExtpgmYExtproc_ElProgramaOProcedimientoNombradoEsUnUso(string texto)
     {
         var r = SourceParsers.Parse(texto, "RPGLE");
 
         Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "AVISAR").Usage);
         Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "SUMAR").Usage);
+        // Un valor especial no es un nombre: el procedimiento es el literal que le sigue.
+        Assert.Equal(UsageKind.Read, r.Usages.Single(u => u.Name == "QCMDEXC").Usage);
+        Assert.DoesNotContain(r.Usages, u => u.Name.StartsWith('*'));
     }
 
     [Theory]

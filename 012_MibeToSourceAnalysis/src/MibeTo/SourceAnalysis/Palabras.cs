@@ -145,7 +145,9 @@ public static class Palabras
     /// <summary>
     /// El nombre de archivo que hay en un argumento de esta palabra clave.
     /// EXTNAME admite <c>'Biblioteca/Tabla' : REC</c>; la parte tras los
-    /// dos puntos es el formato y la biblioteca se descarta.
+    /// dos puntos es el formato y la biblioteca se descarta. Un valor especial
+    /// no es un nombre: en <c>EXTPROC(*CL:'QCMDEXC')</c> el nombre es el literal
+    /// que le sigue, y <c>EXTPROC(*DCLCASE)</c> no nombra nada.
     /// </summary>
     private static string? Nombre(string? valor)
     {
@@ -153,7 +155,13 @@ public static class Palabras
         {
             return null;
         }
-        string codigo = valor.Split(':')[0].Trim().Trim('\'', '"');
+        string[] partes = valor.Split(':');
+        string codigo = partes[0].Trim();
+        if (codigo.StartsWith('*'))
+        {
+            codigo = partes.Length > 1 ? partes[1].Trim() : string.Empty;
+        }
+        codigo = codigo.Trim('\'', '"');
         int barra = codigo.LastIndexOf('/');
         if (barra >= 0)
         {
