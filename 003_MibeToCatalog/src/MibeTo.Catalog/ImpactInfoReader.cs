@@ -355,8 +355,13 @@ public sealed class ImpactInfoReader : IImpactInfoReader
                 {
                     continue;
                 }
+                string tipo = fila.GetTrimmedString("OBJTYPE") ?? "*PGM";
+                if (string.Equals(tipo, "*MODULE", StringComparison.OrdinalIgnoreCase) && mapa.ContainsKey(name))
+                {
+                    continue;
+                }
                 mapa[name] = new AtributosPrograma(
-                    fila.GetTrimmedString("OBJTYPE") ?? "*PGM",
+                    tipo,
                     fila.GetTrimmedString("OBJATTRIBUTE"),
                     fila.TryGetDateTime("OBJCREATED"),
                     0, Array.Empty<string>());
