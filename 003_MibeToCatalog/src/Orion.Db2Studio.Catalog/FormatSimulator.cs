@@ -56,15 +56,23 @@ public sealed class FormatSimulator : IFormatSimulator
     public async Task<bool> CanSimulateAsync(CancellationToken cancellationToken = default)
     {
         var library = Nombre();
+        var borrar = false;
         try
         {
             await _connection.ExecuteCommandAsync(
                 $"CRTLIB LIB({library}) TEXT('MibeTo - prueba de autoridad')",
                 cancellationToken).ConfigureAwait(false);
+            borrar = true;
             return true;
         }
         catch (Db2Exception error) when (YaExiste(error))
         {
+            borrar = true;
+            return true;
+        }
+        catch (Db2Exception error) when (error.Message.Contains("CPF2111", StringComparison.Ordinal))
+        {
+            // El nombre temporal ya existe y no es nuestro: no se toca.
             return true;
         }
         catch (Db2Exception error)
@@ -74,7 +82,10 @@ public sealed class FormatSimulator : IFormatSimulator
         }
         finally
         {
-            await BorrarAsync(library, CancellationToken.None).ConfigureAwait(false);
+            if (borrar)
+            {
+                await BorrarAsync(library, CancellationToken.None).ConfigureAwait(false);
+            }
         }
     }
 
@@ -98,6 +109,8 @@ public sealed class FormatSimulator : IFormatSimulator
         var huellas = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var aplicadas = new List<string>();
         var fallidas = new List<string>();
+        var duplicados = new List<DependentObject>();
+        var creada = false;
 
         try
         {
@@ -106,10 +119,12 @@ public sealed class FormatSimulator : IFormatSimulator
                 await _connection.ExecuteCommandAsync(
                     $"CRTLIB LIB({simulacion}) TEXT('MibeTo - simulacion de huella')",
                     cancellationToken).ConfigureAwait(false);
+                creada = true;
             }
             catch (Db2Exception error) when (YaExiste(error))
             {
                 // La biblioteca indicada ya existe: se usa tal cual.
+                creada = true;
             }
 
             // La tabla y los dependientes sólo con su formato, que es lo único que mira
@@ -133,6 +148,7 @@ public sealed class FormatSimulator : IFormatSimulator
                         $"CRTDUPOBJ OBJ({dependiente.Name}) FROMLIB({dependiente.Library}) " +
                         $"OBJTYPE(*FILE) TOLIB({simulacion}) DATA(*NO)",
                         cancellationToken).ConfigureAwait(false);
+                    duplicados.Add(dependiente);
                 }
                 catch (Db2Exception error)
                 {
@@ -161,7 +177,7 @@ public sealed class FormatSimulator : IFormatSimulator
             var lector = new ImpactInfoReader(_connection);
 
             huellas[archivo] = await HuellaAsync(lector, simulacion, archivo, cancellationToken).ConfigureAwait(false);
-            foreach (var dependiente in dependents.Where(d => d.SharesFormat))
+            foreach (var dependiente in duplicados)
             {
                 huellas[dependiente.Name] = await HuellaAsync(lector, simulacion, dependiente.Name, cancellationToken)
                     .ConfigureAwait(false);
@@ -171,7 +187,10 @@ public sealed class FormatSimulator : IFormatSimulator
         }
         finally
         {
-            await BorrarAsync(simulacion, CancellationToken.None).ConfigureAwait(false);
+            if (creada)
+            {
+                await BorrarAsync(simulacion, CancellationToken.None).ConfigureAwait(false);
+            }
         }
     }
 
