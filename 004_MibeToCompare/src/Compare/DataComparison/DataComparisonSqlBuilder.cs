@@ -358,11 +358,11 @@ public sealed class DataComparisonSqlBuilder
     /// </summary>
     private string HashExpr(string alias)
     {
-        IEnumerable<string> partes = _plan.ComparedFields.Select(c => "COALESCE(" + Compare(alias, c) + ", '')");
+        IEnumerable<string> partes = _plan.ComparedFields.Select(c => Compare(alias, c));
 
-        // Cada campo se lleva a VARCHAR(256) antes de concatenarlo.
+        // Cada campo se resume en su propia huella de ancho fijo, o en una marca si es NULL, antes de concatenarlo.
         IEnumerable<string> Envolver(IEnumerable<string> partes) =>
-            partes.Select(p => "CAST(" + p + " AS VARCHAR(256))");
+            partes.Select(p => "CASE WHEN " + p + " IS NULL THEN 'N' ELSE 'V' CONCAT HEX(HASH_SHA256(CAST(" + p + " AS VARCHAR(32000)))) END");
 
         string result = "HASH_SHA256(" +
             $"CAST({string.Join(" CONCAT ", Envolver(partes))} AS VARCHAR(32000)))";
