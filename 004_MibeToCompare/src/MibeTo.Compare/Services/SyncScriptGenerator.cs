@@ -509,7 +509,8 @@ public sealed class SyncScriptGenerator
                     $"Elimina la versión anterior de {routine.Name} antes de recrearla.", routine.Name);
             }
 
-            if (item.Status == ComparisonStatus.OnlyInSource && !sync.CreateMissingObjects)
+            if ((item.Status == ComparisonStatus.OnlyInSource && !sync.CreateMissingObjects) ||
+                (item.Status == ComparisonStatus.Different && !sync.AlterDifferentObjects))
             {
                 continue;
             }
@@ -559,7 +560,8 @@ public sealed class SyncScriptGenerator
                     $"Elimina la versión anterior del trigger {trigger.Name}.", trigger.Name);
             }
 
-            if (item.Status == ComparisonStatus.OnlyInSource && !sync.CreateMissingObjects)
+            if ((item.Status == ComparisonStatus.OnlyInSource && !sync.CreateMissingObjects) ||
+                (item.Status == ComparisonStatus.Different && !sync.AlterDifferentObjects))
             {
                 continue;
             }
