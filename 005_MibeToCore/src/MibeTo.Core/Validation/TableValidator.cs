@@ -740,11 +740,11 @@ public sealed class TableValidator
         var dataBytes = typeInfo.Type switch
         {
             Db2DataType.Char => length,
-            Db2DataType.Varchar => 2 + (column.Allocate ?? Math.Min(length, 32)),
+            Db2DataType.Varchar => 2 + (column.Allocate ?? length),
             Db2DataType.Graphic => length * 2,
-            Db2DataType.VarGraphic => 2 + (column.Allocate ?? Math.Min(length, 32)) * 2,
+            Db2DataType.VarGraphic => 2 + (column.Allocate ?? length) * 2,
             Db2DataType.Binary => length,
-            Db2DataType.VarBinary => 2 + (column.Allocate ?? Math.Min(length, 32)),
+            Db2DataType.VarBinary => 2 + (column.Allocate ?? length),
             Db2DataType.Clob or Db2DataType.DbClob or Db2DataType.Blob => 29 + (column.Allocate ?? 0),
             Db2DataType.SmallInt => 2,
             Db2DataType.Integer => 4,
