@@ -13,6 +13,7 @@ public sealed class EditableRow
     private readonly object?[] _original;
     private readonly object?[] _current;
     private readonly bool[] _assigned;
+    private RowState _stateBeforeDelete;
 
     private EditableRow(IReadOnlyList<EditableField> fields, object?[] original, object?[] current,
         bool[] assigned, long? rrn, RowState state)
@@ -93,10 +94,16 @@ public sealed class EditableRow
     }
 
     /// <summary>Indica que al renglón le falta un <c>DELETE</c>.</summary>
-    public void MarkDeleted() => State = RowState.Deleted;
+    public void MarkDeleted()
+    {
+        if (State != RowState.Deleted) _stateBeforeDelete = State;
+        State = RowState.Deleted;
+    }
 
     /// <summary>Deshace el borrado: el renglón vuelve a su estado anterior.</summary>
-    public void UndoDelete() => State = HasAnyChange() ? RowState.Modified : RowState.Unchanged;
+    public void UndoDelete() => State = _stateBeforeDelete == RowState.New
+        ? RowState.New
+        : HasAnyChange() ? RowState.Modified : RowState.Unchanged;
 
     /// <summary>Quita todos los cambios y vuelve al valor con que se abrió.</summary>
     public void Revert()
