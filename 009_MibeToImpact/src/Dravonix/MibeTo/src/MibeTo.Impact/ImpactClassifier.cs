@@ -178,11 +178,19 @@ public static partial class ImpactClassifier
                     descripcion = $"Acorta {columna} de {lenViejo} a {lenNuevo}: lo que no " +
                                   $"quepa se trunca.";
                 }
-                else if (decNuevo >= 0 && decViejo > decNuevo)
+                else if (decViejo > Math.Max(decNuevo, 0))
                 {
                     destructivo = true;
                     descripcion = $"Reduce los decimales de {columna} de {decViejo} a " +
-                                  $"{decNuevo}: se pierde precisión.";
+                                  $"{Math.Max(decNuevo, 0)}: se pierde precisión.";
+                }
+                else if (lenNuevo > 0 && lenViejo > 0
+                         && lenNuevo - Math.Max(decNuevo, 0) < lenViejo - Math.Max(decViejo, 0))
+                {
+                    destructivo = true;
+                    descripcion = $"Reduce los dígitos enteros de {columna} de " +
+                                  $"{lenViejo - Math.Max(decViejo, 0)} a " +
+                                  $"{lenNuevo - Math.Max(decNuevo, 0)}: lo que no quepa se trunca.";
                 }
             }
             else
