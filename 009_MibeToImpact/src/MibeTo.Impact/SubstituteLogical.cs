@@ -65,10 +65,22 @@ public static class SubstituteLogicalBuilder
         ArgumentException.ThrowIfNullOrWhiteSpace(table);
         string valor = table.Trim().ToUpperInvariant();
 
-        // El resultado cabe en 10 caracteres: se recorta el del fondo y se pega el sufijo.
-        return valor.Length >= 10
-            ? valor[..(10 - RenameSuffix.Length)] + RenameSuffix
-            : valor + RenameSuffix;
+        // El resultado cabe en 10 caracteres: se recorta por el fondo y se rellena con el
+        // sufijo hasta que difiera del nombre original.
+        if (valor.Length < 10)
+        {
+            return valor + RenameSuffix;
+        }
+
+        int corte = 10 - RenameSuffix.Length;
+        string resultado = valor[..corte] + RenameSuffix;
+        while (resultado == valor && corte > 0)
+        {
+            corte--;
+            resultado = valor[..corte].PadRight(10, RenameSuffix[0]);
+        }
+
+        return resultado;
     }
 
     /// <summary>
