@@ -187,6 +187,11 @@ public sealed class ClSourceParser
     private void Mandato(int desde, int hasta)
     {
         var i = SaltarBlancos(desde, hasta);
+        if (i < hasta && _texto[i] == '(' && _texto[hasta - 1] == ')')
+        {
+            Mandato(i + 1, hasta - 1);
+            return;
+        }
         var palabra = Palabra(i, hasta);
         var tras = SaltarBlancos(i + palabra.Length, hasta);
 
@@ -261,7 +266,7 @@ public sealed class ClSourceParser
                 {
                     _copias.Add(new CopyDirective(_posiciones[i].Linea,
                         barra > 0 && !fichero.StartsWith('*') ? fichero[..barra].ToUpperInvariant() : string.Empty,
-                        fichero.StartsWith('*') ? string.Empty : fichero[(barra + 1)..].ToUpperInvariant(),
+                        fichero[(barra + 1)..].StartsWith('*') ? string.Empty : fichero[(barra + 1)..].ToUpperInvariant(),
                         miembro.ToUpperInvariant()));
                 }
                 break;
