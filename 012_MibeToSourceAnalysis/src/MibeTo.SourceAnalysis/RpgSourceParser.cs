@@ -12,6 +12,7 @@ public sealed class RpgSourceParser
     private readonly List<SqlStatement> _sentencias = [];
     private int _siguienteId;
     private bool _enBloqueLibre;
+    private string? _declaracionAbierta;
     private bool _parcial;
     private string? _mensaje;
 
@@ -201,7 +202,9 @@ public sealed class RpgSourceParser
             ? string.Empty
             : SourceText.Columns(linea, 44, Math.Max(44, linea.Length));
 
-        var usage = SourceText.Columns(linea, 17, 17);
+        var usage = _lenguaje == SourceLanguage.RpgIii
+            ? SourceText.Columns(linea, 15, 15)
+            : SourceText.Columns(linea, 17, 17);
 
         var simbolo = new SourceSymbol
         {
@@ -519,6 +522,14 @@ public sealed class RpgSourceParser
 
             case "DCL-S" or "DCL-C" or "DCL-DS" or "DCL-PR" or "DCL-PI" or "DCL-SUBF" or "DCL-PARM":
                 DeclararLibre(palabra, sentencia, numero, lineaOriginal);
+                if ((palabra is "DCL-PR" or "DCL-PI"
+                     || (palabra == "DCL-DS"
+                         && !sentencia.Contains("LIKEDS", StringComparison.OrdinalIgnoreCase)
+                         && !sentencia.Contains("LIKEREC", StringComparison.OrdinalIgnoreCase)))
+                    && !sentencia.Contains("END-", StringComparison.OrdinalIgnoreCase))
+                {
+                    _declaracionAbierta = palabra == "DCL-DS" ? "DCL-SUBF" : "DCL-PARM";
+                }
                 return;
 
             case "DCL-PROC":
@@ -530,10 +541,15 @@ public sealed class RpgSourceParser
                 return;
 
             case "ENDSR" or "END-DS" or "END-PR" or "END-PI" or "END-PROC" or "CTL-OPT":
+                _declaracionAbierta = null;
                 return;
 
             default:
-                if (Opcodes.ConArchivo.Contains(palabra))
+                if (_declaracionAbierta is not null)
+                {
+                    DeclararLibre(_declaracionAbierta, _declaracionAbierta + " " + sentencia, numero, lineaOriginal);
+                }
+                else if (Opcodes.ConArchivo.Contains(palabra))
                 {
                     OperacionDeArchivo(palabra, sentencia, numero, lineaOriginal);
                 }
@@ -847,7 +863,8 @@ public sealed class RpgSourceParser
             }
 
             // Los literales *ON, *BLANKS, *ALL no son campos.
-            if (c == '*' && i + 1 < texto.Length && char.IsLetter(texto[i + 1]))
+            if (c == '*' && i + 1 < texto.Length && char.IsLetter(texto[i + 1])
+                && (i == 0 || !(char.IsLetterOrDigit(texto[i - 1]) || texto[i - 1] is '#' or '$' or '@' or '_' or ')')))
             {
                 i++;
                 while (i < texto.Length && (char.IsLetterOrDigit(texto[i]) || texto[i] == '-'))
