@@ -243,15 +243,30 @@ public static class EmbeddedSqlParser
 
     private static string Entre(string texto, string desde, string hasta)
     {
-        int inicio = texto.IndexOf(desde, StringComparison.OrdinalIgnoreCase);
+        int inicio = BuscarPalabra(texto, desde, 0);
         if (inicio < 0)
         {
             return string.Empty;
         }
         inicio += desde.Length;
-        int fin = texto.IndexOf(hasta, inicio, StringComparison.OrdinalIgnoreCase);
+        int fin = BuscarPalabra(texto, hasta, inicio);
         return fin < 0 ? texto[inicio..] : texto[inicio..fin];
     }
+
+    private static int BuscarPalabra(string texto, string palabra, int desde)
+    {
+        int i = texto.IndexOf(palabra, desde, StringComparison.OrdinalIgnoreCase);
+        while (i >= 0
+               && ((i > 0 && EsDeNombre(texto[i - 1]))
+                   || (i + palabra.Length < texto.Length && EsDeNombre(texto[i + palabra.Length]))))
+        {
+            i = texto.IndexOf(palabra, i + 1, StringComparison.OrdinalIgnoreCase);
+        }
+        return i;
+    }
+
+    private static bool EsDeNombre(char c)
+        => char.IsLetterOrDigit(c) || c is '_' or '$' or '#' or '@' or '.' or '-';
 
     /// <summary>Acepta nombres que empiezan por letra, comillas o <c>#</c>, <c>$</c>, <c>@</c>; nunca variables con <c>:</c>.</summary>
     private static bool EsNombreDeTabla(string candidata)
