@@ -1111,9 +1111,12 @@ public sealed class AppAnalysisCollector
             foreach (Db2Row fila in filas.Rows)
             {
                 string? nombre = fila.GetTrimmedString("OBJNAME");
-                if (nombre is { Length: > 0 })
+                string tipo = fila.GetTrimmedString("OBJTYPE") ?? "*PGM";
+                // Un módulo no quita el sitio al programa que se llama igual.
+                if (nombre is { Length: > 0 }
+                    && !(string.Equals(tipo, "*MODULE", StringComparison.OrdinalIgnoreCase) && mapa.ContainsKey(nombre)))
                 {
-                    mapa[nombre] = (fila.GetTrimmedString("OBJTYPE") ?? "*PGM",
+                    mapa[nombre] = (tipo,
                                     fila.GetTrimmedString("OBJATTRIBUTE"));
                 }
             }
