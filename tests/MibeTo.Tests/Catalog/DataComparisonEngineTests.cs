@@ -10,10 +10,10 @@ public class DataComparisonEngineTests(DosBibliotecas libs) : IClassFixture<DosB
 {
     private IDb2Connection Db => libs.Connection;
 
-    private DataComparisonRequest Request(string file, string? filter = null) => new()
+    private DataComparisonRequest Request(string file, string? filter = null, bool hash = false) => new()
     {
         SourceLibrary = libs.Origen, TargetLibrary = libs.Destino, FileName = file,
-        KeyMode = KeyMode.ChosenFields, KeyFields = ["ID"], WhereFilter = filter,
+        KeyMode = KeyMode.ChosenFields, KeyFields = ["ID"], WhereFilter = filter, UseHashFastCompare = hash,
     };
 
     private async Task CrearAsync(string file, string origen, string destino)
@@ -73,6 +73,21 @@ public class DataComparisonEngineTests(DosBibliotecas libs) : IClassFixture<DosB
             var result = await engine.RunAsync(preflight.Plan, preflight);
             Assert.Equal((1L, 1L, 1L), (result.EqualCount, result.OnlyInSourceCount, result.OnlyInTargetCount));
         }
+    }
+
+    [Fact]
+    public async Task PorHuella_UnNuloYUnBlancoDifieren()
+    {
+        await CrearAsync("HUELLA", "(1, NULL, 1), (2, 'b', 2)", "(1, '', 1), (2, 'b', 2)");
+        var engine = new DataComparisonEngine(Db);
+        var request = Request("HUELLA", hash: true);
+        request.ExcludedFields.Add("SALDO");
+
+        var preflight = await engine.PreflightAsync(request);
+        var result = await engine.RunAsync(preflight.Plan, preflight);
+
+        Assert.Equal((1L, 1L), (result.EqualCount, result.DifferentCount));
+        await engine.LimpiarAsync();
     }
 
     [Fact]
