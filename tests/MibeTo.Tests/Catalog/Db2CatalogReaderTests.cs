@@ -67,6 +67,20 @@ public class Db2CatalogReaderTests(DosBibliotecas libs) : IClassFixture<DosBibli
     }
 
     [Fact]
+    public async Task UnaTablaDeNombreEnMinusculasEntraConSusIndices()
+    {
+        await Db.ExecuteAsync($"CREATE TABLE {libs.Destino}.\"Notas\" (ID INTEGER NOT NULL)");
+        await Db.ExecuteAsync($"CREATE INDEX {libs.Destino}.NOTAS_ID ON {libs.Destino}.\"Notas\" (ID)");
+        var reader = new Db2CatalogReader(Db);
+
+        var tabla = await reader.GetTableAsync(libs.Destino, "\"Notas\"");
+        var modelo = await reader.ReadLibraryModelAsync(libs.Destino);
+
+        Assert.Equal("NOTAS_ID", Assert.Single(tabla!.Indexes).Name);
+        Assert.Contains(modelo.Tables, t => t.Name == "Notas");
+    }
+
+    [Fact]
     public async Task ElSqlGeneradoRehaceLaTablaEnOtraBiblioteca_YUnaTablaQueNoEstaEsNula()
     {
         await Db.ExecuteAsync($"CREATE TABLE {libs.Origen}.MONEDAS (CODIGO CHAR(3) NOT NULL, NOMBRE VARCHAR(30), " +
