@@ -64,6 +64,20 @@ public class SyncScriptGeneratorTests
     }
 
     [Fact]
+    public void Generate_SinPermisoDeAlterarNoRehaceRutinasNiTriggersDistintos()
+    {
+        var desa = Desa();
+        var prod = Prod();
+        prod.Routines.Add(new RoutineDefinition { Library = "PROD", Name = "TOTAL_PEDIDO", Kind = RoutineKind.Function, Body = "CREATE FUNCTION PROD.TOTAL_PEDIDO () RETURNS INT RETURN 2" });
+        foreach (var (lib, cuerpo) in new[] { (desa, "SET N.IMPORTE = 0"), (prod, "SET N.IMPORTE = 1") })
+            lib.Triggers.Add(new TriggerDefinition { Library = lib.Name, Name = "TRG_PED", TableName = "PEDIDOS", Body = "CREATE TRIGGER TRG_PED " + cuerpo });
+
+        var sql = Sql(new SyncScriptGenerator().Generate(new LibraryComparer().Compare(desa, prod), new SyncOptions { OnlySelected = false, AlterDifferentObjects = false }));
+
+        Assert.DoesNotContain(sql, s => s.Contains("TOTAL_PEDIDO", StringComparison.Ordinal) || s.Contains("TRG_PED", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void Generate_UnIndiceQueEsElementoNoSeRepiteEnSuTabla()
     {
         // Como los lee Db2CatalogReader.ReadLibraryModelAsync: cada índice en su tabla y en la lista de la biblioteca.
