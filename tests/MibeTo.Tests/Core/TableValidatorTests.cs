@@ -64,6 +64,7 @@ public class TableValidatorTests
         { "EVI único", t => t.Indexes.Add(new IndexDefinition { Name = "CLI_EVI", Columns = { new KeyColumn("NOMBRE") }, IsEncodedVector = true, Uniqueness = IndexUniqueness.Unique }), "EVI" },
         { "índice sin columnas", t => t.Indexes.Add(new IndexDefinition { Name = "CLI_IX" }), "El índice no tiene columnas" },
         { "fila demasiado larga", t => { for (var i = 0; i < 3; i++) t.Columns.Add(new ColumnDefinition { Name = "C" + i, DataType = Db2DataType.Char, Length = 15000 }); }, "supera el máximo" },
+        { "VARCHAR sin ALLOCATE demasiado largos", t => { for (var i = 0; i < 3; i++) t.Columns.Add(new ColumnDefinition { Name = "V" + i, DataType = Db2DataType.Varchar, Length = 15000 }); }, "supera el máximo" },
     };
 
     [Theory]

@@ -177,6 +177,8 @@ public class RecordSqlBuilderTests
         var nueva = EditableRow.NewRow(plan.Fields);
         nueva.SetValue(0, 15m);
         nueva.SetValue(1, "OTRA ANA");
+        nueva.MarkDeleted();
+        nueva.UndoDelete();
         var borrada = Leida(plan);
         borrada.MarkDeleted();
 

@@ -32,6 +32,8 @@ public class ImpactClassifierTests
     [InlineData("ALTER TABLE VENTAS.CLIENTES ADD COLUMN CLIMAIL VARCHAR(60)", ImpactSeverity.FormatChange, "CLIMAIL", "")]
     [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET DATA TYPE DECIMAL(13,2) -- DESDE DECIMAL(11,2)", ImpactSeverity.FormatChange, "CLISAL", "")]
     [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET DATA TYPE DECIMAL(11,1) -- DESDE DECIMAL(11,2)", ImpactSeverity.Destructive, "CLISAL", "CLISAL")]
+    [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET DATA TYPE DECIMAL(11) -- DESDE DECIMAL(11,2)", ImpactSeverity.Destructive, "CLISAL", "CLISAL")]
+    [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET DATA TYPE DECIMAL(11,4) -- DESDE DECIMAL(11,2)", ImpactSeverity.Destructive, "CLISAL", "CLISAL")]
     [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLICOD SET DATA TYPE CHAR(7) -- DESDE DECIMAL(7,0)", ImpactSeverity.Destructive, "CLICOD", "CLICOD")]
     [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET DATA TYPE DECIMAL(9,2)", ImpactSeverity.FormatChange, "CLISAL", "")]
     [InlineData("ALTER TABLE VENTAS.CLIENTES ALTER COLUMN CLISAL SET NOT NULL", ImpactSeverity.FormatChange, "CLISAL", "")]
@@ -227,6 +229,7 @@ public class SubstituteLogicalTests
     [Theory]
     [InlineData("clientes", "CLIENTEST")]
     [InlineData("CLIENTES01", "CLIENTES0T")]
+    [InlineData("CLIENTES0T", "CLIENTESTT")]
     [InlineData(" a ", "AT")]
     public void NombreRenombrado_CabeEnDiezCaracteres(string table, string expected) =>
         Assert.Equal(expected, SubstituteLogicalBuilder.NombreRenombrado(table));
