@@ -24,6 +24,7 @@ public class EmbeddedSqlParserTests
 
     [Theory]
     [InlineData("UPDATE LIB.T SET A = 1, B = :X WHERE C = 2", "UPDATE", "T", "A,B")]
+    [InlineData("UPDATE ASSETS SET X = 1 WHERE OFFSET = 2", "UPDATE", "ASSETS", "X")]
     [InlineData("INSERT INTO T (A, B) VALUES(:X, :Y)", "INSERT", "T", "A,B")]
     [InlineData("DELETE FROM T WHERE A = 1", "DELETE", "T", "")]
     [InlineData("SELECT * FROM A, B WHERE A.X = B.X", "SELECT", "A,B", "")]

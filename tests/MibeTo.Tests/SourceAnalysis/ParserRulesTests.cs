@@ -59,10 +59,21 @@ public class ParserRulesTests
             "     C" + relleno + new string(' ', 10) + "MOVE 'A'       CAMPO"), "RPG");
 
         Assert.Equal(SourceLanguage.RpgIii, r.Language);
-        Assert.Equal("CLIENTES", Assert.Single(r.Files).Name);
+        Assert.Equal(("CLIENTES", "I"), Assert.Single(r.Files) is var f ? (f.Name, f.DeclaredType) : default);
         Assert.Equal(UsageKind.Read, Uso(r, "CLIENTES", 2, SymbolKind.File).Usage);
         Assert.Equal(UsageKind.Read, Uso(r, "CLAVE", 2).Usage);
         Assert.Equal(UsageKind.Write, Uso(r, "CAMPO", 3).Usage);
+    }
+
+    [Fact]
+    public void Rpg_Libre_SubcamposYParametrosSinPalabraClaveYProductoSinBlancos()
+    {
+        var r = SourceParsers.Parse("**FREE\ndcl-ds cli qualified;\n  nombre char(30);\nend-ds;\ndcl-pr getCli likeds(cli_t);\n" +
+                                    "  codigo packed(7:0);\nend-pr;\ntotal = precio*cantidad;", "RPGLE");
+
+        Assert.Equal([("nombre", SymbolKind.Subfield), ("codigo", SymbolKind.Parameter)],
+            r.Symbols.Where(s => s.Name is "nombre" or "codigo").Select(s => (s.Name, s.Kind)));
+        Assert.Equal(UsageKind.Read, Uso(r, "cantidad", 8).Usage);
     }
 
     private const string H = "     H DFTACTGRP(*NO)\n";
@@ -141,6 +152,8 @@ public class ParserRulesTests
             ELSE CALL PGMB (&NOM)
             CHGVAR &NOM -
             'Y'
+            IF (&NOM *EQ 'Y') (CALL PGMC)
+            INCLUDE SRCMBR(INC1) SRCFILE(*LIBL/QCLSRC)
             ENDPGM
             """, "CLP");
 
@@ -152,6 +165,8 @@ public class ParserRulesTests
         Assert.Equal(SymbolKind.Program, Uso(r, "PGMB", 8).Kind);
         Assert.Equal(UsageKind.ReadWrite, Uso(r, "NOM", 8).Usage);
         Assert.Equal(UsageKind.Write, Uso(r, "NOM", 9).Usage);
+        Assert.Equal(UsageKind.Call, Uso(r, "PGMC", 11).Usage);
+        Assert.Equal((string.Empty, "QCLSRC", "INC1"), Assert.Single(r.Copies) is var c ? (c.Library, c.File, c.Member) : default);
     }
 
     [Fact]
