@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the page sizes they choose from.
 namespace QuestPDF.Helpers;
 

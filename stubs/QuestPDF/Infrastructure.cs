@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the infrastructure types they name (containers, units, text style, licence type).
 namespace QuestPDF.Infrastructure;
 

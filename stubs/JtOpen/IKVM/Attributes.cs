@@ -1,5 +1,5 @@
 // Stand-in for IKVM.Attributes (IKVM's metadata attributes on classes compiled from Java):
-// the attributes and the Modifiers flags that the decompiled pieces of 001 carry. They only
+// the attributes and the Modifiers flags that the decompiled pieces of brimefen carry. They only
 // describe the Java class; nothing reads them here.
 namespace IKVM.Attributes;
 

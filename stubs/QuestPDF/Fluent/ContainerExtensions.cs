@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // what a container can take. Decorations return the slot inside them, so calls chain.
 using PdfSharpCore.Drawing;
 using QuestPDF.Infrastructure;

@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the descriptors handed to the callers' lambdas (column, row, table, text, image).
 using QuestPDF.Infrastructure;
 using QuestPDF.Layout;

@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the document, its pages and how a page is described.
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

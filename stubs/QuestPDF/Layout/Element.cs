@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the core of the small flow layout. Every element measures itself, splits at a page end
 // and draws itself through PdfSharpCore.
 using PdfSharpCore.Drawing;

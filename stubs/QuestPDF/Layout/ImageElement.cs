@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // a raster image (PNG bytes or a file) scaled to the width or to the height it is given,
 // keeping its proportions, drawn with PdfSharpCore.
 using PdfSharpCore.Drawing;

@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // pagination and output. The content of each page set flows over as many pages as it needs;
 // header and footer are laid out again on every page, once the page count is known, so
 // page numbers and the total can be written; PdfSharpCore writes the file.

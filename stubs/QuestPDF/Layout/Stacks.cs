@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // column (items one under another, split between pages), row (constant and relative
 // widths side by side) and table (relative columns, header repeated on every page).
 namespace QuestPDF.Layout;

@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // an SVG picture drawn as vectors with PdfSharpCore, scaled to the width it is given (and
 // shrunk to the page if taller). Only the SVG the project writes is understood: rect,
 // line, polyline, polygon, circle, path (M/L/H/V/Z), text and g, with fill, stroke,

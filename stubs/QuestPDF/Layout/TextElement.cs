@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // text made of spans (plain text, current page number, total pages), each with its own
 // style, measured with XGraphics.MeasureString, wrapped at word boundaries and split
 // between pages at line boundaries.

@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served here), written from its callers in 011_MibeToReports:
+// Stand-in for QuestPDF (not served here), written from its callers in MibeTo.Reports:
 // the decorations a container chain puts around its content (padding, border, background,
 // fixed height, alignment, keep-together).
 using PdfSharpCore.Drawing;

@@ -1,5 +1,5 @@
 // Stand-in for com.ibm.as400.access.ConvTableDoubleMap, the base of JTOpen's double-byte
-// CCSID conversion tables (ConvTable835 in 001 derives from it). Nothing of it is called
+// CCSID conversion tables (ConvTable835 in brimefen derives from it). Nothing of it is called
 // beyond its constructor.
 namespace com.ibm.as400.access;
 
