@@ -66,7 +66,7 @@ public sealed class EditableField
 
     /// <summary>
     ///     Si lo que el usuario escribe se pasa a mayúsculas. Sólo aplica a <c>CHAR</c> y
-    ///     <c>VARCHAR</c> (ver U-F05).
+    ///     <c>VARCHAR</c>.
     /// </summary>
     public bool UppercaseInput { get; set; }
 
@@ -102,7 +102,7 @@ public sealed class EditableField
 
     /// <summary>
     ///     Si se puede usar en <c>WHERE cmpop valor</c>. Los LOB y los RowID
-    ///     no (ver U-F14).
+    ///     no.
     /// </summary>
     public bool IsComparable
     {
@@ -113,7 +113,7 @@ public sealed class EditableField
         }
     }
 
-    /// <summary>Si es el campo de control de concurrencia del registro (ver U-F09).</summary>
+    /// <summary>Si es el campo de control de concurrencia del registro.</summary>
     public bool IsRowVersion => Generated == GeneratedColumnKind.RowChangeTimestamp;
 
     /// <summary>La nomenclatura del tipo, para letreros: <c>VARCHAR(50)</c>, <c>DECIMAL(11,2)</c>.</summary>

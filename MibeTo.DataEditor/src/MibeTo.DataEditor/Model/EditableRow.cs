@@ -47,7 +47,7 @@ public sealed class EditableRow
     /// <summary>La fila como la trajo DB2. Reposicionarse por campo clave las usa.</summary>
     public IReadOnlyList<object?> OriginalValues => _original;
 
-    /// <summary>Los valores que el formulario tiene ahora (ver U-F05).</summary>
+    /// <summary>Los valores que el formulario tiene ahora.</summary>
     public IReadOnlyList<object?> CurrentValues => _current;
 
     /// <summary>El valor inicial de un campo.</summary>
