@@ -9,7 +9,7 @@ using JavaAddress = java.net.InetSocketAddress;
 
 namespace MibeTo.Tests.Brimefen;
 
-/// <summary>Job 12: <c>Sock5Socket</c> por un proxy SOCKS, y las opciones de <c>UnixSocketOptions</c>.</summary>
+/// <summary><c>Sock5Socket</c> por un proxy SOCKS, y las opciones de <c>UnixSocketOptions</c>.</summary>
 public class BrimefenTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 45: el análisis de una biblioteca del IBM i, al repositorio local, y el «dónde se usa» sobre él.</summary>
+/// <summary>El análisis de una biblioteca del IBM i, al repositorio local, y el «dónde se usa» sobre él.</summary>
 public sealed class AppAnalysisCollectorTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>, IDisposable
 {
     private readonly string _ruta = Path.Combine(Path.GetTempPath(), $"mibeto-catalogo-{Guid.NewGuid():N}.db");

@@ -5,7 +5,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 42: los datos de un archivo en dos bibliotecas, comparados en el IBM i y sincronizados.</summary>
+/// <summary>Los datos de un archivo en dos bibliotecas, comparados en el IBM i y sincronizados.</summary>
 public class DataComparisonEngineTests(DosBibliotecas libs) : IClassFixture<DosBibliotecas>
 {
     private IDb2Connection Db => libs.Connection;

@@ -5,7 +5,7 @@ using MibeTo.Core.Model;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 11: el catálogo de dos bibliotecas del IBM i, leído y comparado.</summary>
+/// <summary>El catálogo de dos bibliotecas del IBM i, leído y comparado.</summary>
 public class Db2CatalogReaderTests(DosBibliotecas libs) : IClassFixture<DosBibliotecas>
 {
     private IDb2Connection Db => libs.Connection;

@@ -5,7 +5,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 48: los decimales corruptos de un archivo del IBM i: barrido, volcado, arreglo y búsqueda de campos.</summary>
+/// <summary>Los decimales corruptos de un archivo del IBM i: barrido, volcado, arreglo y búsqueda de campos.</summary>
 public class DiagnosticsServiceTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

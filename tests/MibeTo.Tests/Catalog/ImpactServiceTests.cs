@@ -6,7 +6,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 46: el impacto de cambiar una columna en una tabla del IBM i, con sus dependientes y sus programas.</summary>
+/// <summary>El impacto de cambiar una columna en una tabla del IBM i, con sus dependientes y sus programas.</summary>
 public class ImpactServiceTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

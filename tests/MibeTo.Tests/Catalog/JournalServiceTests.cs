@@ -6,7 +6,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 44: las entradas del diario de un archivo del IBM i, con cada campo de la imagen del registro.</summary>
+/// <summary>Las entradas del diario de un archivo del IBM i, con cada campo de la imagen del registro.</summary>
 public class JournalServiceTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

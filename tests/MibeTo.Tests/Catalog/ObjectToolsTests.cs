@@ -5,7 +5,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 47: las áreas de datos y los espacios de usuario de una biblioteca del IBM i.</summary>
+/// <summary>Las áreas de datos y los espacios de usuario de una biblioteca del IBM i.</summary>
 public class ObjectToolsTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

@@ -4,7 +4,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 41: formato, campos, miembros y registros de un archivo físico del IBM i.</summary>
+/// <summary>Formato, campos, miembros y registros de un archivo físico del IBM i.</summary>
 public class PhysicalFileMetadataServiceTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

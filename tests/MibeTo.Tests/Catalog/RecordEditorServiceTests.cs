@@ -7,7 +7,7 @@ using MibeTo.Tests.Data;
 
 namespace MibeTo.Tests.Catalog;
 
-/// <summary>Job 43: el editor de registros sobre un archivo con diario del IBM i.</summary>
+/// <summary>El editor de registros sobre un archivo con diario del IBM i.</summary>
 public class RecordEditorServiceTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

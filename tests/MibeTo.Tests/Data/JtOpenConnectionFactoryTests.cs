@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MibeTo.Tests.Data;
 
-/// <summary>Job 9: probar una conexión, con el motivo y la sugerencia cuando falla.</summary>
+/// <summary>Probar una conexión, con el motivo y la sugerencia cuando falla.</summary>
 public class JtOpenConnectionFactoryTests
 {
     private readonly JtOpenConnectionFactory _factory = new();

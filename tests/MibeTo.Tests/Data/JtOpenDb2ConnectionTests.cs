@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MibeTo.Tests.Data;
 
-/// <summary>Job 10: una conexión de <c>OpenAsync</c> contra el IBM i, con su biblioteca propia.</summary>
+/// <summary>Una conexión de <c>OpenAsync</c> contra el IBM i, con su biblioteca propia.</summary>
 public class JtOpenDb2ConnectionTests(LibraryFixture fixture) : IClassFixture<LibraryFixture>
 {
     private IDb2Connection Db => fixture.Connection;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MibeTo.Tests.SourceAnalysis;
 
-/// <summary>Job 36: analizar una sentencia SQL embebida.</summary>
+/// <summary>Analizar una sentencia SQL embebida.</summary>
 public class EmbeddedSqlParserTests
 {
     [Fact]

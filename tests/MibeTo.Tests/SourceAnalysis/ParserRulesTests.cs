@@ -4,7 +4,7 @@ using static MibeTo.Tests.SourceAnalysis.SourceParsersTests;
 
 namespace MibeTo.Tests.SourceAnalysis;
 
-/// <summary>Las reglas de los parsers RPG, CL y COBOL en las que descansa el job 34.</summary>
+/// <summary>Las reglas de los parsers RPG, CL y COBOL en las que descansa el análisis de un miembro fuente.</summary>
 public class ParserRulesTests
 {
     // ---------- RPG ----------

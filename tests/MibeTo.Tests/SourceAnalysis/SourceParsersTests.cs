@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MibeTo.Tests.SourceAnalysis;
 
-/// <summary>Jobs 34 y 35: analizar un miembro fuente RPG, CL o COBOL y detectar su lenguaje.</summary>
+/// <summary>Analizar un miembro fuente RPG, CL o COBOL y detectar su lenguaje.</summary>
 public class SourceParsersTests
 {
     internal static SourceUsage Uso(ParseResult r, string nombre, int linea, SymbolKind? clase = null) =>
