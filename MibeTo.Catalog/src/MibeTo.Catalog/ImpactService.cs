@@ -341,7 +341,7 @@ public sealed class ImpactService
             var vivos = await _connection.QueryAsync(
                 "SELECT OBJNAME, OBJCREATED\n" +
                 "  FROM TABLE(QSYS2.OBJECT_STATISTICS(?, '*PGM *SRVPGM *MODULE')) X",
-                [(object?)library], cancellationToken: cancellationToken).ConfigureAwait(false);
+                [library], cancellationToken: cancellationToken).ConfigureAwait(false);
 
             var actuales = vivos.Rows
                 .Select(f => (Nombre: f.GetTrimmedString("OBJNAME") ?? string.Empty,

@@ -289,7 +289,7 @@ public static class AnalysisChartRenderer
             indices.Add(i);
             rotulos.Add(datos[i].Label);
         }
-        if (indices.Count > 0 && (int)indices[^1] != datos.Count - 1)
+        if (indices.Count > 0 && indices[^1] != datos.Count - 1)
         {
             indices.Add(datos.Count - 1);
             rotulos.Add(datos[^1].Label);

@@ -364,9 +364,8 @@ public sealed class DataComparisonSqlBuilder
         IEnumerable<string> Envolver(IEnumerable<string> partes) =>
             partes.Select(p => "CASE WHEN " + p + " IS NULL THEN 'N' ELSE 'V' CONCAT HEX(HASH_SHA256(CAST(" + p + " AS VARCHAR(32000)))) END");
 
-        string result = "HASH_SHA256(" +
+        return "HASH_SHA256(" +
             $"CAST({string.Join(" CONCAT ", Envolver(partes))} AS VARCHAR(32000)))";
-        return result;
     }
 
     /// <summary>
