@@ -153,7 +153,7 @@ public sealed class JtOpenConnectionFactory : IDb2ConnectionFactory
             "Si el IBM i no tiene configurado TLS en los host servers, desmarque la opción TLS. Si sí lo tiene, el certificado debe estar firmado por una autoridad reconocida por el sistema.",
         Db2ConnectionFailureReason.ConnectionTimeout =>
             "Compruebe que el sistema está encendido y responde (haga ping) y que el cortafuegos no está descartando en silencio el tráfico al puerto " +
-            $"{(profile.UseTls ? 9471 : 8471)}. " +
+            $"{(profile.UseTls ? JtOpenConnectionBuilder.SecureDatabasePort : JtOpenConnectionBuilder.DatabasePort)}. " +
             $"Si el sistema sí contesta pero el inicio de sesión va lento, suba el tiempo de espera del perfil (ahora {profile.ConnectTimeoutSeconds} s).",
         Db2ConnectionFailureReason.AuthorizationFailure =>
             "El perfil necesita al menos autorización *USE sobre las bibliotecas que quiere consultar.",

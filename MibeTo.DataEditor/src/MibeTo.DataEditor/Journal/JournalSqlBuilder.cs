@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using MibeTo.Core.Model;
+using MibeTo.DataEditor.Validation;
 
 namespace MibeTo.DataEditor.Journal;
 
@@ -45,7 +46,7 @@ public sealed class JournalSqlBuilder
         ArgumentNullException.ThrowIfNull(field);
         return field.DataType.Trim().ToUpperInvariant() switch
         {
-            "A" => field.Ccsid != 65535,
+            "A" => field.Ccsid != CcsidByteCounter.Binary,
             "L" or "T" or "Z" => true,
             _ => false,
         };
