@@ -347,6 +347,7 @@ public sealed class ImpactService
                 .Select(f => (Nombre: f.GetTrimmedString("OBJNAME") ?? string.Empty,
                               Compilado: f.TryGetDateTime("OBJCREATED")))
                 .Where(p => p.Nombre.Length > 0)
+                .DistinctBy(p => p.Nombre, StringComparer.OrdinalIgnoreCase)   // un programa y su módulo se llaman igual
                 .ToDictionary(p => p.Nombre, p => p.Compilado, StringComparer.OrdinalIgnoreCase);
 
             var guardados = guardadas.References

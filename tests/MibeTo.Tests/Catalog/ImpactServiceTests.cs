@@ -70,6 +70,22 @@ public class ImpactServiceTests(LibraryFixture fixture) : IClassFixture<LibraryF
         Assert.NotEqual(analisis[0].Format!.LevelId, analisis[0].NewLevelId);
     }
 
+    [Fact]
+    public async Task AnalyzeAsync_ConCacheYUnModuloQueSeLlamaComoSuPrograma()
+    {
+        await Db.ExecuteAsync($"CREATE TABLE {Lib}.CACHEADA (ID INTEGER NOT NULL)");
+        await Db.ExecuteAsync($"INSERT INTO QSYS2.PROGRAM_INFO (PROGRAM_LIBRARY, PROGRAM_NAME) VALUES ('{Lib}', 'PCACHE')");
+        await Db.ExecuteAsync($"INSERT INTO QSYS2.OTHER_OBJECTS (OBJLIB, OBJNAME, OBJTYPE) VALUES ('{Lib}', 'PCACHE', '*MODULE')");
+        await Db.ExecuteAsync("INSERT INTO QSYS2.PROGRAM_REFERENCES (PROGRAM_LIBRARY, PROGRAM_NAME, OBJECT_LIBRARY, OBJECT_NAME, " +
+            $"FILE_USAGE) VALUES ('{Lib}', 'PCACHE', '{Lib}', 'CACHEADA', 1)");
+        var request = new ImpactRequest { Library = Lib, Table = "CACHEADA", Changes = ImpactClassifier.ClassifyAll([$"ALTER TABLE {Lib}.CACHEADA ADD COLUMN NOTA CHAR(10)"]) };
+        var service = new ImpactService(Db, cache: new ImpactReferenceCache(Directory.CreateTempSubdirectory().FullName));
+
+        var analisis = new[] { await service.AnalyzeAsync(request), await service.AnalyzeAsync(request) };
+
+        Assert.All(analisis, a => Assert.Equal("PCACHE", a.Programs.Single().Reference.Name));
+    }
+
     [Theory]
     [InlineData("ARTICULOS", "ALTER TABLE {0}.ARTICULOS ADD COLUMN NOTA CHAR(10)", true, ProgramAction.CannotRecompile)]
     [InlineData("FAMILIAS", "LABEL ON COLUMN {0}.FAMILIAS.ID IS 'Codigo'", false, ProgramAction.None)]
