@@ -77,20 +77,20 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
             }
 
             case Db2ObjectType.Index:
-                return (await GetIndexesAsync(Quoted(lib), null, cancellationToken).ConfigureAwait(false))
+                return (await GetIndexesAsync(Db2Identifier.Quote(lib), null, cancellationToken).ConfigureAwait(false))
                     .Select(i => new Db2ObjectInfo(type, lib, i.Name, i.SystemName, i.Text) { BaseTableName = i.TableName }).ToList();
 
             case Db2ObjectType.Procedure or Db2ObjectType.Function:
-                return (await GetRoutinesAsync(Quoted(lib), cancellationToken).ConfigureAwait(false))
+                return (await GetRoutinesAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false))
                     .Where(r => (r.Kind == RoutineKind.Function) == (type == Db2ObjectType.Function))
                     .Select(r => new Db2ObjectInfo(type, lib, r.Name, r.SpecificName)).ToList();
 
             case Db2ObjectType.Trigger:
-                return (await GetTriggersAsync(Quoted(lib), cancellationToken).ConfigureAwait(false))
+                return (await GetTriggersAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false))
                     .Select(t => new Db2ObjectInfo(type, lib, t.Name) { BaseTableName = t.TableName }).ToList();
 
             case Db2ObjectType.Sequence:
-                return (await GetSequencesAsync(Quoted(lib), cancellationToken).ConfigureAwait(false))
+                return (await GetSequencesAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false))
                     .Select(s => new Db2ObjectInfo(type, lib, s.Name, s.SystemName)).ToList();
 
             case Db2ObjectType.Command or Db2ObjectType.Package or Db2ObjectType.Message or Db2ObjectType.UserDefinedType:
@@ -160,7 +160,7 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
         definition.Columns = columns.Select(ToColumn).ToList();
 
         await ReadConstraintsAsync(definition, cancellationToken).ConfigureAwait(false);
-        definition.Indexes = [.. await GetIndexesAsync(Quoted(lib), Quoted(definition.Name), cancellationToken).ConfigureAwait(false)];
+        definition.Indexes = [.. await GetIndexesAsync(Db2Identifier.Quote(lib), Db2Identifier.Quote(definition.Name), cancellationToken).ConfigureAwait(false)];
         return definition;
     }
 
@@ -346,14 +346,14 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
         if (options.IncludeTables)
         {
             var filter = Pattern(options.TableFilter);
-            var tables = (await GetObjectsAsync(Quoted(lib), Db2ObjectType.Table, cancellationToken).ConfigureAwait(false))
+            var tables = (await GetObjectsAsync(Db2Identifier.Quote(lib), Db2ObjectType.Table, cancellationToken).ConfigureAwait(false))
                 .Where(t => filter is null || Like(t.Name, filter) || Like(t.EffectiveSystemName, filter))
                 .ToList();
             for (var i = 0; i < tables.Count; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 progress?.Report(new CatalogReadProgress("Tablas", i + 1, tables.Count, tables[i].Name));
-                var table = await GetTableAsync(Quoted(lib), Quoted(tables[i].Name), cancellationToken).ConfigureAwait(false);
+                var table = await GetTableAsync(Db2Identifier.Quote(lib), Db2Identifier.Quote(tables[i].Name), cancellationToken).ConfigureAwait(false);
                 if (table is null)
                 {
                     // Borrada entre la lista y la lectura.
@@ -378,13 +378,13 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
         if (options.IncludeIndexes)
         {
             progress?.Report(new CatalogReadProgress("Índices", 0, 0));
-            model.Indexes = [.. await GetIndexesAsync(Quoted(lib), null, cancellationToken).ConfigureAwait(false)];
+            model.Indexes = [.. await GetIndexesAsync(Db2Identifier.Quote(lib), null, cancellationToken).ConfigureAwait(false)];
         }
 
         if (options.IncludeRoutines)
         {
             progress?.Report(new CatalogReadProgress("Rutinas", 0, 0));
-            model.Routines = [.. await GetRoutinesAsync(Quoted(lib), cancellationToken).ConfigureAwait(false)];
+            model.Routines = [.. await GetRoutinesAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false)];
             if (!options.IncludeRoutineBodies)
             {
                 model.Routines.ForEach(r => r.Body = null);
@@ -394,13 +394,13 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
         if (options.IncludeTriggers)
         {
             progress?.Report(new CatalogReadProgress("Triggers", 0, 0));
-            model.Triggers = [.. await GetTriggersAsync(Quoted(lib), cancellationToken).ConfigureAwait(false)];
+            model.Triggers = [.. await GetTriggersAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false)];
         }
 
         if (options.IncludeSequences)
         {
             progress?.Report(new CatalogReadProgress("Secuencias", 0, 0));
-            model.Sequences = [.. await GetSequencesAsync(Quoted(lib), cancellationToken).ConfigureAwait(false)];
+            model.Sequences = [.. await GetSequencesAsync(Db2Identifier.Quote(lib), cancellationToken).ConfigureAwait(false)];
         }
 
         _logger.LogInformation("Leída la biblioteca {Biblioteca}: {Tablas} tablas, {Vistas} vistas, {Indices} índices",
@@ -708,10 +708,6 @@ public sealed class Db2CatalogReader : IDb2CatalogReader
             ? trimmed[1..^1].Replace("\"\"", "\"", StringComparison.Ordinal)
             : trimmed.ToUpperInvariant();
     }
-
-    /// <summary>Un nombre ya tal como lo guarda el catálogo, entre comillas, para que se busque tal cual.</summary>
-    private static string Quoted(string name)
-        => "\"" + name.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
 
     /// <summary>Patrón LIKE de un filtro de nombres, con <c>*</c> por cualquier texto; null si no hay filtro.</summary>
     private static string? Pattern(string? filter)
