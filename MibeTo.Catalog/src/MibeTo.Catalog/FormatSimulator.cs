@@ -65,14 +65,10 @@ public sealed class FormatSimulator : IFormatSimulator
             borrar = true;
             return true;
         }
-        catch (Db2Exception error) when (YaExiste(error))
-        {
-            borrar = true;
-            return true;
-        }
         catch (Db2Exception error) when (error.Message.Contains("CPF2111", StringComparison.Ordinal))
         {
-            // El nombre temporal ya existe y no es nuestro: no se toca.
+            // Ya existe: la indicada por quien llama se limpia; una temporal con ese nombre no es nuestra y no se toca.
+            borrar = YaExiste(error);
             return true;
         }
         catch (Db2Exception error)
@@ -119,13 +115,12 @@ public sealed class FormatSimulator : IFormatSimulator
                 await _connection.ExecuteCommandAsync(
                     $"CRTLIB LIB({simulacion}) TEXT('MibeTo - simulacion de huella')",
                     cancellationToken).ConfigureAwait(false);
-                creada = true;
             }
             catch (Db2Exception error) when (YaExiste(error))
             {
                 // La biblioteca indicada ya existe: se usa tal cual.
-                creada = true;
             }
+            creada = true;
 
             // La tabla y los dependientes sólo con su formato, que es lo único que mira
             // el sistema.
