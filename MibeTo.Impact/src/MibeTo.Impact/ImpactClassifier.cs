@@ -165,6 +165,9 @@ public static partial class ImpactClassifier
                 var tipoViejo = previo.Groups["tipo"].Value;
                 var lenViejo = Entero(previo.Groups["len"].Value);
                 var decViejo = Entero(previo.Groups["dec"].Value);
+                // Sin decimales escritos, la escala es 0.
+                var escalaNueva = Math.Max(decNuevo, 0);
+                var escalaVieja = Math.Max(decViejo, 0);
 
                 if (!string.Equals(tipoViejo, tipoNuevo, StringComparison.OrdinalIgnoreCase))
                 {
@@ -178,19 +181,17 @@ public static partial class ImpactClassifier
                     descripcion = $"Acorta {columna} de {lenViejo} a {lenNuevo}: lo que no " +
                                   $"quepa se trunca.";
                 }
-                else if (decViejo > Math.Max(decNuevo, 0))
+                else if (decViejo > escalaNueva)
                 {
                     destructivo = true;
                     descripcion = $"Reduce los decimales de {columna} de {decViejo} a " +
-                                  $"{Math.Max(decNuevo, 0)}: se pierde precisión.";
+                                  $"{escalaNueva}: se pierde precisión.";
                 }
-                else if (lenNuevo > 0 && lenViejo > 0
-                         && lenNuevo - Math.Max(decNuevo, 0) < lenViejo - Math.Max(decViejo, 0))
+                else if (lenNuevo > 0 && lenViejo > 0 && lenNuevo - escalaNueva < lenViejo - escalaVieja)
                 {
                     destructivo = true;
                     descripcion = $"Reduce los dígitos enteros de {columna} de " +
-                                  $"{lenViejo - Math.Max(decViejo, 0)} a " +
-                                  $"{lenNuevo - Math.Max(decNuevo, 0)}: lo que no quepa se trunca.";
+                                  $"{lenViejo - escalaVieja} a {lenNuevo - escalaNueva}: lo que no quepa se trunca.";
                 }
             }
             else
