@@ -219,7 +219,7 @@ public sealed class DataComparisonEngine
                 await LlenarSoloEnAsync(false, tramos, progress, reloj, cancellationToken).ConfigureAwait(false);
             }, cancellationToken).ConfigureAwait(false);
 
-            long diferentes = 0, soloOrigen = 0, soloDestino = 0;
+            long diferentes = 0, soloOrigen = 0, soloDestino = 0, comparadosOrigen = preflight.SourceRecords;
             var porCampo = new List<FieldDifferenceCount>();
 
             await EtapaAsync(DataComparisonStage.Totals, "Totales", reloj, etapas, progress, async () =>
@@ -228,6 +228,9 @@ public sealed class DataComparisonEngine
                 soloOrigen = await ContarAsync("ODBDSRC", cancellationToken).ConfigureAwait(false);
                 soloDestino = await ContarAsync("ODBDTGT", cancellationToken).ConfigureAwait(false);
                 porCampo = await ContarPorCampoAsync(plan, cancellationToken).ConfigureAwait(false);
+                // Con filtro, los iguales salen de los registros del origen que entran en él.
+                if (!string.IsNullOrWhiteSpace(plan.Request.WhereFilter))
+                    comparadosOrigen = (await _connection.QueryAsync(_sql.CountSql(true), maxRows: 1, cancellationToken: cancellationToken).ConfigureAwait(false)).Rows[0].TryGetLong("N") ?? 0;
             }, cancellationToken).ConfigureAwait(false);
 
             IReadOnlyList<DataDifferenceRow> muestra = await ReadPageAsync(DataDifferenceKind.Difference, 0, 200, cancellationToken).ConfigureAwait(false);
@@ -244,7 +247,7 @@ public sealed class DataComparisonEngine
                 ExcludedFields = plan.Excluded.ToList(),
                 SourceRecords = preflight.SourceRecords,
                 TargetRecords = preflight.TargetRecords,
-                EqualCount = Math.Max(0, preflight.SourceRecords - soloOrigen - diferentes),
+                EqualCount = Math.Max(0, comparadosOrigen - soloOrigen - diferentes),
                 OnlyInSourceCount = soloOrigen,
                 OnlyInTargetCount = soloDestino,
                 DifferentCount = diferentes,

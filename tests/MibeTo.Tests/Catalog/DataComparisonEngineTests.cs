@@ -57,6 +57,8 @@ public class DataComparisonEngineTests(DosBibliotecas libs) : IClassFixture<DosB
         var destino = await Db.QueryAsync($"SELECT ID, NOMBRE FROM {libs.Destino}.CLIENTES ORDER BY ID");
         Assert.Equal([1, 2, 3, 4, 5], destino.Rows.Select(r => r.Get<int>("ID")));
         Assert.Equal("Pío", destino.Rows[3].GetTrimmedString("NOMBRE"));
+        var filtrado = await engine.PreflightAsync(Request("CLIENTES", "ID > 1"));
+        Assert.Equal(2L, (await engine.RunAsync(filtrado.Plan, filtrado)).EqualCount);
         await engine.LimpiarAsync();
     }
 
