@@ -94,6 +94,12 @@ public class JtOpenDb2ConnectionTests(LibraryFixture fixture) : IClassFixture<Li
             // Sin confirmar: al liberarla se deshace.
             await Db.ExecuteAsync(insertar, [4]);
         }
+        await using (var cancelada = await Db.BeginTransactionAsync())
+        {
+            // Si la confirmación no llega a hacerse, al liberarla también se deshace.
+            await Db.ExecuteAsync(insertar, [5]);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelada.CommitAsync(new CancellationToken(true)));
+        }
 
         var ids = await Db.QueryAsync($"SELECT ID FROM {Lib}.MOVS ORDER BY ID");
         Assert.Equal([2, 3], ids.Rows.Select(r => r.Get<int>("ID")));

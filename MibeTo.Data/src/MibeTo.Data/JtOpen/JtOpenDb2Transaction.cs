@@ -25,12 +25,12 @@ internal sealed class JtOpenDb2Transaction : IDb2Transaction
             return;
         }
 
-        _completed = true;
         await JdbcBlock.RunAsync(() =>
         {
             _connection.commit();
             _connection.setAutoCommit(true);
         }, ct: cancellationToken).ConfigureAwait(false);
+        _completed = true;
     }
 
     public async Task RollbackAsync(CancellationToken cancellationToken = default)
